@@ -1,0 +1,144 @@
+using System;
+using System.Reactive;
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
+using Autofac;
+using Clients.SailPlay.Models;
+using Plugin.App.Extensions;
+using Plugin.App.Interfaces;
+using Clients.SailPlay.Enums;
+using Plugin.App.Enums;
+using Plugin.App.Models.Configs;
+using Plugin.Sdk.Attributes;
+using Plugin.Sdk.Extensions;
+using Plugin.Sdk.Interfaces;
+using Plugin.Sdk.Services;
+using Resto.Front.Api;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.UI;
+using Serilog;
+using ReactiveUI;
+
+namespace Plugin.App.EventsHandlers
+{
+    [Precreation]
+    public sealed class BarcodeScanHandler : IEventsHandler, IDisposable
+    {
+        private readonly INotificationService _notificationService;
+        private readonly IOperationService _operationService;
+        private readonly ISailPlayUserService _sailPlayUserService;
+        private readonly IOrderUserService _orderUserService;
+        private readonly IValidateService _validateService;
+        private readonly ILogger _logger;
+        private readonly ILifetimeScope _scope;
+        private readonly CompositeDisposable _subscription = new CompositeDisposable();
+        private SailPlayPluginConfig _config;
+
+        public BarcodeScanHandler(ILifetimeScope lifetimeScope)
+        {
+            _notificationService = lifetimeScope.Resolve<INotificationService>();
+            _operationService = lifetimeScope.Resolve<IOperationService>();
+            _sailPlayUserService = lifetimeScope.Resolve<ISailPlayUserService>();
+            _orderUserService = lifetimeScope.Resolve<IOrderUserService>();
+            _validateService = lifetimeScope.Resolve<IValidateService>();
+            _logger = lifetimeScope.Resolve<ILogger>();
+            _scope = lifetimeScope;
+
+            var configService = lifetimeScope
+                .Resolve<RemoteConfigurationService<SailPlayPluginConfig>>();
+            _config = configService.Get();
+
+            configService.Changed.Throttle(500.Milliseconds())
+                .WhereNotNull()
+                .Subscribe(config => _config = config)
+                .DisposeWith(_subscription);
+            _notificationService.OrderEditBarcodeScanned
+                .Subscribe(OnBarcodeScanned)
+                .DisposeWith(_subscription);
+        }
+
+        private bool OnBarcodeScanned((string, IOrder, IOperationService, IViewManager) arg)
+        {
+            if (_config.PluginDisabled)
+                return false;
+
+            _logger.Information("iiko barcode scanned: {ScanValue}", arg.Item1);
+
+            try
+            {
+                arg.Item1 = arg.Item1.UseScanRule(_config);
+
+                if (_validateService.QuickCheckin(arg.Item1))
+                    return false;
+
+                if (_validateService.ToppenCheckin(arg.Item1))
+                    return false;
+
+                UserData userData;
+                string phone = null;
+                string card = null;
+                CheckInType checkInType;
+
+                if (_validateService.Phone(arg.Item1))
+                {
+                    var phoneNumber = arg.Item1.NormalizePhoneNumber();
+
+                    arg.Item4.ChangeProgressBarMessage("Получение информации о пользователе через номер телефона.");
+
+                    userData = _sailPlayUserService.GetUserDataByPhone(phoneNumber);
+
+                    phone = phoneNumber;
+                    checkInType = CheckInType.Phone;
+                }
+                else if (_validateService.Card(arg.Item1))
+                {
+                    arg.Item4.ChangeProgressBarMessage("Получение информации о пользователе через номер карты.");
+
+                    userData = _sailPlayUserService.GetUserData(arg.Item1);
+
+                    card = arg.Item1;
+                    checkInType = CheckInType.Card;
+                }
+                else
+                {
+                    _operationService.AddErrorMessage($"Значение '{arg.Item1}' не было определено как телефон или карта.");
+                    return false;
+                }
+
+                if (userData != null && userData.StatusCode == ResponceStatusCode.Error_PhoneNotFound)
+                {
+                    if (_config.AutoRegistrationEnabled)
+                    {
+                        userData = _sailPlayUserService.CreateGuest(phone, card, RegistrationType.Auto);
+                    }
+                    else
+                    {
+                        _operationService.AddErrorMessage("Гость не найден в SailPlay.");
+                        return false;
+                    }
+                }
+
+                if (userData is not {Status: ResponceStatus.Ok})
+                {
+                    _operationService.AddErrorMessage("Не удалось получить информацию о госте.");
+                    return false;
+                }
+
+                _orderUserService.AddUser(arg.Item2, userData, checkInType, arg.Item3);
+
+                return true;
+            }
+            catch (Exception ex)
+            {
+                _logger?.Error(ex, ex.Message);
+                return false;
+            }
+        }
+
+        public void Dispose()
+        {
+            _subscription?.Dispose();
+            GC.SuppressFinalize(this);
+        }
+    }
+}

@@ -1,0 +1,6 @@
+namespace Plugin.App.Services.SailPlay
+{
+	public sealed class SailPlayOrderSenderService
+	{
+	}
+}

@@ -1,0 +1,9 @@
+namespace Plugin.App.Enums
+{
+	public enum CheckInType
+	{
+		Unknown = 0,
+		Card = 1,
+		Phone = 2,
+	}
+}

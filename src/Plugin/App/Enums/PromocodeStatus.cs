@@ -1,0 +1,9 @@
+namespace Plugin.App.Enums
+{
+	public enum PromocodeStatus
+	{
+		Ok = 0,
+		NotFound = 1,
+		NotAvailable = 2,
+	}
+}

@@ -1,0 +1,17 @@
+namespace Plugin.App.Models
+{
+    /// <summary>
+    /// Настройки отправки
+    /// </summary>
+    public class ProductSendSettings
+    {
+        /// <summary>
+        /// Заказ отправлять по идентификатору
+        /// </summary>
+        public bool SendingById { get; set; }
+        /// <summary>
+        /// Бренд
+        /// </summary>
+        public string Brand { get; set; }
+    }
+}

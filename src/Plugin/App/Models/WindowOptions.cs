@@ -1,0 +1,9 @@
+using Plugin.App.Enums;
+
+namespace Plugin.App.Models
+{
+    public struct WindowOptions
+    {
+        public OpenKind OpenKind { get; set; }
+    }
+}

@@ -1,0 +1,10 @@
+using Newtonsoft.Json;
+namespace Plugin.App.Models.Tasks
+{
+    /// <inheritdoc />
+    public class TaskFailedResult
+    {
+        [JsonProperty("error_message")]
+        public string ErrorMessage { get; set; }
+    }
+}

@@ -1,0 +1,31 @@
+using FluentValidation;
+using FluentValidation.Results;
+
+namespace Plugin.App.Wpf.Validators
+{
+    /// <summary>
+    /// Валидатор для ввода суммы
+    /// </summary>
+    public class RangeCountCharValidator : AbstractValidator<string>
+    {
+        /// <summary>
+        /// Конструктор валидатора 
+        /// </summary>
+        /// <param name="regEx"></param>
+        public RangeCountCharValidator(string regEx)
+        {
+            RuleFor(item => item)
+                .NotEmpty()
+                .NotNull()
+                .Matches(regEx);
+        }
+
+        /// <inheritdoc />
+        public new ValidationResult Validate(string context)
+        {
+            context = context ?? string.Empty;
+
+            return base.Validate(context);
+        }
+    }
+}

@@ -1,0 +1,72 @@
+using Awesome.Worker.Base;
+using Clients.SailPlay.Interfaces;
+using Serilog;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading;
+using RestSharp;
+
+namespace Plugin.App.Workers
+{
+    /// <summary>
+    /// Инициализирующий воркер, проверяющий наличие атрибутов, необходимых для корректной работы плагина.
+    /// Если какой либо из атрибутов отсутствует, то воркер выполнит создание данного атрибута.
+    /// </summary>
+    [Plugin.Sdk.Attributes.Precreation]
+    public class CheckAttributeWorker : BaseWorker
+    {
+        private readonly IPurchaseClient _purchaseClient;
+        private readonly ILogger _logger;
+        private readonly List<string> _purchaseAttributes;
+
+        /// <inheritdoc />
+        /// <param name="logger"></param>
+        /// <param name="purchaseClient"></param>
+        public CheckAttributeWorker(
+            ILogger logger,
+            IPurchaseClient purchaseClient)
+            : base(nameof(CheckAttributeWorker), TimeSpan.FromDays(1), logger)
+        {
+            _purchaseClient = purchaseClient;
+            _logger = logger;
+            _purchaseAttributes = new List<string> { "is_order_split", "child_orders" };
+            Start();
+        }
+
+        /// <inheritdoc />
+        public override void Elapsed()
+        {
+            while (_purchaseClient == null)
+            {
+                Thread.Sleep(TimeSpan.FromSeconds(2));
+            }
+            CheckPurchaseAttribute();
+        }
+
+        private void CheckPurchaseAttribute()
+        {
+            var respone = _purchaseClient?.GetPurchaseAttribute();
+            if (respone?.IsSuccessStatusCode == true)
+            {
+                foreach (var attribute in _purchaseAttributes)
+                {
+                    _logger?.Information($"Checking attribute {attribute}");
+                    var containAttribute = respone.Data.Attributes.Any(q => q.Alias.ToLower().Contains(attribute.ToLower()));
+                    if (!containAttribute)
+                    {
+                        var createRespone = _purchaseClient.CreatePurchaseAttribute(attribute);
+                        if (createRespone.IsSuccessStatusCode)
+                        {
+                            _logger?.Information("[Success] Create purchase attribute: {@0}", createRespone.Data);
+                        }
+                        else
+                        {
+                            _logger?.Information(createRespone?.ErrorException, "[Error] Create purchase attribute in error: {0}", createRespone?.ErrorException?.Message);
+                        }
+                    }
+                }
+            }
+        }
+    }
+}

@@ -1,0 +1,778 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reactive;
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using System.Windows.Input;
+using System.Windows.Threading;
+using Clients.SailPlay.Models;
+using LazyCache;
+using Plugin.App.Enums;
+using Plugin.App.Extensions;
+using Plugin.App.Interfaces;
+using Plugin.App.Models;
+using Plugin.App.Models.Configs;
+using Plugin.App.Models.SailPlay;
+using Plugin.App.Services.SailPlay;
+using Plugin.App.Wpf.Models;
+using Plugin.Sdk.Extensions;
+using Plugin.Sdk.Interfaces;
+using Plugin.Sdk.Services;
+using Plugin.Sdk.Wpf.Controls;
+using Plugin.Sdk.Wpf.Interfaces;
+using Plugin.Sdk.Wpf.ViewModels;
+using Resto.Front.Api;
+using Resto.Front.Api.Data.Common;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.UI;
+using ReactiveUI;
+using ReactiveUI.Fody.Helpers;
+using Serilog;
+
+namespace Plugin.App.Wpf.ViewModels.Loyalty;
+
+public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDisposable
+{
+    private readonly ILogger _logger;
+
+    private readonly IViewService _viewService;
+
+    private readonly ILoyaltySailPlayService _loyaltySailPlayService;
+
+    private readonly IGuestScreenContextService _gsContextService;
+
+    private readonly IOrderPromocodeService _promocodeService;
+
+    private readonly IOrderUserService _userService;
+
+    private readonly ISailPlayUserService _sailPlayUserService;
+
+    private readonly ISafeExternalDataService _externalDataService;
+
+    private readonly IOrderSplitService _orderSplitService;
+
+    private readonly ILoyaltySailPlayService _loyaltyService;
+
+    private readonly IOperationService _operationService;
+
+    private readonly IDialogNotifyService _notifyService;
+
+    private readonly IQuickCheckinService _quickCheckinService;
+
+    private readonly INotificationService _notificationService;
+
+    private readonly IOrderDiscountService _orderDiscountService;
+
+    private readonly IToppenCheckinService _toppenCheckinService;
+
+    private readonly Action<bool> _visibilityChange;
+
+    private readonly WindowOptions _windowOptions;
+
+    private readonly RemoteConfigurationService<SailPlayPluginConfig> _configurationService;
+
+    private SailPlayPluginConfig _config;
+
+    private CancellationTokenSource _pointsCts = new CancellationTokenSource();
+
+    private IOrder _order;
+
+    private CompositeDisposable _disposables;
+
+    [Reactive]
+    public string FirstName { get; set; }
+
+    [Reactive]
+    public string MiddleName { get; set; }
+
+    [Reactive]
+    public string BirthDay { get; set; }
+
+    [Reactive]
+    public string Phone { get; set; }
+
+    [Reactive]
+    public string Card { get; set; }
+
+    [Reactive]
+    public decimal PointsBalance { get; set; }
+
+    [Reactive]
+    public decimal MaxPoints { get; set; }
+
+    [Reactive]
+    public decimal EnteredPoints { get; set; }
+
+    [Reactive]
+    public decimal AppliedPoints { get; set; }
+
+    [Reactive]
+    public string EnteredPromocode { get; set; }
+
+    [Reactive]
+    public List<string> AppliedPromocodes { get; set; }
+
+    [Reactive]
+    public string PointsStatusText { get; set; }
+
+    [Reactive]
+    public StatusPanelState PointsState { get; set; }
+
+    [Reactive]
+    public string PromoCodeStatusText { get; set; }
+
+    [Reactive]
+    public StatusPanelState PromocodeState { get; set; }
+
+    [Reactive]
+    public bool IsShowOffers { get; set; }
+
+    [Reactive]
+    public bool IsShowOrdersHistory { get; set; }
+
+    [Reactive]
+    public bool IsShowPointsHistory { get; set; }
+
+    [Reactive]
+    public bool IsShowPrivilege { get; set; }
+
+    [Reactive]
+    public bool WindowVisible { get; set; }
+
+    [Reactive]
+    public TagsViewModel TagsVM { get; set; }
+
+    public Dispatcher Dispatcher => (HostScreen as AppRouterScreen)?.View.Dispatcher;
+
+    public string UrlPathSegment => "ActionChoiceView";
+
+    public IScreen HostScreen { get; }
+
+    public IViewManager ViewManager { get; }
+
+    public ReactiveCommand<Unit, Unit> LoadCommand { get; }
+
+    public ReactiveCommand<Unit, Unit> ShowOffersCommand { get; }
+
+    public ReactiveCommand<Unit, Unit> ShowOrdersHistoryCommand { get; }
+
+    public ReactiveCommand<Unit, Unit> ShowPointsHistoryCommand { get; }
+
+    public ReactiveCommand<Unit, Unit> ShowPrivilegeCommand { get; }
+
+    public ReactiveCommand<Unit, Unit> CloseCommand { get; }
+
+    public ReactiveCommand<Unit, Unit> BackCommand { get; }
+
+    public ReactiveCommand<Unit, Unit> OpenEditPromoCommand { get; }
+
+    public ReactiveCommand<Unit, Unit> ApplyPointsCommand { get; }
+
+    public ReactiveCommand<Unit, Unit> ApplyPromocodeCommand { get; }
+
+    public ICommand OpenCommand { get; }
+
+    public IObservable<bool> CanBackObservable { get; }
+
+    public IObservable<bool> IsPointsMismatchObservable { get; }
+
+    public IObservable<bool> CanApplyPromocodeObservable { get; }
+
+    public IObservable<bool> HasAppliedPromocodesObservable { get; }
+
+    public RoutingState Router { get; }
+
+    public LoyaltyViewModel(ILogger logger, IViewService viewService, ILoyaltySailPlayService loyaltySailPlayService, IGuestScreenContextService guestScreenContextService, ISafeExternalDataService externalDataService, IOrderSplitService orderSplitService, IOrderPromocodeService promocodeService, INotificationService notificationService, IOrderUserService userService, ISailPlayUserService sailPlayUserService, ILoyaltySailPlayService loyaltyService, IOperationService operationService, IViewManager viewManager, IDialogNotifyService notifyService, IQuickCheckinService quickCheckinService, IOrderDiscountService orderDiscountService, IToppenCheckinService toppenCheckinService, IOrder order, IScreen screen, RemoteConfigurationService<SailPlayPluginConfig> configurationService, WindowOptions windowOptions = default(WindowOptions))
+    {
+        Router = new RoutingState();
+        _logger = logger;
+        _viewService = viewService;
+        _loyaltySailPlayService = loyaltySailPlayService;
+        _gsContextService = guestScreenContextService;
+        _promocodeService = promocodeService;
+        _userService = userService;
+        _sailPlayUserService = sailPlayUserService;
+        _externalDataService = externalDataService;
+        _orderSplitService = orderSplitService;
+        _loyaltyService = loyaltyService;
+        _operationService = operationService;
+        ViewManager = viewManager;
+        _notifyService = notifyService;
+        _quickCheckinService = quickCheckinService;
+        _orderDiscountService = orderDiscountService;
+        _toppenCheckinService = toppenCheckinService;
+        _notificationService = notificationService;
+        _order = order;
+        HostScreen = screen;
+        _visibilityChange = delegate(bool v)
+        {
+            WindowVisible = v;
+        };
+        _visibilityChange.Invoke(obj: true);
+        _windowOptions = windowOptions;
+        _configurationService = configurationService;
+        _config = configurationService.Get();
+        CanBackObservable = this.WhenAnyValue((LoyaltyViewModel x) => x.HostScreen.Router.NavigationStack.Count).Select((int count) => count > 0);
+        IsPointsMismatchObservable = this.WhenAnyValue((LoyaltyViewModel x) => x.AppliedPoints, (LoyaltyViewModel x) => x.EnteredPoints, IsPointsMismatch);
+        CanApplyPromocodeObservable = this.WhenAnyValue((LoyaltyViewModel x) => x.AppliedPromocodes, (LoyaltyViewModel x) => x.EnteredPromocode, CanApplyPromocode);
+        HasAppliedPromocodesObservable = this.WhenAnyValue((LoyaltyViewModel x) => x.AppliedPromocodes, (List<string> ap) => ap?.Any() ?? false);
+        LoadCommand = ReactiveCommand.CreateFromObservable(LoadObservable);
+        ShowOrdersHistoryCommand = ReactiveCommand.CreateFromObservable(ShowOrdersHistoryObservable);
+        ShowPointsHistoryCommand = ReactiveCommand.CreateFromObservable(ShowPointsHistoryObservable);
+        ShowPrivilegeCommand = ReactiveCommand.CreateFromObservable(ShowPrivilegeObservable);
+        ShowOffersCommand = ReactiveCommand.CreateFromObservable(ShowOffersObservable);
+        CloseCommand = ReactiveCommand.CreateFromObservable(CloseObservable);
+        BackCommand = ReactiveCommand.CreateFromObservable(BackObservable, CanBackObservable);
+        ApplyPointsCommand = ReactiveCommand.CreateFromObservable(ApplyPointsObservable, IsPointsMismatchObservable);
+        ApplyPromocodeCommand = ReactiveCommand.CreateFromObservable(ApplyPromocodeObservable, CanApplyPromocodeObservable);
+        OpenEditPromoCommand = ReactiveCommand.CreateFromObservable(OpenPromocodeEditObservable, HasAppliedPromocodesObservable);
+    }
+
+    private void OnScan(string value)
+    {
+        if (HostScreen.Router.GetCurrentViewModel() != this)
+        {
+            return;
+        }
+        try
+        {
+            Dispatcher?.Invoke(delegate
+            {
+                if (_toppenCheckinService.TryHandleAndNavigate(value, _order, ViewManager, _operationService, HostScreen) || _quickCheckinService.TryHandleAndNavigate(value, _order, ViewManager, _operationService, HostScreen, fromCheckoutPage: false))
+                {
+                    _disposables?.Dispose();
+                }
+            });
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex, ex.Message);
+        }
+    }
+
+    public void Load()
+    {
+        try
+        {
+            if (_disposables == null || _disposables.IsDisposed)
+            {
+                _disposables = new CompositeDisposable
+                {
+                    LoadCommand.ThrownExceptions.Subscribe(delegate(Exception ex)
+                    {
+                        _logger.Error(ex, ex.Message);
+                    }),
+                    ShowOffersCommand.ThrownExceptions.Subscribe(delegate(Exception ex)
+                    {
+                        _logger.Error(ex, ex.Message);
+                    }),
+                    ShowOrdersHistoryCommand.ThrownExceptions.Subscribe(delegate(Exception ex)
+                    {
+                        _logger.Error(ex, ex.Message);
+                    }),
+                    ShowPointsHistoryCommand.ThrownExceptions.Subscribe(delegate(Exception ex)
+                    {
+                        _logger.Error(ex, ex.Message);
+                    }),
+                    ShowPrivilegeCommand.ThrownExceptions.Subscribe(delegate(Exception ex)
+                    {
+                        _logger.Error(ex, ex.Message);
+                    }),
+                    CloseCommand.ThrownExceptions.Subscribe(delegate(Exception ex)
+                    {
+                        _logger.Error(ex, ex.Message);
+                    }),
+                    BackCommand.ThrownExceptions.Subscribe(delegate(Exception ex)
+                    {
+                        _logger.Error(ex, ex.Message);
+                    }),
+                    ApplyPointsCommand.ThrownExceptions.Subscribe(delegate(Exception ex)
+                    {
+                        _logger.Error(ex, ex.Message);
+                    }),
+                    ApplyPromocodeCommand.ThrownExceptions.Subscribe(delegate(Exception ex)
+                    {
+                        _logger.Error(ex, ex.Message);
+                    }),
+                    _configurationService.Changed.WhereNotNull().Throttle(500.Milliseconds()).Subscribe(delegate(SailPlayPluginConfig config)
+                    {
+                        _config = config;
+                    }),
+                    (from item in _notificationService.OrderChanged
+                        where item.Entity.Id == _order.Id
+                        select item).Subscribe(OnOrderChanged),
+                    _notifyService.BarcodeScanned.Where((string q) => !string.IsNullOrEmpty(q)).Subscribe(delegate(string s)
+                    {
+                        OnScan(s.UseScanRule(_config));
+                    })
+                };
+            }
+            ViewManager.SafeChangeProgressBarMessage("Получение информации о пользователе", _disposables, _logger);
+            UserData user = _userService.GetUserData(_order, true);
+            decimal num = ProvisionalPoints();
+            decimal pointsMax = _loyaltyService.GetPointsMax(_order);
+            Dispatcher.Invoke(delegate
+            {
+                FirstName = user.FirstName;
+                MiddleName = user.MiddleName;
+                BirthDay = user.BirthDate?.ToString("dd.MM.yyyy") ?? "не указана";
+                Phone = ((!string.IsNullOrEmpty(user.Phone)) ? ("+" + user.Phone.Replace("+", "")) : string.Empty);
+                Card = user.OriginUserId;
+                PointsBalance = user.Points.Confirmed;
+                MaxPoints = pointsMax;
+                AppliedPoints = num;
+                EnteredPoints = ((num > 0m) ? num : pointsMax);
+                EnteredPromocode = _promocodeService.GetLastPromocode(_order);
+                AppliedPromocodes = _promocodeService.GetPromocodes(_order);
+                if (!string.IsNullOrEmpty(EnteredPromocode))
+                {
+                    ChangePromocodeState("Промокод был добавлен", StatusPanelState.Success, TimeSpan.FromSeconds(3));
+                }
+                IsShowOffers = true;
+                IsShowOrdersHistory = false;
+                IsShowPointsHistory = false;
+                IsShowPrivilege = false;
+            });
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex, ex.Message);
+        }
+        finally
+        {
+            ViewManager.SafeChangeProgressBarMessage("Подождите пожалуйста", _disposables, _logger);
+            LoadTags();
+        }
+    }
+
+    public Task LoadTags()
+    {
+        return Task.Run(delegate
+        {
+            TagsVM = new TagsViewModel(_logger, _viewService, ViewManager, _sailPlayUserService, _order, Phone, Card, HostScreen, _visibilityChange);
+            _disposables?.Add(TagsVM.TagsUpdated.Subscribe(OnTagsUpdated));
+        });
+    }
+
+    private void OnTagsUpdated(List<TagModel> list)
+    {
+        RefreshMaxPoints(4000);
+    }
+
+    public IObservable<Unit> LoadObservable()
+    {
+        return Observable.StartAsync(() => Task.Factory.StartNew(Load), RxApp.MainThreadScheduler);
+    }
+
+    public void Close()
+    {
+        try
+        {
+            _disposables?.Dispose();
+            Dispatcher.Invoke(CloseActionChoiceWindow);
+            Task.Run(delegate
+            {
+                try
+                {
+                    if (_order.Status == OrderStatus.Bill)
+                    {
+                        decimal? discount = _loyaltySailPlayService.GetCalc(_order)?.Cart;
+                        _orderDiscountService.UpdateDiscount(_order, discount, null, fullRefresh: true);
+                    }
+                }
+                catch (Exception ex)
+                {
+                    _logger.Information("Не удалось обновить скидку по закрытию окна лояльности для заказа пречека из за ошибки: {ErMsg}", ex.Message);
+                }
+            });
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex, ex.Message);
+        }
+    }
+
+    public IObservable<Unit> CloseObservable()
+    {
+        return Observable.StartAsync(() => Task.Factory.StartNew(Close), RxApp.MainThreadScheduler);
+    }
+
+    public void Back()
+    {
+        try
+        {
+            _disposables?.Dispose();
+            Dispatcher.Invoke(delegate
+            {
+                if (_windowOptions.OpenKind == OpenKind.WithoutActionChoice)
+                {
+                    _viewService.NavigateToActionChoiceDialog(HostScreen, ViewManager, _operationService, _order);
+                }
+                else
+                {
+                    HostScreen.Router.NavigateBack.Execute().RunAsync();
+                }
+            });
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex, ex.Message);
+        }
+    }
+
+    public IObservable<Unit> BackObservable()
+    {
+        return Observable.StartAsync(() => Task.Factory.StartNew(Back), RxApp.MainThreadScheduler);
+    }
+
+    public void ShowPointsHistory()
+    {
+        try
+        {
+            Dispatcher.Invoke(delegate
+            {
+                Router.NavigateAndReset.Execute(_viewService.NavigateToPointsHistory(Router, HostScreen, _order));
+            });
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex, ex.Message);
+        }
+    }
+
+    public IObservable<Unit> ShowPointsHistoryObservable()
+    {
+        return Observable.StartAsync(() => Task.Factory.StartNew(ShowPointsHistory), RxApp.MainThreadScheduler);
+    }
+
+    public void ShowOrdersHistory()
+    {
+        try
+        {
+            Dispatcher.Invoke(delegate
+            {
+                Router.NavigateAndReset.Execute(_viewService.NavigateToOrdersHistory(Router, HostScreen, _order));
+            });
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex, ex.Message);
+        }
+    }
+
+    public IObservable<Unit> ShowOrdersHistoryObservable()
+    {
+        return Observable.StartAsync(() => Task.Factory.StartNew(ShowOrdersHistory), RxApp.MainThreadScheduler);
+    }
+
+    public void ShowPrivilege()
+    {
+        try
+        {
+            Dispatcher.Invoke(delegate
+            {
+                Router.NavigateAndReset.Execute(_viewService.NavigateToUserPrivilege(Router, HostScreen, _order));
+            });
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex, ex.Message);
+        }
+    }
+
+    public IObservable<Unit> ShowPrivilegeObservable()
+    {
+        return Observable.StartAsync(() => Task.Factory.StartNew(ShowPrivilege), RxApp.MainThreadScheduler);
+    }
+
+    public void ShowOffers()
+    {
+        try
+        {
+            Dispatcher.Invoke(delegate
+            {
+                Router.NavigateAndReset.Execute(_viewService.NavigateToOffers(Router, HostScreen, _operationService, _order));
+            });
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex, ex.Message);
+        }
+    }
+
+    public IObservable<Unit> ShowOffersObservable()
+    {
+        return Observable.StartAsync(() => Task.Factory.StartNew(ShowOffers), RxApp.MainThreadScheduler);
+    }
+
+    public void ApplyPoints()
+    {
+        try
+        {
+            _logger.Information("Была нажата кнопка списания на {Points} бонусов", EnteredPoints);
+            bool overLimit = EnteredPoints > MaxPoints;
+            decimal num = ((EnteredPoints > MaxPoints) ? MaxPoints : EnteredPoints);
+            _loyaltySailPlayService.AddProvisionalPoints(num, _order);
+            decimal num2 = ProvisionalPoints();
+            Dispatcher.Invoke(delegate
+            {
+                EnteredPoints = num;
+                AppliedPoints = num2;
+                if (!overLimit)
+                {
+                    PushPointsMessage(StatusPanelState.Success, "Баллы были добавлены в заказ");
+                }
+                else
+                {
+                    PushPointsMessage(StatusPanelState.Warning, "Было добавлено максимально допустимое количество баллов для заказа");
+                }
+            });
+            RefreshMaxPoints();
+            _gsContextService.UpdateContext(_order);
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex, ex.Message);
+            Dispatcher.Invoke(delegate
+            {
+                PushPointsMessage(StatusPanelState.Error, "Не удалось добавить баллы в заказ: " + ex.Message);
+            });
+        }
+    }
+
+    public IObservable<Unit> ApplyPointsObservable()
+    {
+        return Observable.StartAsync(() => Task.Factory.StartNew(ApplyPoints), RxApp.MainThreadScheduler);
+    }
+
+    public void ApplyPromocode()
+    {
+        try
+        {
+            PromocodeStatus promocodeStatus = _promocodeService.CheckPromocode(EnteredPromocode, Phone);
+            if (promocodeStatus == PromocodeStatus.Available)
+            {
+                IOrder order = _operationService.GetOrderById(_order.Id);
+                _promocodeService.AddPromocode(order, EnteredPromocode);
+                Dispatcher.Invoke(delegate
+                {
+                    AppliedPromocodes = _promocodeService.GetPromocodes(_order);
+                    PromoCodeStatusText = "Промокод был добавлен";
+                    PromocodeState = StatusPanelState.Success;
+                });
+                _gsContextService.UpdateContext(_order);
+                RefreshMaxPoints();
+                _operationService.AddWarningMessage(PromoCodeStatusText);
+            }
+            else if (promocodeStatus == PromocodeStatus.NotFound)
+            {
+                Dispatcher.Invoke(delegate
+                {
+                    PromoCodeStatusText = "Промокод не был найден";
+                    PromocodeState = StatusPanelState.Error;
+                });
+                _operationService.AddWarningMessage(PromoCodeStatusText);
+            }
+            else if (promocodeStatus == PromocodeStatus.NotAvailable)
+            {
+                Dispatcher.Invoke(delegate
+                {
+                    PromoCodeStatusText = "Промокод недоступен";
+                    PromocodeState = StatusPanelState.Error;
+                });
+                _operationService.AddWarningMessage(PromoCodeStatusText);
+            }
+            else
+            {
+                Dispatcher.Invoke(delegate
+                {
+                    PromoCodeStatusText = "Промокод не был добавлен";
+                    PromocodeState = StatusPanelState.Error;
+                });
+                _operationService.AddWarningMessage(PromoCodeStatusText);
+            }
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex, ex.Message);
+        }
+    }
+
+    public IObservable<Unit> ApplyPromocodeObservable()
+    {
+        return Observable.StartAsync(() => Task.Factory.StartNew(ApplyPromocode), RxApp.MainThreadScheduler);
+    }
+
+    public void OpenPromocodeEdit()
+    {
+        try
+        {
+            Dispatcher.Invoke(delegate
+            {
+                WindowVisible = false;
+                _visibilityChange.Invoke(obj: false);
+                List<PromocodeModel> list = _viewService.ShowPromocodesEditDialog(ViewManager, _order, Phone);
+                if (list != null)
+                {
+                    List<string> list2 = list.Select((PromocodeModel x) => x.Name).ToList();
+                    if (!list2.SequenceEqual(_promocodeService.GetPromocodes(_order)))
+                    {
+                        _promocodeService.SetPromocodes(_order, list2);
+                        AppliedPromocodes = list2;
+                        EnteredPromocode = string.Empty;
+                        _gsContextService.UpdateContext(_order);
+                        RefreshMaxPoints();
+                    }
+                }
+                _visibilityChange.Invoke(obj: true);
+                WindowVisible = true;
+            });
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex, ex.Message);
+        }
+    }
+
+    public IObservable<Unit> OpenPromocodeEditObservable()
+    {
+        return Observable.StartAsync(() => Task.Factory.StartNew(OpenPromocodeEdit), RxApp.MainThreadScheduler);
+    }
+
+    private async void ChangePromocodeState(string text, StatusPanelState state, TimeSpan duration)
+    {
+        Dispatcher.Invoke(delegate
+        {
+            PromoCodeStatusText = text;
+            PromocodeState = state;
+        });
+        await Task.Delay(duration);
+        string promoStatusText = "Введите промокод и нажмите кнопку «Применить»";
+        if (_order.Status.Equals(OrderStatus.Bill))
+        {
+            promoStatusText = "Для добавления промокода снимите пречек";
+        }
+        Dispatcher.Invoke(delegate
+        {
+            PromoCodeStatusText = promoStatusText;
+            PromocodeState = StatusPanelState.Default;
+        });
+    }
+
+    private bool CanApplyPromocode(List<string> appliedPromocodes, string promocode)
+    {
+        if (string.IsNullOrWhiteSpace(promocode))
+        {
+            return false;
+        }
+        if (_order.Status.Equals(OrderStatus.Bill))
+        {
+            return false;
+        }
+        if (appliedPromocodes?.Contains(promocode.ToUpper()) == true)
+        {
+            return false;
+        }
+        return true;
+    }
+
+    private bool IsPointsMismatch(decimal appliedPoints, decimal points)
+    {
+        return points != appliedPoints;
+    }
+
+    private void RefreshMaxPoints(int? forceRequestTimeout = null)
+    {
+        decimal pointsMax = _loyaltyService.GetPointsMax(_order, forceRequestTimeout);
+        if (AppliedPoints > pointsMax)
+        {
+            _loyaltySailPlayService.AddProvisionalPoints(pointsMax, _order);
+            Dispatcher.Invoke(delegate
+            {
+                MaxPoints = pointsMax;
+                EnteredPoints = MaxPoints;
+                AppliedPoints = MaxPoints;
+            });
+            PushPointsMessage(StatusPanelState.Warning, "Количество бонусов для списания было изменено на максимально доступное");
+        }
+        else if (MaxPoints != pointsMax)
+        {
+            Dispatcher.Invoke(delegate
+            {
+                AppliedPoints = ProvisionalPoints();
+                MaxPoints = pointsMax;
+                EnteredPoints = ((AppliedPoints == 0m) ? pointsMax : AppliedPoints);
+            });
+            PushPointsMessage(StatusPanelState.Warning, $"Максимальное доступное для списание количество бонусов изменено на {pointsMax}");
+        }
+    }
+
+    private void PushPointsMessage(StatusPanelState state, string text, TimeSpan timeout = default(TimeSpan))
+    {
+        Dispatcher.Invoke(delegate
+        {
+            PointsState = state;
+            PointsStatusText = text;
+        });
+        if (!(timeout == default(TimeSpan)))
+        {
+            _pointsCts?.Cancel();
+            _pointsCts = new CancellationTokenSource();
+            CancellationTokenSource cts = _pointsCts;
+            Task.Run(delegate
+            {
+                try
+                {
+                    if (!cts.Token.WaitHandle.WaitOne(timeout) && _pointsCts == cts && !cts.IsCancellationRequested)
+                    {
+                        Dispatcher.Invoke(delegate
+                        {
+                            PointsState = StatusPanelState.Default;
+                            PointsStatusText = string.Empty;
+                        });
+                    }
+                }
+                catch (ObjectDisposedException)
+                {
+                }
+            });
+        }
+    }
+
+    private void OnOrderChanged(EntityChangedEventArgs<IOrder> entity)
+    {
+        try
+        {
+            _order = _operationService.GetOrderById(_order.Id);
+            _loyaltySailPlayService.ClearProvisionalPoints(_order);
+            RefreshMaxPoints();
+        }
+        catch (Exception ex)
+        {
+            _logger.Error(ex, ex.Message);
+        }
+    }
+
+    public void Dispose()
+    {
+        _disposables?.Dispose();
+    }
+
+    private decimal ProvisionalPoints()
+    {
+        if (!_order.GetParentId(_externalDataService).HasValue)
+        {
+            return _loyaltySailPlayService.GetProvisionalPoints(_order);
+        }
+        return _orderSplitService.GetSailPlayOrder(_order).DiscountPoints;
+    }
+
+    private void CloseActionChoiceWindow()
+    {
+        ((HostScreen.Router.NavigationStack.FirstOrDefault((IRoutableViewModel item) => item is ActionChoiceViewModel)) as ActionChoiceViewModel)?.Dispose();
+        (HostScreen as AppRouterScreen)?.View.Close();
+    }
+}
