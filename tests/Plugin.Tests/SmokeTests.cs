@@ -1,0 +1,2 @@
+using Xunit;
+namespace Plugin.Tests { public class SmokeTests { [Fact] public void Runs() => Assert.True(true); } }
