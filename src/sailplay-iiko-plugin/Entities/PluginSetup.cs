@@ -1,0 +1,3 @@
+using Plugin.Sdk.General.PluginHelper;
+
+[assembly: PluginSetup("SailPlay", "SailPlay")]
