@@ -18,7 +18,6 @@ namespace Plugin.Sdk.Services
 	{
 		private readonly object _sync = new object();
 		private readonly Subject<T> _changed = new Subject<T>();
-		private readonly string _cacheKey = "remote-configuration:" + typeof(T).FullName;
 		private readonly GeneralTerminalInfo _terminalInfo;
 		private readonly IAppCache _appCache;
 		private readonly IDisposable _subscription;
@@ -47,8 +46,10 @@ namespace Plugin.Sdk.Services
 		/// <summary>Путь к файлу конфигурации.</summary>
 		protected string ConfigFilePath => Path.Combine(_terminalInfo?.ConfigsDirectoryPath ?? string.Empty, ConfigFileName);
 
+		private string CacheKey => "remote-configuration:" + ConfigFilePath;
+
 		/// <summary>Текущая конфигурация (из кэша; иначе из файла; иначе по умолчанию).</summary>
-		public T Get() => _appCache.GetOrAdd(_cacheKey, () => Load() ?? GetDefaultConfig());
+		public T Get() => _appCache.GetOrAdd(CacheKey, () => Load() ?? GetDefaultConfig());
 
 		/// <summary>Прочитать конфигурацию из файла; null, если файла нет или он не читается.</summary>
 		public virtual T Load()
@@ -84,7 +85,7 @@ namespace Plugin.Sdk.Services
 					Directory.CreateDirectory(directory);
 				}
 				File.WriteAllText(path, JsonConvert.SerializeObject(config, Formatting.Indented));
-				_appCache.Remove(_cacheKey);
+				_appCache.Remove(CacheKey);
 			}
 			_changed.OnNext(Get());
 		}

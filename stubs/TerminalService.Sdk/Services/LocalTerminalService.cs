@@ -40,10 +40,10 @@ namespace TerminalService.Sdk.Services
 			_state = File.Exists(path) ? JObject.Parse(File.ReadAllText(path)) : new JObject();
 			if (_state["DeviceGuid"] == null)
 			{
-				_state["DeviceGuid"] = Guid.NewGuid();
+				_state["DeviceGuid"] = Guid.NewGuid().ToString();
 				Write();
 			}
-			DeviceGuid = _state.Value<string>("DeviceGuid") is string id ? Guid.Parse(id) : Guid.Empty;
+			DeviceGuid = _state["DeviceGuid"].ToObject<Guid>();
 		}
 
 		/// <inheritdoc />
