@@ -5,5 +5,8 @@ namespace Plugin.App.Enums
 		Ok = 0,
 		NotFound = 1,
 		NotAvailable = 2,
+		Success = Ok,
+		Available = Ok,
+		Allowed = Ok,
 	}
 }

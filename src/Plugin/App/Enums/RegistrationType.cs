@@ -4,5 +4,6 @@ namespace Plugin.App.Enums
 	{
 		Handle = 0,
 		Auto = 1,
+		Manual = Handle,
 	}
 }
