@@ -9,7 +9,7 @@ namespace Plugin.Sdk.Interfaces
 		/// <summary>Параметры записи по умолчанию.</summary>
 		ExternalDataCacheOptions DefaultExternalDataCacheOptions { get; set; }
 
-		/// <summary>Значение по ключу: из заказа iiko, иначе из кэша; null, если нет.</summary>
+		/// <summary>Значение по ключу: из заказа iiko, иначе (нет значения или iiko отказал) из кэша; null, если нет.</summary>
 		string TryGetOrderExternalData(string key, IOrder order);
 
 		/// <summary>Записать значение; false, если iiko его не принял (копия в кэше остаётся).</summary>

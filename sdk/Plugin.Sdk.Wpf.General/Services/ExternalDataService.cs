@@ -38,7 +38,15 @@ namespace Plugin.Sdk.Services
 		/// <inheritdoc />
 		public string TryGetOrderExternalData(string key, IOrder order)
 		{
-			var value = _operationService.TryGetOrderExternalDataByKey(order, key);
+			string value = null;
+			try
+			{
+				value = _operationService.TryGetOrderExternalDataByKey(order, key);
+			}
+			catch (Exception e)
+			{
+				_logger.Warning(e, "Заказ {Number}:{Id}: iiko не отдал внешние данные {Key}: {ErMsg}", order.Number, order.Id, key, e.Message);
+			}
 			if (value != null)
 			{
 				return value;
