@@ -15,6 +15,7 @@ using Plugin.Sdk.Extensions;
 using Plugin.Sdk.Interfaces;
 using Plugin.Sdk.Models;
 using Plugin.Sdk.Services;
+using Plugin.Sdk.Wpf;
 using ReactiveUI;
 using Resto.Front.Api;
 using Resto.Front.Api.Data.Security;
@@ -33,7 +34,7 @@ namespace Plugin.Sdk
 {
 	/// <summary>
 	/// Старт плагина iiko Front V8. iiko задаёт Resto.Front.Api.PluginContext и создаёт наследника: конструктор
-	/// собирает контейнер (сервисы iiko, журнал, постоянные, терминальный сервис, классы плагина по соглашениям,
+	/// собирает контейнер (сервисы iiko, журнал, постоянные, терминальный сервис, WPF-часть SDK, классы плагина по соглашениям,
 	/// <see cref="PreBuild"/>, <c>TPlugin.Configuration</c>), создаёт классы с [Precreation] и регистрирует в iiko
 	/// платёжные системы и обработчик кассовых заданий. Dispose вызывает <c>TPlugin.Stop</c> и освобождает всё.
 	/// </summary>
@@ -75,8 +76,7 @@ namespace Plugin.Sdk
 				builder.RegisterType<LocalCacheService>().As<ILocalCacheService>().SingleInstance();
 				builder.RegisterType<AssortmentService>().As<IAssortmentService>().SingleInstance();
 				builder.RegisterType<DeviceService>().As<IDeviceService>().SingleInstance();
-				RegisterByConvention(builder, LoadableTypes(typeof(EntryPointWpfV8<,>).Assembly)
-					.Where(t => t.Namespace != null && t.Namespace.StartsWith("Plugin.Sdk.Wpf", StringComparison.Ordinal)));
+				builder.RegisterModule(new WpfModule(assembly));
 				PreBuild(builder, assembly);
 				_plugin.Configuration(builder);
 				_container = builder.Build();
