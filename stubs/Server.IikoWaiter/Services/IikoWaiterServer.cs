@@ -53,13 +53,9 @@ namespace Server.IikoWaiter.Services
 		/// <summary>Порт, на котором запущен сервер.</summary>
 		public int Port { get; private set; }
 
-		/// <inheritdoc />
+		/// <summary>Запустить на адресе (запущенный сервер переходит на новый адрес).</summary>
 		public void Start(string host, int port)
 		{
-			if (IsRunning)
-			{
-				throw new InvalidOperationException($"Сервер уже запущен на {Host}:{Port}");
-			}
 			Host = host;
 			Port = port;
 			IsRunning = true;
