@@ -87,7 +87,14 @@ namespace Plugin.Sdk.Services
 				File.WriteAllText(path, JsonConvert.SerializeObject(config, Formatting.Indented));
 				_appCache.Remove(CacheKey);
 			}
-			_changed.OnNext(Get());
+			try
+			{
+				_changed.OnNext(Get());
+			}
+			catch (Exception e)
+			{
+				Logger?.Error(e, "Подписчик конфигурации {File} завершился ошибкой: {ErMsg}", ConfigFileName, e.Message);
+			}
 		}
 
 		private void OnConfigurationUpdated(T config)
