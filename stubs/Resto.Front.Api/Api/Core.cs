@@ -208,6 +208,8 @@ namespace Resto.Front.Api
 		IDisposable RegisterExternalOperation(string serviceName, string operationName, Func<(string request, string token, int timeout, Guid guid), string> handler);
 		/// <summary>Вызов внешней операции, зарегистрированной плагином.</summary>
 		string CallExternalOperation(string serviceName, string operationName, string request);
+		/// <summary>Зарегистрирована ли внешняя операция (любым плагином).</summary>
+		bool IsExternalOperationRegistered(string serviceName, string operationName);
 		/// <summary>Регистрация платёжной системы.</summary>
 		IDisposable RegisterPaymentSystem(IPaymentProcessor paymentProcessor);
 		/// <summary>Регистрация обработчика кассовых заданий.</summary>

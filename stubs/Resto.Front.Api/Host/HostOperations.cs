@@ -153,6 +153,13 @@ namespace Resto.Front.Api.Host
 			return handler((request, null, 30000, Guid.NewGuid()));
 		}
 
+		/// <summary>Зарегистрирована ли внешняя операция.</summary>
+		public bool IsExternalOperationRegistered(string serviceName, string operationName)
+		{
+			lock (Sync)
+				return _host.ExternalOperations.ContainsKey(serviceName + "/" + operationName);
+		}
+
 		/// <summary>Регистрация платёжной системы.</summary>
 		public IDisposable RegisterPaymentSystem(IPaymentProcessor paymentProcessor)
 		{
