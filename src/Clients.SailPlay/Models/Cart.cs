@@ -57,7 +57,7 @@ namespace Clients.SailPlay.Models
 
 		/// <summary>Тексты для чека.</summary>
 		[JsonProperty("text_blocks")]
-		public List<TextBlock> TextBlocks { get; set; } = new();
+		public List<CartTextBlock> TextBlocks { get; set; } = new();
 	}
 
 	/// <summary>Позиция корзины после расчёта.</summary>
@@ -89,7 +89,7 @@ namespace Clients.SailPlay.Models
 	}
 
 	/// <summary>Текст для чека.</summary>
-	public class TextBlock
+	public class CartTextBlock
 	{
 		/// <summary>Текст.</summary>
 		[JsonProperty("value")]
