@@ -159,7 +159,7 @@ namespace Plugin.App.Wpf.ViewModels
                             return;
 
                         if (_quickCheckinService.TryHandleAndNavigate(scanValue, _order, _viewManager, _operationService,
-                                HostScreen, isGuestPhone: false))
+                                HostScreen, tryNavigateOnly: false))
                             return;
 
                         if (_validateService.QuickCheckin(scanValue)) return;

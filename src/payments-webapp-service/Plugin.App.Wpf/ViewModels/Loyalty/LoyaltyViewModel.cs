@@ -241,7 +241,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
         {
             Dispatcher?.Invoke(delegate
             {
-                if (_toppenCheckinService.TryHandleAndNavigate(value, _order, ViewManager, _operationService, HostScreen) || _quickCheckinService.TryHandleAndNavigate(value, _order, ViewManager, _operationService, HostScreen, fromCheckoutPage: false))
+                if (_toppenCheckinService.TryHandleAndNavigate(value, _order, ViewManager, _operationService, HostScreen) || _quickCheckinService.TryHandleAndNavigate(value, _order, ViewManager, _operationService, HostScreen, tryNavigateOnly: false))
                 {
                     _disposables?.Dispose();
                 }
