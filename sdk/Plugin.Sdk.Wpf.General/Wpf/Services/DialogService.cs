@@ -19,11 +19,11 @@ namespace Plugin.Sdk.Wpf.Services
 		private readonly ILifetimeScope _scope;
 		private readonly DialogNotifyService _notifyService;
 
-		/// <summary>Создаёт службу над контейнером плагина.</summary>
-		public DialogService(ILifetimeScope scope, DialogNotifyService notifyService)
+		/// <summary>Создаёт службу над контейнером плагина; окна передают ввод сканера в <paramref name="notifyService"/>, если это служба SDK.</summary>
+		public DialogService(ILifetimeScope scope, IDialogNotifyService notifyService)
 		{
 			_scope = scope;
-			_notifyService = notifyService;
+			_notifyService = notifyService as DialogNotifyService;
 		}
 
 		/// <summary>Открывает окно с моделью и ждёт его закрытия.</summary>

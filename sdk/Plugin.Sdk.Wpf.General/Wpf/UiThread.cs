@@ -1,10 +1,9 @@
 using System;
-using System.Reactive.Concurrency;
 using System.Threading;
 using System.Windows.Threading;
-using ReactiveUI;
+using Plugin.Sdk.Wpf.ReactiveUI;
 
-namespace Plugin.Sdk.Wpf.Services
+namespace Plugin.Sdk.Wpf
 {
 	/// <summary>Единственный поток STA, в котором живут все окна плагина; он же — главный поток ReactiveUI.</summary>
 	internal static class UiThread
@@ -48,7 +47,7 @@ namespace Plugin.Sdk.Wpf.Services
 				thread.Start();
 				started.Wait();
 
-				RxApp.MainThreadScheduler = new DispatcherScheduler(_dispatcher);
+				MainThreadScheduler.Use(_dispatcher);
 				return _dispatcher;
 			}
 		}
