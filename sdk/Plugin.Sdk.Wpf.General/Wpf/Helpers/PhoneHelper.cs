@@ -65,7 +65,7 @@ namespace Plugin.Sdk.Wpf.Helpers
 
 			foreach (var country in Countries)
 			{
-				if (digits.Length != country.Code.Length + country.Length || !digits.StartsWith(country.Code))
+				if (digits.Length != country.Code.Length + country.Length || !digits.StartsWith(country.Code, StringComparison.Ordinal))
 					continue;
 
 				// У России и Казахстана общий код 7: казахстанские номера начинаются с 6 или 7.
