@@ -1,5 +1,6 @@
 using System;
 using System.IO;
+using System.Linq;
 using System.Reflection;
 using Autofac;
 using Plugin.Sdk.Wpf.Interfaces;
@@ -27,12 +28,25 @@ namespace Plugin.Sdk.Wpf
 			builder.RegisterType<DialogNotifyService>().As<IDialogNotifyService>().SingleInstance();
 			builder.RegisterType<DialogService>().As<IDialogService>().SingleInstance();
 
-			builder.RegisterAssemblyTypes(_assemblies)
-				.Where(t => Loads(() => typeof(IRoutableViewModel).IsAssignableFrom(t)))
+			var types = _assemblies.SelectMany(LoadableTypes)
+				.Where(t => Loads(() => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition))
+				.ToArray();
+			builder.RegisterTypes(types.Where(t => Loads(() => typeof(IRoutableViewModel).IsAssignableFrom(t))).ToArray())
 				.AsSelf();
-			builder.RegisterAssemblyTypes(_assemblies)
-				.Where(t => Loads(() => typeof(IViewFor).IsAssignableFrom(t)))
+			builder.RegisterTypes(types.Where(t => Loads(() => typeof(IViewFor).IsAssignableFrom(t))).ToArray())
 				.AsClosedTypesOf(typeof(IViewFor<>));
+		}
+
+		private static Type[] LoadableTypes(Assembly assembly)
+		{
+			try
+			{
+				return assembly.GetTypes();
+			}
+			catch (ReflectionTypeLoadException e)
+			{
+				return e.Types.Where(t => t != null).ToArray();
+			}
 		}
 
 		private static bool Loads(Func<bool> check)
