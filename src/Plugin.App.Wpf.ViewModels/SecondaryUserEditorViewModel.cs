@@ -15,6 +15,7 @@ using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.UI;
 using Serilog;
 using Splat;
+using ILogger = Serilog.ILogger;
 using WindowOptions = Plugin.App.Models.WindowOptions;
 
 namespace Plugin.App.Wpf.ViewModels

@@ -13,7 +13,6 @@ using Resto.Front.Api.Data.Orders;
 using Resto.Front.Api.UI;
 using System;
 using System.Collections.Generic;
-using System.Windows.Forms;
 
 namespace Plugin.App.Services
 {
@@ -26,7 +25,7 @@ namespace Plugin.App.Services
             _dialogService = dialogService;
         }
 
-        public void ShowOrNavigateToLoyalty(IScreen screen, IOrder order, IViewManager viewManager, IOperationService operationService, WindowOptions windowOptions = null)
+        public void ShowOrNavigateToLoyalty(IScreen screen, IOrder order, IViewManager viewManager, IOperationService operationService, WindowOptions windowOptions = default)
         {
             if (screen == null)
             {
@@ -36,7 +35,7 @@ namespace Plugin.App.Services
             NavigateToLoyalty(screen, viewManager, operationService, order, windowOptions);
         }
 
-        public void ShowOrNavigateToAnonymousPromocode(IScreen screen, IOrder order, IViewManager viewManager, IOperationService operationService, WindowOptions windowOptions = null)
+        public void ShowOrNavigateToAnonymousPromocode(IScreen screen, IOrder order, IViewManager viewManager, IOperationService operationService, WindowOptions windowOptions = default)
         {
             if (screen == null)
             {
@@ -129,7 +128,7 @@ namespace Plugin.App.Services
             }
         }
 
-        public void ShowLoyaltyDialog(IViewManager viewManager, IOperationService operationService, IOrder order, WindowOptions windowOptions = null)
+        public void ShowLoyaltyDialog(IViewManager viewManager, IOperationService operationService, IOrder order, WindowOptions windowOptions = default)
         {
             _dialogService.ShowDialog<LoyaltyViewModel>
                 (
@@ -153,7 +152,7 @@ namespace Plugin.App.Services
                 );
         }
 
-        public IRoutableViewModel NavigateToLoyalty(IScreen screen, IViewManager viewManager, IOperationService operationService, IOrder order, WindowOptions windowOptions = null)
+        public IRoutableViewModel NavigateToLoyalty(IScreen screen, IViewManager viewManager, IOperationService operationService, IOrder order, WindowOptions windowOptions = default)
         {
             return _dialogService.Navigate<LoyaltyViewModel>
                  (
@@ -215,7 +214,7 @@ namespace Plugin.App.Services
                 );
         }
 
-        public void ShowAnonymousPromocode(IViewManager viewManager, IOperationService operationService, IOrder order, WindowOptions windowOptions = null)
+        public void ShowAnonymousPromocode(IViewManager viewManager, IOperationService operationService, IOrder order, WindowOptions windowOptions = default)
         {
             _dialogService.ShowDialog<AnonymousPromocodeViewModel>
                     (
@@ -227,7 +226,7 @@ namespace Plugin.App.Services
                     );
         }
 
-        public IRoutableViewModel NavigateToAnonymousPromocode(IScreen screen, IViewManager viewManager, IOperationService operationService, IOrder order, WindowOptions windowOptions = null)
+        public IRoutableViewModel NavigateToAnonymousPromocode(IScreen screen, IViewManager viewManager, IOperationService operationService, IOrder order, WindowOptions windowOptions = default)
         {
             return _dialogService.Navigate<AnonymousPromocodeViewModel>
                     (

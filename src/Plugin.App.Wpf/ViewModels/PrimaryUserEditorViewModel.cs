@@ -8,7 +8,6 @@ using Clients.Toppen.Models;
 using Plugin.App.Enums;
 using Plugin.App.Extensions;
 using Plugin.App.Interfaces;
-using Plugin.App.WrapModel;
 using Plugin.Sdk.Extensions;
 using Plugin.Sdk.Wpf.Helpers;
 using Plugin.Sdk.Wpf.ViewModels;

@@ -13,6 +13,7 @@ using Clients.SailPlay.Interfaces;
 using TerminalService.Sdk.Interfaces;
 using TerminalMonitoring.Sdk.Interfaces;
 using Autofac;
+using NamedParameter = Autofac.NamedParameter;
 
 namespace Plugin.App.Services
 {

@@ -8,7 +8,6 @@ using Autofac;
 using Plugin.App.Interfaces;
 using Plugin.App.Models;
 using Plugin.App.Models.Configs;
-using Plugin.App.Views.Authorization;
 using Plugin.Sdk.Attributes;
 using Plugin.Sdk.Extensions;
 using Plugin.Sdk.Interfaces;

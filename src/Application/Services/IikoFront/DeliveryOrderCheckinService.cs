@@ -1,6 +1,5 @@
 using System;
 using System.Linq;
-using Plugin.App.ExternalData;
 using Plugin.App.Helpers;
 using Plugin.App.Interfaces;
 using Plugin.App.Enums;

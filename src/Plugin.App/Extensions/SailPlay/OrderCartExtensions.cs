@@ -19,7 +19,7 @@ namespace Plugin.App.Extensions.SailPlay {
                     ParentPositionNum = item.ParentPositionNum
                 });
 
-        public static IEnumerable<Clients.SailPlay.Models.Product> GetProducts(this IEnumerable<IOrderRootItem> orderRootItems, ProductSendSettings sendSettings, IReadOnlyDictionary<Guid, decimal> itemsDiscounts) {
+        public static IEnumerable<Clients.SailPlay.Models.Product> GetProducts(this IEnumerable<IOrderRootItem> orderRootItems, ProductSendSettings sendSettings, IReadOnlyDictionary<Guid, decimal> itemsDiscounts = null) {
             if (itemsDiscounts == null) {
                 itemsDiscounts = new Dictionary<Guid, decimal>();
             }

@@ -19,8 +19,6 @@ using StatusPanelState = Plugin.Sdk.Wpf.Controls.StatusPanelState;
 using Plugin.App.Interfaces;
 using Plugin.App.Wpf.Views;
 using ReactiveUI.Fody.Helpers;
-using Splat;
-using Plugin.App.Wpf.Frames;
 using Plugin.App.Models;
 using System.Reactive.Disposables;
 using Plugin.App.Extensions;
@@ -165,7 +163,7 @@ namespace Plugin.App.Wpf.ViewModels
             IOrder order,
             IScreen screen,
             RemoteConfigurationService<SailPlayPluginConfig> configurationService,
-            WindowOptions windowOptions = null)
+            WindowOptions windowOptions = default)
         {
             // Инициализация конкретных классов
 
@@ -364,7 +362,7 @@ namespace Plugin.App.Wpf.ViewModels
 
                 Dispatcher.Invoke(() =>
                 {
-                    if (_windowOptions?.OpenKind == OpenKind.WithoutActionChoice)
+                    if (_windowOptions.OpenKind == OpenKind.WithoutActionChoice)
                     {
                         _viewService.NavigateToActionChoiceDialog(HostScreen, ViewManager, _operationService, 
                             _order, default);

@@ -8,7 +8,6 @@ using Plugin.App.Extensions;
 using Plugin.App.Helpers;
 using Plugin.App.Interfaces;
 using Plugin.App.Models.Configs;
-using Plugin.App.Resources;
 using Clients.SailPlay.Base;
 using Clients.SailPlay.Enums;
 using Clients.SailPlay.ResponceContent;

@@ -19,8 +19,6 @@ using Resto.Front.Api.UI;
 using Clients.SailPlay.Enums;
 using Plugin.App.Extensions;
 using Plugin.App.Extensions.SailPlay;
-using Plugin.App.Kernel.DI;
-using Plugin.App.Kernel.DI.ConstructorSelector;
 using Plugin.Sdk.Attributes;
 using Plugin.Sdk.Enums;
 using Plugin.Sdk.Extensions;

@@ -8,6 +8,7 @@ using Plugin.App.Wpf.ViewModels.Loyalty;
 using Plugin.Sdk.Wpf.Converters;
 using Plugin.Sdk.Wpf.Services;
 using ReactiveUI;
+using Splat;
 
 namespace Plugin.App.Wpf.Views.Loyalty {
     /// <summary>

@@ -1,7 +1,6 @@
 using System.Reactive.Disposables;
 using System.Windows;
 using System.Windows.Controls;
-using Plugin.App.Utils;
 using Plugin.App.Wpf.ViewModels;
 using Plugin.Sdk.Wpf.Controls;
 using ReactiveUI;

@@ -1,6 +1,5 @@
 using Plugin.App.Enums;
 using Plugin.App.Interfaces;
-using Plugin.App.Managers;
 using Plugin.App.Models.SailPlay;
 using Plugin.Sdk.Wpf.Interfaces;
 using Plugin.Sdk.Wpf.ReactiveUI;

@@ -4,6 +4,7 @@ using System.Windows;
 using Plugin.App.Wpf.ViewModels;
 using Plugin.Sdk.Wpf.Converters;
 using ReactiveUI;
+using Splat;
 
 namespace Plugin.App.Wpf.Views
 {

@@ -10,7 +10,6 @@ using Plugin.App.Enums;
 using Plugin.App.Extensions;
 using Plugin.App.Helpers;
 using Plugin.App.Interfaces;
-using Plugin.App.Mapper;
 using Plugin.App.Models;
 using Plugin.App.Models.Configs;
 using Plugin.App.Models.SailPlay;
@@ -39,7 +38,6 @@ using OrderStatus = Resto.Front.Api.Data.Orders.OrderStatus;
 using PreferenceItem = Plugin.App.Models.SailPlay.PreferenceItem;
 using Polly;
 using InvalidOperationException = System.InvalidOperationException;
-using Plugin.App.Models.Events.EventArgs;
 using Plugin.Sdk.DTOs.Sentry;
 using Plugin.App.Extensions.SailPlay;
 

@@ -379,7 +379,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
                 {
                     if (_order.Status == OrderStatus.Bill)
                     {
-                        decimal? discount = _loyaltySailPlayService.GetCalc(_order)?.Cart;
+                        var discount = _loyaltySailPlayService.GetCalc(_order)?.Cart;
                         _orderDiscountService.UpdateDiscount(_order, discount, null, fullRefresh: true);
                     }
                 }

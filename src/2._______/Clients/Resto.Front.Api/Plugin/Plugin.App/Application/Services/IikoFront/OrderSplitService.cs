@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reactive.Disposables;
 using Autofac;
 using Awesome.Worker;
-using Plugin.App.ExternalData;
 using Plugin.App.Extensions;
 using Plugin.App.Extensions.SailPlay;
 using Plugin.App.Interfaces;
@@ -23,7 +22,6 @@ using Resto.Front.Api.Data.Security;
 using Serilog;
 using Plugin.Sdk.Wpf;
 using Resto.Front.Api.Extensions;
-using Plugin.App.Interfaces.IikoWaiter;
 using Plugin.Sdk.Interfaces;
 
 namespace Plugin.App.Services.IikoFront
