@@ -1,10 +1,138 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Threading;
+using Autofac;
+using Newtonsoft.Json.Linq;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Host;
+using TerminalService.Sdk.Services;
+
 namespace Host
 {
 	/// <summary>
-	/// Пример хоста: выполняет роль iiko Front для плагина.
+	/// Пример хоста: выполняет роль iiko Front для плагина — создаёт стенд iiko, пишет конфигурацию плагина,
+	/// создаёт Plugin.EntryPoint и выполняет действия кассира, по одному в строке стандартного ввода.
 	/// </summary>
 	public static class Program
 	{
-		public static int Main(string[] args) => 0;
+		private const string Help = @"Действия:
+  order                       новый заказ (становится текущим)
+  item <товар> [кол-во]       добавить блюдо в текущий заказ
+  client <имя> <телефон> [карта]  гость iiko в текущий заказ
+  button <надпись>            нажать кнопку плагина на экране заказа
+  menu <надпись>              нажать кнопку плагина в меню плагинов
+  scan <код>                  отсканировать код на экране заказа
+  pay                         перейти к оплате
+  bill | unbill               напечатать пречек | отменить пречек
+  points <сумма>              добавить оплату баллами SailPlay
+  close                       оплатить остаток наличными и закрыть заказ
+  storno                      сторнировать текущий заказ
+  task <метод> <json>         задача терминального сервиса
+  config <json>               изменить конфигурацию плагина (поля сливаются с текущей)
+  op <служба> <операция> <json>  вызвать внешнюю операцию
+  wait <секунды>              подождать
+  show                        показать текущий заказ
+  quit                        остановить плагин и выйти";
+
+		/// <summary>
+		/// Точка входа: [адрес сервера SailPlay] [папка конфигурации]
+		/// </summary>
+		public static int Main(string[] args)
+		{
+			var server = args.Length > 0 ? args[0] : "https://localhost:5443";
+			var configs = args.Length > 1 ? args[1] : Path.Combine(Path.GetTempPath(), "sailplay-host");
+			Directory.CreateDirectory(configs);
+			var config = new JObject
+			{
+				["FirstSailPlayAccount"] = new JObject { ["Server"] = server, ["StoreDepartmentId"] = "1", ["StoreDepartmentKey"] = "demo-key", ["PinCode"] = "1234" },
+				["IsBonusesUse"] = true,
+				["RegistrationEnabled"] = true
+			};
+			File.WriteAllText(Path.Combine(configs, LocalTerminalService.FileName), new JObject { ["Configuration"] = config }.ToString());
+
+			using (var host = new FrontHost { ConfigsDirectory = configs })
+			{
+				host.Start(() => new Plugin.EntryPoint());
+				var terminal = Plugin.App.PluginContext.Container.Resolve<LocalTerminalService>();
+				Console.WriteLine("Плагин запущен. Кнопки на экране заказа: " + string.Join(", ", host.OrderEditButtons.Select(b => b.Caption))
+					+ "; в меню плагинов: " + string.Join(", ", host.PluginsMenuButtons.Select(b => b.Caption)));
+				Console.WriteLine(Help);
+				HostOrder order = null;
+				string line;
+				while ((line = Console.ReadLine()) != null)
+				{
+					var parts = line.Trim().Split(new[] { ' ' }, 2);
+					var rest = parts.Length > 1 ? parts[1] : "";
+					var messages = host.Messages.Count;
+					var printed = host.Printed.Count;
+					try
+					{
+						switch (parts[0])
+						{
+							case "": continue;
+							case "quit": return 0;
+							case "order": order = host.CreateOrder(); host.OpenOrder(order); break;
+							case "item":
+								var itemArgs = rest.Split(' ');
+								var amount = itemArgs.Length > 1 && decimal.TryParse(itemArgs.Last(), out var a) ? a : 1;
+								var name = amount == 1 && itemArgs.Length == 1 ? rest : string.Join(" ", itemArgs.Take(itemArgs.Length - (itemArgs.Length > 1 && decimal.TryParse(itemArgs.Last(), out _) ? 1 : 0)));
+								host.AddItem(order, host.Product(name), amount);
+								break;
+							case "client":
+								var c = rest.Split(' ');
+								host.SetClient(order, host.AddClient(c[0], c[1], c.Length > 2 ? c[2] : null));
+								break;
+							case "button": host.PressOrderButton(rest, order); break;
+							case "menu": host.PressPluginsMenuButton(rest); break;
+							case "scan": Console.WriteLine(host.ScanBarcode(order, rest) ? "Код обработан плагином" : "Код не обработан"); break;
+							case "pay": Console.WriteLine(host.NavigateToPayment(order) ? "Экран оплаты" : "Переход к оплате отменён"); break;
+							case "bill": host.PrintBill(order); break;
+							case "unbill": host.CancelBill(order); break;
+							case "points": host.AddPayment(order, host.PaymentTypes.First(t => t.PaymentSystemKey == "sp_points"), decimal.Parse(rest)); break;
+							case "close": Console.WriteLine(host.PayAndClose(order) ? "Заказ закрыт" : "Заказ не закрыт"); break;
+							case "storno": host.Storno(order); break;
+							case "task":
+								var t = rest.Split(new[] { ' ' }, 2);
+								var id = terminal.PostTask(t[0], t.Length > 1 ? t[1] : "{}");
+								var result = terminal.GetTaskResult(id);
+								Console.WriteLine($"Задача {t[0]}: {result?.Status} {result?.Result}");
+								break;
+							case "config":
+								var current = JObject.Parse(File.ReadAllText(Path.Combine(configs, LocalTerminalService.FileName)))["Configuration"] as JObject ?? new JObject();
+								current.Merge(JObject.Parse(rest));
+								terminal.UpdateConfiguration(current.ToString());
+								Console.WriteLine("Конфигурация обновлена. Кнопки на экране заказа: " + string.Join(", ", host.OrderEditButtons.Select(b => b.Caption)));
+								break;
+							case "op":
+								var o = rest.Split(new[] { ' ' }, 3);
+								Console.WriteLine(host.CallExternalOperation(o[0], o[1], o.Length > 2 ? o[2] : "{}"));
+								break;
+							case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest))); break;
+							case "show": break;
+							default: Console.WriteLine(Help); continue;
+						}
+					}
+					catch (Exception ex)
+					{
+						Console.WriteLine($"Ошибка: {ex.GetType().Name}: {ex.Message}");
+					}
+					host.Messages.Skip(messages).ToList().ForEach(m => Console.WriteLine("Сообщение: " + m));
+					host.Printed.Skip(printed).ToList().ForEach(p => Console.WriteLine("Печать:\n" + p));
+					if (order != null)
+						Console.WriteLine(Describe(host.FindOrder(order.Id)));
+				}
+			}
+			return 0;
+		}
+
+		private static string Describe(HostOrder order)
+		{
+			var lines = order.ItemList.OfType<IOrderProductItem>().Select(i => $"  {i.Product.Name} x{i.Amount} = {i.ResultSum:0.00}")
+				.Concat(order.Discounts.Select(d => $"  скидка {d.DiscountType.Name}: {d.DiscountSum:0.00}"))
+				.Concat(order.PaymentList.Select(p => $"  оплата {p.Type.Name}: {p.Sum:0.00}"))
+				.Concat(order.ExternalData.Select(e => $"  данные {e.Key} = {e.Value.Value}"));
+			return $"Заказ №{order.Number} ({order.Status}), сумма {order.ResultSum:0.00}, гость: {string.Join(", ", order.CustomerIdList)}\n" + string.Join("\n", lines);
+		}
 	}
 }

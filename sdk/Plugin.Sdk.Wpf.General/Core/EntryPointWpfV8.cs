@@ -215,11 +215,12 @@ namespace Plugin.Sdk
 					continue;
 				}
 				var services = Safe(() => ServicesOf(type));
-				if (services == null)
+				var kind = Safe(() => (PrecreationKind?)KindOf(type));
+				if (services == null || kind == null)
 				{
 					continue;
 				}
-				if (type.IsDefined(typeof(PrecreationAttribute), false) || KindOf(type) != PrecreationKind.Other)
+				if (type.IsDefined(typeof(PrecreationAttribute), false) || kind != PrecreationKind.Other)
 				{
 					builder.RegisterType(type).AsSelf().SingleInstance();
 				}
