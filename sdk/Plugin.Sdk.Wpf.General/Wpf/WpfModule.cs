@@ -1,17 +1,19 @@
+using System;
+using System.IO;
+using System.Linq;
 using System.Reflection;
 using Autofac;
 using Plugin.Sdk.Wpf.Interfaces;
-using Plugin.Sdk.Wpf.ReactiveUI;
 using Plugin.Sdk.Wpf.Services;
 using ReactiveUI;
-using Splat;
 using Module = Autofac.Module;
 
 namespace Plugin.Sdk.Wpf
 {
 	/// <summary>
-	/// Регистрации WPF-части SDK: службы диалогов, модели представлений (IRoutableViewModel) и представления (IViewFor&lt;T&gt;)
-	/// из сборок плагина, наследник ResourceService; после сборки контейнера ReactiveUI ищет представления и ResourceService в нём.
+	/// Регистрации WPF-части SDK: службы диалогов, а из сборок плагина — модели представлений (IRoutableViewModel, сами собой)
+	/// и представления (как IViewFor&lt;T&gt;), чтобы диалоги создавали модели с параметрами, а ReactiveUI находил представления.
+	/// Типы, которые не загружаются (под Mono — всё, что наследует элементы WPF), пропускаются.
 	/// </summary>
 	public sealed class WpfModule : Module
 	{
@@ -23,26 +25,40 @@ namespace Plugin.Sdk.Wpf
 		/// <summary>Добавляет регистрации.</summary>
 		protected override void Load(ContainerBuilder builder)
 		{
-			builder.RegisterType<DialogNotifyService>().AsSelf().As<IDialogNotifyService>().SingleInstance();
+			builder.RegisterType<DialogNotifyService>().As<IDialogNotifyService>().SingleInstance();
 			builder.RegisterType<DialogService>().As<IDialogService>().SingleInstance();
 
-			builder.RegisterAssemblyTypes(_assemblies)
-				.Where(t => typeof(IRoutableViewModel).IsAssignableFrom(t))
+			var types = _assemblies.SelectMany(LoadableTypes)
+				.Where(t => Loads(() => t.IsClass && !t.IsAbstract && !t.IsGenericTypeDefinition))
+				.ToArray();
+			builder.RegisterTypes(types.Where(t => Loads(() => typeof(IRoutableViewModel).IsAssignableFrom(t))).ToArray())
 				.AsSelf();
-			builder.RegisterAssemblyTypes(_assemblies)
+			builder.RegisterTypes(types.Where(t => Loads(() => typeof(IViewFor).IsAssignableFrom(t))).ToArray())
 				.AsClosedTypesOf(typeof(IViewFor<>));
-			builder.RegisterAssemblyTypes(_assemblies)
-				.Where(t => typeof(ResourceService).IsAssignableFrom(t))
-				.As<ResourceService>()
-				.SingleInstance();
+		}
 
-			builder.RegisterBuildCallback(scope =>
+		private static Type[] LoadableTypes(Assembly assembly)
+		{
+			try
 			{
-				// Обращение к RxApp заканчивает начальные регистрации ReactiveUI, чтобы свои легли поверх них.
-				_ = RxApp.TaskpoolScheduler;
-				Locator.CurrentMutable.RegisterConstant(new AutofacViewLocator(scope), typeof(IViewLocator));
-				Locator.CurrentMutable.Register(() => scope.ResolveOptional<ResourceService>(), typeof(ResourceService));
-			});
+				return assembly.GetTypes();
+			}
+			catch (ReflectionTypeLoadException e)
+			{
+				return e.Types.Where(t => t != null).ToArray();
+			}
+		}
+
+		private static bool Loads(Func<bool> check)
+		{
+			try
+			{
+				return check();
+			}
+			catch (Exception e) when (e is TypeLoadException or FileNotFoundException)
+			{
+				return false;
+			}
 		}
 	}
 }
