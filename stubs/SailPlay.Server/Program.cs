@@ -158,7 +158,7 @@ record CalcResult(List<Position> Positions, List<ActionDef> Applied, List<Action
 /// <summary>Состояние замены: гости, покупки, корзина товаров, коды SMS и записи payload.</summary>
 class Store
 {
-	public static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower, PropertyNameCaseInsensitive = true };
+	public static readonly JsonSerializerOptions Json = new() { PropertyNamingPolicy = JsonNamingPolicy.SnakeCaseLower, PropertyNameCaseInsensitive = true, ReadCommentHandling = JsonCommentHandling.Skip };
 	const int NotFound = -4000, AlreadyExists = -4001, BadToken = -7, BadLogin = -2, BadRequest = -1, NotEnoughPoints = -5001, PurchaseNotFound = -5002, PromocodeNotFound = -6001;
 
 	readonly Seed _seed;
