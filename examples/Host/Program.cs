@@ -45,7 +45,8 @@ namespace Host
 			Directory.CreateDirectory(configs);
 			var config = new JObject
 			{
-				["FirstSailPlayAccount"] = new JObject { ["Server"] = server, ["StoreDepartmentId"] = "1", ["StoreDepartmentKey"] = "demo-key", ["PinCode"] = "1234" },
+				["FirstSailPlayAccount"] = new JObject { ["Server"] = server, ["StoreDepartmentId"] = "1001", ["StoreDepartmentKey"] = "demo-key", ["PinCode"] = "1234" },
+				["ToppenConfig"] = new JObject { ["UseToppenSms"] = true, ["Server"] = server + "/toppen", ["PayloadServer"] = server + "/payload" },
 				["IsBonusesUse"] = true,
 				["RegistrationEnabled"] = true
 			};

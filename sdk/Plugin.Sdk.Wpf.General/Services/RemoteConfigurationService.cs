@@ -111,7 +111,7 @@ namespace Plugin.Sdk.Services
 		public void Dispose()
 		{
 			_subscription?.Dispose();
-			_changed.OnCompleted();
+			_changed.Dispose();
 		}
 	}
 }
