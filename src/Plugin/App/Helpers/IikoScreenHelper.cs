@@ -10,8 +10,8 @@ namespace Plugin.App.Helpers
     public static class IikoScreenHelper
     {
         private static readonly HashSet<string> _screensWithOrder = AppDomain.CurrentDomain.GetAssemblies()
-                .SelectMany(a => a.GetTypes())
-                .Where(t => typeof(IScreenWithOrder).IsAssignableFrom(t) && t.IsInterface)
+                .SelectMany(a => { try { return a.GetTypes(); } catch (ReflectionTypeLoadException e) { return e.Types.Where(t => t != null).ToArray(); } })
+                .Where(t => t.IsInterface && typeof(IScreenWithOrder).IsAssignableFrom(t))
                 .Select(t => t.Name)
                 .ToHashSet();
         /// <summary>
