@@ -26,6 +26,7 @@ namespace Host
   pay                         перейти к оплате
   bill | unbill               напечатать пречек | отменить пречек
   points <сумма>              добавить оплату баллами SailPlay
+  writeoff <баллы>            списать баллы в текущем заказе (задача write_off_points)
   close                       оплатить остаток наличными и закрыть заказ
   storno                      сторнировать текущий заказ
   task <метод> <json>         задача терминального сервиса
@@ -91,6 +92,7 @@ namespace Host
 							case "bill": host.PrintBill(order); break;
 							case "unbill": host.CancelBill(order); break;
 							case "points": host.AddPayment(order, host.PaymentTypes.First(t => t.PaymentSystemKey == "sp_points"), decimal.Parse(rest)); break;
+							case "writeoff": Console.WriteLine(terminal.GetTaskResult(terminal.PostTask("write_off_points", $"{{\"order_id\":\"{order.Id}\",\"bonuses_spend\":{rest}}}"))?.Result); break;
 							case "close": Console.WriteLine(host.PayAndClose(order) ? "Заказ закрыт" : "Заказ не закрыт"); break;
 							case "storno": host.Storno(order); break;
 							case "task":
