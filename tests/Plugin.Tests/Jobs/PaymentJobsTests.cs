@@ -2,7 +2,9 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using Autofac;
+using Clients.SailPlay.Enums;
 using Clients.SailPlay.Interfaces;
+using Clients.SailPlay.Models;
 using Clients.SailPlay.Params;
 using Newtonsoft.Json.Linq;
 using Plugin.App.Interfaces;
@@ -29,8 +31,10 @@ namespace Plugin.Tests.Jobs
 			return phone;
 		}
 
-		internal static decimal Points(PluginRun run, string phone)
-			=> run.Container.Resolve<IUserClient>().GetUserInfo(new KeyValuePair<UserIdParam, object>(UserIdParam.Phone, phone), 10, 0).Data.Points.Confirmed;
+		internal static decimal Points(PluginRun run, string phone) => Guest(run, phone).Points.Confirmed;
+
+		private static UserData Guest(PluginRun run, string phone)
+			=> run.Container.Resolve<IUserClient>().GetUserInfo(new KeyValuePair<UserIdParam, object>(UserIdParam.Phone, phone), 10, 1).Data;
 
 		/// <summary>Заказ на экране редактирования: две пиццы (1000), гость, промокод SALE10 (−10%), намерение списать баллы.</summary>
 		internal static HostOrder Order(PluginRun run, string phone, decimal points = 0, params string[] products)
@@ -69,16 +73,18 @@ namespace Plugin.Tests.Jobs
 		}
 
 		[Fact]
-		public void C1_EditScreenDropsSailPlayDiscount()
+		public void C1_EditScreenDropsSailPlayDiscountAndPaymentPutsItBack()
 		{
 			using var run = new PluginRun(_server);
-			var order = Order(run, NewGuest(run));
+			var order = Order(run, NewGuest(run), 50);
 			run.Host.NavigateToPayment(order);
-			Assert.Equal(100m, Discount(order));
 
 			run.Host.OpenOrder(order);
-
 			Assert.Equal(0m, Discount(order));
+
+			run.Host.NavigateToPayment(order);
+			Assert.Equal(100m, Discount(order));
+			Assert.Equal(50m, order.PaymentList.Single().Sum);
 		}
 
 		[Fact]
@@ -124,8 +130,11 @@ namespace Plugin.Tests.Jobs
 			Assert.True(run.Host.PayAndClose(order));
 
 			// 100 − 50 списано + 5% от оплаченного (1000 − 100 скидки − 50 баллов).
-			Assert.Equal(92m, Points(run, phone));
+			var guest = Guest(run, phone);
+			Assert.Equal(92m, guest.Points.Confirmed);
+			Assert.Equal($"{order.Number} / {order.Id}", guest.History.Single(h => h.Action == "purchase").OrderNum);
 			Assert.Equal("True", order.ExternalData[$"CheckSent-{order.Id}"].Value);
+			Assert.DoesNotContain(run.Host.Messages, m => m.Contains("Exception"));
 		}
 
 		[Fact]
@@ -183,11 +192,11 @@ namespace Plugin.Tests.Jobs
 			Assert.Equal(50m, children.Sum(PointsPaid));
 			Assert.Equal(100m, Points(run, phone));
 
-			Assert.NotNull(loyalty.SendOrder(children[1]));
-			var afterSend = Points(run, phone);
-			Assert.NotEqual(100m, afterSend);
-			Assert.NotEqual(global::Clients.SailPlay.Enums.ResponceStatus.Ok, loyalty.SendOrder(children[0]).Status);
-			Assert.Equal(afterSend, Points(run, phone));
+			Assert.Equal(ResponceStatus.Ok, loyalty.SendOrder(children[1]).Status);
+			Assert.NotEqual(ResponceStatus.Ok, loyalty.SendOrder(children[0]).Status);
+			var purchase = Guest(run, phone).History.Single(h => h.Action == "purchase");
+			Assert.Equal($"{parent.Number} / {parent.Id}", purchase.OrderNum);
+			Assert.Equal(50, purchase.DebitedPointsDelta);
 		}
 
 		[Fact]
@@ -216,6 +225,34 @@ namespace Plugin.Tests.Jobs
 			var data = order.ExternalData["SailPlayToIikoOrderItemDictionary"];
 			Assert.True(data.IsPublic);
 			Assert.Equal(new[] { "101|2|1000" }, JObject.Parse(data.Value).Properties().Select(p => p.Name));
+		}
+
+		[Fact]
+		public void ProvisionalPoints_ClampedToCalcMaximum()
+		{
+			using var run = new PluginRun(_server);
+			var order = Order(run, NewGuest(run), 1000);
+
+			run.Host.NavigateToPayment(order);
+
+			Assert.Equal(100m, PointsPaid(order));
+		}
+
+		[Fact]
+		public void UpdateDiscount_ForcedOnBilledOrderCancelsBillAppliesDiscountAndReprints()
+		{
+			using var run = new PluginRun(_server);
+			var order = Order(run, null);
+			run.Host.SetClient(order, run.Host.AddClient("Гость", NewGuest(run)));
+			run.Host.PrintBill(order);
+			run.Container.Resolve<IOrderPromocodeService>().AddPromocode(order, "SALE10");
+			var cart = run.Container.Resolve<ILoyaltySailPlayService>().GetCalc(order).Cart;
+
+			run.Container.Resolve<IOrderDiscountService>().UpdateDiscount(order, cart, run.Host.Operations, true);
+
+			Assert.Equal(OrderStatus.Bill, order.Status);
+			Assert.Equal(100m, Discount(order));
+			Assert.Contains("Скидка SailPlayDiscountV8: -100.00", run.Host.Printed.Last());
 		}
 
 		[Fact]
