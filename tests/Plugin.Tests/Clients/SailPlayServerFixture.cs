@@ -27,10 +27,12 @@ namespace Plugin.Tests.Clients
 			var dll = Dll(project) ?? Build(project);
 
 			var port = FreePort();
-			var cert = Path.Combine(Path.GetTempPath(), "sailplay-server-tests", "cert.pem");
+			var cert = Path.Combine(Path.GetTempPath(), "sailplay-server", "cert.pem");
 			_process = Start("dotnet", $"\"{dll}\" --port {port} --cert \"{cert}\"");
 			Url = $"https://localhost:{port}";
 			WaitForPort(port);
+			// cert-sync, заменяя доверенный сертификат с тем же субъектом (localhost) другим, оставляет хранилище пустым: второй вызов добавляет.
+			Run("cert-sync", $"--user \"{cert}\"");
 			Run("cert-sync", $"--user \"{cert}\"");
 		}
 

@@ -11,6 +11,13 @@ using Xunit;
 
 namespace Plugin.Tests.Jobs
 {
+	/// <summary>Тесты работ плагина: своя замена SailPlay, чтобы воркеры плагина не меняли данные тестов клиентов.</summary>
+	[CollectionDefinition(Name)]
+	public sealed class PluginCollection : ICollectionFixture<SailPlayServerFixture>
+	{
+		public const string Name = "Плагин на замене SailPlay";
+	}
+
 	/// <summary>
 	/// Плагин, запущенный как его запускает iiko Front: стенд iiko, конфигурация терминального сервиса, указывающая
 	/// на замену SailPlay, и Plugin.EntryPoint. Dispose останавливает плагин.

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace Plugin.Tests.Jobs
 {
-	[Collection(SailPlayServerCollection.Name)]
+	[Collection(PluginCollection.Name)]
 	public sealed class StartTests
 	{
 		private readonly SailPlayServerFixture _server;
