@@ -52,7 +52,7 @@ namespace Plugin.App.Services.SailPlay
                     if (!string.IsNullOrEmpty(quickCheckinPayload))
                     {
                         _quickCheckinService.TryHandleAndNavigate(quickCheckinPayload, tuple.Order,
-                            tuple.ViewManager, tuple.OperationService);
+                            tuple.ViewManager, tuple.OperationService, tryNavigateOnly: true);
                     }
                     else
                     {
@@ -82,7 +82,7 @@ namespace Plugin.App.Services.SailPlay
 					var quickCheckinPayload = GetQuickChekcinValueFromPayload(scanValue);
 					if (!string.IsNullOrEmpty(quickCheckinPayload))
 					{
-						_quickCheckinService.TryHandleAndNavigate(quickCheckinPayload, order, viewManager, operationService, screen);
+						_quickCheckinService.TryHandleAndNavigate(quickCheckinPayload, order, viewManager, operationService, screen, true);
 					}
 					else
 					{

@@ -50,8 +50,8 @@ namespace Plugin
 				return service;
 			}).As<IAppCache>().SingleInstance();
 
-			builder.RegisterType<ToppenCheckinService>().As<IToppenCheckinService>().SingleInstance();
-			builder.RegisterType<QuickCheckinService>().As<IQuickCheckinService>().SingleInstance();
+			builder.RegisterType<ToppenCheckinService>().As<IToppenCheckinService>().SingleInstance().AutoActivate();
+			builder.RegisterType<QuickCheckinService>().As<IQuickCheckinService>().SingleInstance().AutoActivate();
 			builder.RegisterType<OrderSplitService>().As<IOrderSplitService>().SingleInstance();
 
 			builder.RegisterType<PromocodeClient>().As<IPromocodeClient>();

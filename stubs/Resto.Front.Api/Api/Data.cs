@@ -378,7 +378,9 @@ namespace Resto.Front.Api.Data.Search
 	public enum SearchType
 	{
 		/// <summary>Точное совпадение телефона.</summary>
-		TelephoneExactMatch
+		TelephoneExactMatch,
+		/// <summary>Точное совпадение.</summary>
+		ExactMatch
 	}
 
 	/// <summary>Поля поиска гостей.</summary>
@@ -386,7 +388,9 @@ namespace Resto.Front.Api.Data.Search
 	public enum ClientFields
 	{
 		/// <summary>Телефон.</summary>
-		Telephone = 1
+		Telephone = 1,
+		/// <summary>Номер карты.</summary>
+		CardNumber = 2
 	}
 }
 

@@ -492,6 +492,30 @@ namespace Resto.Front.Api.Host
 				order.Revision++;
 				order.LastChangedTerminalId = Terminal.Id;
 			}
+			// Как в iiko Front, уведомление об изменении, сделанном обработчиком уведомления, приходит после его завершения.
+			if (_pendingChanges != null)
+			{
+				_pendingChanges.Enqueue(() => Notify(order, eventType));
+				return;
+			}
+			_pendingChanges = new Queue<Action>();
+			try
+			{
+				Notify(order, eventType);
+				while (_pendingChanges.Count > 0)
+					_pendingChanges.Dequeue()();
+			}
+			finally
+			{
+				_pendingChanges = null;
+			}
+		}
+
+		[ThreadStatic]
+		private static Queue<Action> _pendingChanges;
+
+		private void Notify(HostOrder order, EntityEventType eventType)
+		{
 			Notifications.OrderChangedSubject.OnNext(new EntityChangedEventArgs<IOrder>(order, eventType));
 			if (order is HostDeliveryOrder delivery)
 				Notifications.DeliveryOrderChangedSubject.OnNext(new EntityChangedEventArgs<IDeliveryOrder>(delivery, eventType));

@@ -378,8 +378,14 @@ namespace Resto.Front.Api.Host
 		/// <summary>Гость по телефону (сравниваются цифры).</summary>
 		public IClient TryGetClientByPhone(string phone, ICredentials credentials) => FindByPhone(phone).FirstOrDefault();
 
-		/// <summary>Поиск гостей по телефону.</summary>
-		public IEnumerable<IClient> SearchClients(string searchText, ICredentials credentials, Data.Search.SearchType searchType, Data.Search.ClientFields fields) => FindByPhone(searchText);
+		/// <summary>Поиск гостей по телефону или по номеру карты (точное совпадение).</summary>
+		public IEnumerable<IClient> SearchClients(string searchText, ICredentials credentials, Data.Search.SearchType searchType, Data.Search.ClientFields fields)
+		{
+			if (!fields.HasFlag(Data.Search.ClientFields.CardNumber))
+				return FindByPhone(searchText);
+			lock (Sync)
+				return _host.Clients.Where(c => !string.IsNullOrEmpty(searchText) && c.CardNumber == searchText).Cast<IClient>().ToList();
+		}
 
 		private List<IClient> FindByPhone(string phone)
 		{

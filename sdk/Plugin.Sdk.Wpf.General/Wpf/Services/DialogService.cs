@@ -30,6 +30,7 @@ namespace Plugin.Sdk.Wpf.Services
 		public void ShowDialog<TViewModel>(ProcessAttachingType attachingType, Process process, params Parameter[] parameters)
 			where TViewModel : IRoutableViewModel
 		{
+			_scope.ResolveOptional<Serilog.ILogger>()?.Information("Открытие окна {ViewModel}", typeof(TViewModel).Name);
 			UiThread.Invoke(() => DialogWindow.ShowRouted(
 				attachingType, process, _notifyService, _scope.ResolveOptional<ResourceService>(),
 				screen => Navigate<TViewModel>(screen, parameters)));

@@ -1,0 +1,111 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Autofac;
+using Clients.SailPlay.Clients;
+using Clients.SailPlay.Params;
+using Clients.SailPlay.Services;
+using Plugin.App.Workers;
+using Plugin.Tests.Clients;
+using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Host;
+using Xunit;
+using static Plugin.Tests.Jobs.CheckinJobsTests;
+
+namespace Plugin.Tests.Jobs
+{
+	/// <summary>Фоновые работы плагина: воркеры и обработчики изменений заказов и доставок.</summary>
+	[Collection(SailPlayServerCollection.Name)]
+	public sealed class BackgroundJobsTests
+	{
+		private const string Anna = "79990000001";
+		private readonly SailPlayServerFixture _server;
+
+		public BackgroundJobsTests(SailPlayServerFixture server) => _server = server;
+
+		private static KeyValuePair<UserIdParam, object> Phone(string phone) => new KeyValuePair<UserIdParam, object>(UserIdParam.Phone, phone);
+
+		[Fact]
+		public void SendOrdersWorker_SendsClosedOrderAndMarksItSent()
+		{
+			using var run = new PluginRun(_server);
+			var order = Order(run);
+			Assert.True(run.Host.ScanBarcode(order, Anna));
+			Assert.True(run.Host.PayAndClose(order));
+
+			run.Container.Resolve<SendOrdersWorker>().Elapsed();
+
+			var history = Users(_server).GetUserInfo(Phone(Anna), 10, 1).Data.History;
+			Assert.Contains(history, h => h.OrderNum?.Contains(order.Id.ToString()) == true && h.Price == 500m);
+			Assert.Contains(order.ExternalData.Keys, k => k.Contains("CheckSent"));
+		}
+
+		[Fact]
+		public void CheckInWorker_AttachesGuestScannedInIikoWaiter()
+		{
+			using var run = new PluginRun(_server);
+			var order = Order(run);
+			order.ExternalData["lorneno.iikowaiter.checkinscannedvalue"] = ("79990000002", false);
+
+			run.Container.Resolve<CheckInWorker>().Elapsed();
+
+			Assert.Equal("Борис", Client(run, order).Name);
+			Assert.DoesNotContain("lorneno.iikowaiter.checkinscannedvalue", order.ExternalData.Keys);
+		}
+
+		[Fact]
+		public void TagsAndAttributeWorkers_ReadCategoriesAndEnsurePurchaseAttributes()
+		{
+			using var run = new PluginRun(_server);
+			Assert.True(Until(() => Messages(run).Contains("Журнал: Updated list of category \"Visible\" tags: [\"VIP\", \"Студент\"]")));
+			Assert.True(Until(() => Messages(run).Contains("Журнал: Checking attribute child_orders")));
+			var attributes = new PurchaseClient(_server.Config(), new SailPlayEndpointStateService()).GetPurchaseAttribute().Data.Attributes;
+			Assert.Contains(attributes, a => a.Alias == "child_orders");
+		}
+
+		[Fact]
+		public void DeliveryPromoProduct_AppliesPromocodeThenWorkerRemovesMarker()
+		{
+			using var run = new PluginRun(_server, c => c["OrderHandlingRule"] = new Newtonsoft.Json.Linq.JObject { ["SendingDeliveryOrders"] = true, ["SendingDeliveryWithoutSource"] = true });
+			var marker = run.Host.AddProduct("promo:SALE10", "950", 0m);
+			var delivery = run.Host.CreateDeliveryOrder(null, run.Host.AddClient("Анна", Anna));
+			run.Host.AddItem(delivery, run.Host.Product("Пицца Маргарита"));
+			run.Host.AddItem(delivery, marker);
+
+			Assert.Contains("SALE10", delivery.ExternalData["promocodes"].Value);
+			Assert.Equal("False", delivery.ExternalData["DeletedPromocodeProduct"].Value);
+			Assert.False(delivery.HasProblem);
+
+			run.Container.Resolve<DeliveryCheckInWorker>().Elapsed();
+
+			Assert.DoesNotContain(delivery.ItemList.OfType<HostProductItem>(), i => i.Product == marker && !i.Deleted);
+			Assert.Equal("True", delivery.ExternalData["DeletedPromocodeProduct"].Value);
+		}
+
+		[Fact]
+		public void DeliveryUnknownPromocode_MarksDeliveryAsProblem()
+		{
+			using var run = new PluginRun(_server, c => c["OrderHandlingRule"] = new Newtonsoft.Json.Linq.JObject { ["SendingDeliveryOrders"] = true, ["SendingDeliveryWithoutSource"] = true });
+			var delivery = run.Host.CreateDeliveryOrder(null, run.Host.AddClient("Анна", Anna));
+			run.Host.AddItem(delivery, run.Host.AddProduct("promo:NO-SUCH", "951", 0m));
+
+			Assert.True(delivery.HasProblem);
+			Assert.Equal("Промокод NO-SUCH не был найден.", delivery.ProblemComment);
+		}
+
+		[Fact]
+		public void LateCourierDelivery_TagsGuestInSailPlay()
+		{
+			var phone = UserClientTests.NewPhone();
+			Users(_server).CreateUser(new Dictionary<UserIdParam, object> { { UserIdParam.Phone, phone } }, null);
+			using var run = new PluginRun(_server, c => c["OrderHandlingRule"] = new Newtonsoft.Json.Linq.JObject { ["SendingDeliveryOrders"] = true, ["SendingDeliveryWithoutSource"] = true, ["DeltaDeliveryLate"] = 30 });
+			var delivery = run.Host.CreateDeliveryOrder(null, run.Host.AddClient("Гость", phone), DateTime.Now.AddHours(-2));
+			run.Host.AddItem(delivery, run.Host.Product("Пицца Маргарита"));
+
+			run.Host.ChangeDeliveryStatus(delivery, DeliveryStatus.Closed, DateTime.Now);
+
+			Assert.True(Until(() => delivery.ExternalData.ContainsKey("IsSendTagDeliveryLate")));
+			Assert.Contains(Users(_server).GetUserTags(Phone(phone), new List<string> { "Опоздание заказа" }).Data.Events, e => e.Name == "Опоздание заказа");
+		}
+	}
+}
