@@ -28,6 +28,7 @@ namespace Host
   points <сумма>              добавить оплату баллами SailPlay
   close                       оплатить остаток наличными и закрыть заказ
   storno                      сторнировать текущий заказ
+  delivery <телефон> <блюда через запятую> | delivery  заказ доставки без источника (ждали час назад) | доставить текущий сейчас
   task <метод> <json>         задача терминального сервиса
   config <json>               изменить конфигурацию плагина (поля сливаются с текущей)
   op <служба> <операция> <json>  вызвать внешнюю операцию
@@ -93,6 +94,13 @@ namespace Host
 							case "points": host.AddPayment(order, host.PaymentTypes.First(t => t.PaymentSystemKey == "sp_points"), decimal.Parse(rest)); break;
 							case "close": Console.WriteLine(host.PayAndClose(order) ? "Заказ закрыт" : "Заказ не закрыт"); break;
 							case "storno": host.Storno(order); break;
+							case "delivery":
+								if (rest == "") { host.ChangeDeliveryStatus((HostDeliveryOrder)order, DeliveryStatus.Closed, DateTime.Now); break; }
+								var d = rest.Split(new[] { ' ' }, 2);
+								order = host.CreateDeliveryOrder(null, host.AddClient("Гость доставки", d[0]), DateTime.Now.AddHours(-1));
+								foreach (var dish in d[1].Split(',').Select(x => x.Trim()))
+									host.AddItem(order, host.Products.FirstOrDefault(x => x.Name == dish) ?? host.AddProduct(dish, "9" + host.Products.Count, 0m));
+								break;
 							case "task":
 								var t = rest.Split(new[] { ' ' }, 2);
 								var id = terminal.PostTask(t[0], t.Length > 1 ? t[1] : "{}");

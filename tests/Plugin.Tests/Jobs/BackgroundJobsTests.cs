@@ -64,22 +64,26 @@ namespace Plugin.Tests.Jobs
 		}
 
 		[Fact]
-		public void DeliveryPromoProduct_AppliesPromocodeThenWorkerRemovesMarker()
+		public void DeliveryPromoAndWriteOffProducts_ApplyLoyaltyThenWorkerRemovesMarkers()
 		{
 			using var run = new PluginRun(_server, c => c["OrderHandlingRule"] = new Newtonsoft.Json.Linq.JObject { ["SendingDeliveryOrders"] = true, ["SendingDeliveryWithoutSource"] = true });
 			var marker = run.Host.AddProduct("promo:SALE10", "950", 0m);
+			var writeOff = run.Host.AddProduct("Списать баллы", "952", 0m);
 			var delivery = run.Host.CreateDeliveryOrder(null, run.Host.AddClient("Анна", Anna));
 			run.Host.AddItem(delivery, run.Host.Product("Пицца Маргарита"));
+			run.Host.AddItem(delivery, writeOff);
 			run.Host.AddItem(delivery, marker);
 
 			Assert.Contains("SALE10", delivery.ExternalData["promocodes"].Value);
 			Assert.Equal("False", delivery.ExternalData["DeletedPromocodeProduct"].Value);
 			Assert.False(delivery.HasProblem);
+			Assert.Contains(delivery.PaymentList, p => p.Type.Name == "SailPlay" && p.Sum > 0);
 
 			run.Container.Resolve<DeliveryCheckInWorker>().Elapsed();
 
 			Assert.DoesNotContain(delivery.ItemList.OfType<HostProductItem>(), i => i.Product == marker && !i.Deleted);
 			Assert.Equal("True", delivery.ExternalData["DeletedPromocodeProduct"].Value);
+			Assert.DoesNotContain(delivery.ItemList.OfType<HostProductItem>(), i => i.Product == writeOff && !i.Deleted);
 		}
 
 		[Fact]

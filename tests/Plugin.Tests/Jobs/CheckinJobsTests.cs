@@ -11,6 +11,7 @@ using Clients.SailPlay.Services;
 using Autofac;
 using Newtonsoft.Json;
 using Plugin.App.Models.Configs;
+using Plugin.App.Workers;
 using Plugin.Sdk.Services;
 using Newtonsoft.Json.Linq;
 using Plugin.Tests.Clients;
@@ -198,6 +199,8 @@ namespace Plugin.Tests.Jobs
 			Thread.Sleep(600);
 			var order = Order(run);
 			Assert.False(run.Host.ScanBarcode(order, Anna));
+			order.ExternalData["lorneno.iikowaiter.checkinscannedvalue"] = (Anna, false);
+			run.Container.Resolve<CheckInWorker>().Elapsed();
 			Assert.Empty(order.CustomerIds);
 
 			Switch(false);
