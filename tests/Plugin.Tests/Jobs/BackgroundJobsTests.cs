@@ -41,6 +41,19 @@ namespace Plugin.Tests.Jobs
 		}
 
 		[Fact]
+		public void SendOrdersWorker_WithSailPlayUnreachable_LeavesOrderForNextPass()
+		{
+			using var run = new PluginRun(_server, c => c["FirstSailPlayAccount"]["Server"] = "https://localhost:1");
+			var order = Order(run);
+			run.Host.SetClient(order, run.Host.AddClient("Анна", Anna));
+			Assert.True(run.Host.PayAndClose(order));
+
+			run.Container.Resolve<SendOrdersWorker>().Elapsed();
+
+			Assert.DoesNotContain(order.ExternalData.Keys, k => k.Contains("CheckSent"));
+		}
+
+		[Fact]
 		public void CheckInWorker_AttachesGuestScannedInIikoWaiter()
 		{
 			using var run = new PluginRun(_server);
