@@ -46,6 +46,57 @@ namespace Plugin.App.Wpf.ViewModels
         private readonly IToppenClient _toppenClient;
         private readonly IOrder _order;
 
+        /// <summary>Создаёт экран регистрации гостя или выдачи новой карты (режим <paramref name="editorMode"/>) для заказа.</summary>
+        public PrimaryUserEditorViewModel(
+            ILogger logger,
+            IViewService viewService,
+            IValidateService validateService,
+            ISailPlayUserService sailPlayUserService,
+            IOrderUserService orderUserService,
+            ISenderClient senderClient,
+            IToppenClient toppenClient,
+            ToppenConfig toppenConfig,
+            IOperationService operationService,
+            IViewManager viewManager,
+            IOrder order,
+            PrimaryUserEditorMode editorMode,
+            IScreen screen)
+        {
+            HostScreen = screen;
+            ViewManager = viewManager;
+            EditorMode = editorMode;
+            _logger = logger;
+            _viewService = viewService;
+            _validateService = validateService;
+            _sailPlayUserService = sailPlayUserService;
+            _orderUserService = orderUserService;
+            _senderClient = senderClient;
+            _toppenClient = toppenClient;
+            _toppenConfig = toppenConfig;
+            _operationService = operationService;
+            _order = order;
+
+            CanSendSmsCodeObservable = this.WhenAnyValue(x => x.Phone, CanSendSmsCode);
+            CanCreateGuestObservable = this.WhenAnyValue(x => x.Phone, x => x.Card, x => x.PinCode, x => x.ReceivedPinCode, CanCreateGuest);
+            CanCreateNewCardObservable = this.WhenAnyValue(x => x.Phone, x => x.Card, x => x.PinCode, x => x.ReceivedPinCode, CanCreateNewCard);
+            CanBackObservable = this.WhenAnyValue(x => x.HostScreen.Router.NavigationStack.Count)
+                                    .Select(count => count > 0);
+
+            SendSmsCodeCommand = ReactiveCommand.CreateFromObservable(SendSmsCodeObservable, CanSendSmsCodeObservable);
+            CreateGuestCommand = ReactiveCommand.CreateFromObservable(CreateGuestObservable, CanCreateGuestObservable);
+            CreateNewCardCommand = ReactiveCommand.CreateFromObservable(CreateNewCardObservable, CanCreateNewCardObservable);
+            BackCommand = ReactiveCommand.CreateFromObservable(() => HostScreen.Router.NavigateBack.Execute(), CanBackObservable);
+
+            _disposables = new CompositeDisposable
+            {
+                SendSmsCodeCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message)),
+                CreateGuestCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message)),
+                CreateNewCardCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message)),
+                BackCommand.ThrownExceptions.Subscribe(ex => _logger.Error(ex, ex.Message)),
+                this.WhenAnyValue(vm => vm.Phone).Subscribe(OnPhoneChange)
+            };
+        }
+
         [Reactive]
         public string Phone { get; set; }
 

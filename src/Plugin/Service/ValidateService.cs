@@ -48,7 +48,7 @@ namespace Plugin.App.Services
 
             var possibleRangeCountChar = range?.Split('-');
 
-            int minCountChars = possibleRangeCountChar is {Length: > 1} ? possibleRangeCountChar[0].ToInt(CultureInfo.CurrentCulture) : 0;
+            int minCountChars = possibleRangeCountChar[0].ToInt(CultureInfo.CurrentCulture);
             int maxCountChars;
 
             if (possibleRangeCountChar != null)

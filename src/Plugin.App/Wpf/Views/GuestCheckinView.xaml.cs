@@ -87,11 +87,11 @@ namespace Plugin.App.Wpf.Views
                 .DisposeWith(disposable);
 
             this.WhenAnyObservable(v => v.ViewModel.ContinueCommand.IsExecuting)
-                .BindTo(this, x => x.Visibility, new TrueToHiddenConverter())
+                .BindTo(this, x => x.Visibility, null, new TrueToHiddenConverter())
                 .DisposeWith(disposable);
 
             this.WhenAnyObservable(v => v.ViewModel.LoadCommand.IsExecuting)
-                .BindTo(this, x => x.Visibility, new TrueToHiddenConverter())
+                .BindTo(this, x => x.Visibility, null, new TrueToHiddenConverter())
                 .DisposeWith(disposable);
 
             this.Bind(this.ViewModel,

@@ -43,7 +43,8 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 			_order = order;
 			_phone = phone;
 			_card = card;
-			_card = string.Empty;
+			Phone = phone;
+			Card = card;
 			HostScreen = screen;
 			_visibilityChange = visibilityChange;
 

@@ -139,7 +139,11 @@ public partial class LoyaltyView : IViewFor<LoyaltyViewModel>
                 
                 this
                     .WhenAnyObservable(x => x.ViewModel!.LoadCommand.IsExecuting)
-                    .BindTo(this, x => x.Visibility, new TrueToHiddenConverter())
+                    .BindTo(this, x => x.Visibility, null, new TrueToHiddenConverter())
+                    .DisposeWith(disposable);
+
+                this.WhenAnyValue(x => x.ViewModel!.TagsVM).WhereNotNull().ObserveOn(RxApp.MainThreadScheduler)
+                    .Subscribe(tags => TagsHost.Content = new TagsView { ViewModel = tags })
                     .DisposeWith(disposable);
             });
 
