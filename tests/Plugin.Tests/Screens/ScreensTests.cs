@@ -23,6 +23,7 @@ using Plugin.Sdk.Services;
 using Plugin.Sdk.Wpf.Extensions;
 using Plugin.Sdk.Wpf.Interfaces;
 using Plugin.Tests.Clients;
+using Plugin.Tests.Jobs;
 using ReactiveUI;
 using Resto.Front.Api.Data.Orders;
 using Xunit;
@@ -33,7 +34,7 @@ namespace Plugin.Tests.Screens
 	/// Экраны кассира и администратора: модели, как их создаёт плагин (ViewService и IDialogService над экраном окна), против стенда iiko
 	/// и замены SailPlay. Под Mono метод с Dispatcher.Invoke(Action) не компилируется, поэтому такие шаги идут через службы, которые они вызывают.
 	/// </summary>
-	[Collection(SailPlayServerCollection.Name)]
+	[Collection(PluginCollection.Name)]
 	public sealed class ScreensTests
 	{
 		private const string Anna = "79990000001";
@@ -229,8 +230,7 @@ namespace Plugin.Tests.Screens
 			var users = run.Resolve<ISailPlayUserService>();
 			var edit = run.Resolve<IDialogService>().Navigate<TagsEditViewModel>(run.Screen(), new NamedParameter("viewManager", run.Host.ViewManager),
 				new NamedParameter("phone", null), new NamedParameter("card", AnnaCard), new NamedParameter("onApply", (Action<List<TagModel>>)(_ => { })));
-			Until(() => users.GetCategoryTags(TagCategoryName.Manual, false).Any());
-			var manual = users.GetCategoryTags(TagCategoryName.Manual, false).ToList();
+			var manual = users.GetCategoryTags(TagCategoryName.Manual, true).ToList();
 			edit.Tags.AddRange(manual);
 
 			edit.SearchStr = "вег";

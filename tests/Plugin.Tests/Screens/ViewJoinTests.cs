@@ -5,13 +5,14 @@ using System.Linq;
 using System.Reflection.Metadata;
 using System.Reflection.PortableExecutable;
 using Plugin.Tests.Clients;
+using Plugin.Tests.Jobs;
 using ReactiveUI;
 using Xunit;
 
 namespace Plugin.Tests.Screens
 {
 	/// <summary>Каждая модель экрана, которую плагин регистрирует для диалогов, имеет представление IViewFor своей модели (по метаданным: WPF под Mono не загружается).</summary>
-	[Collection(SailPlayServerCollection.Name)]
+	[Collection(PluginCollection.Name)]
 	public sealed class ViewJoinTests
 	{
 		private readonly SailPlayServerFixture _server;
