@@ -16,7 +16,7 @@ using Xunit;
 namespace Plugin.Tests.Jobs
 {
 	/// <summary>Оплата и скидки (C1–C9) через плагин, запущенный EntryPoint, против замены SailPlay.</summary>
-	[Collection(SailPlayServerCollection.Name)]
+	[Collection(PluginCollection.Name)]
 	public sealed class PaymentJobsTests
 	{
 		private readonly SailPlayServerFixture _server;
@@ -215,16 +215,20 @@ namespace Plugin.Tests.Jobs
 		}
 
 		[Fact]
-		public void C9_PaymentScreenPublishesItemDictionary()
+		public void C9_PaymentScreenPublishesItemDictionaryOfCartPositions()
 		{
 			using var run = new PluginRun(_server);
 			var order = Order(run, null);
+			run.Host.AddItem(order, run.Host.Product("Капучино"), 1, run.Host.Product("Ваниль"));
 
 			run.Host.NavigateToPayment(order);
 
 			var data = order.ExternalData["SailPlayToIikoOrderItemDictionary"];
 			Assert.True(data.IsPublic);
-			Assert.Equal(new[] { "101|2|1000" }, JObject.Parse(data.Value).Properties().Select(p => p.Name));
+			var dictionary = JObject.Parse(data.Value).Properties().ToDictionary(p => p.Name, p => (int)p.Value);
+			Assert.Equal(new[] { "101|2|1000", "201|1|200", "301|1|30" }, dictionary.Keys.OrderBy(k => k));
+			var cart = run.Container.Resolve<ILoyaltySailPlayService>().GetCalc(order).Cart;
+			Assert.Equal(cart.Positions.Select(p => p.Num).OrderBy(n => n), dictionary.Values.OrderBy(n => n));
 		}
 
 		[Fact]
@@ -265,8 +269,25 @@ namespace Plugin.Tests.Jobs
 			Assert.True(run.Host.NavigateToPayment(order));
 
 			Assert.Equal(2, run.Host.ViewManager.Shown.Count(s => s.Contains("Повторить расчет?")));
+			Assert.Equal("True", order.ExternalData["TimeoutData"].Value);
 			Assert.Empty(order.PaymentList);
 			Assert.Equal(0m, Discount(order));
+			Assert.True(run.Host.PayAndClose(order));
+		}
+
+		[Fact]
+		public void GuestNotInSailPlay_PaymentAndBillGoOnWithoutLoyalty()
+		{
+			using var run = new PluginRun(_server);
+			var order = Order(run, "79000000000");
+
+			Assert.True(run.Host.NavigateToPayment(order));
+			run.Host.PrintBill(order);
+
+			Assert.Single(run.Host.ViewManager.Shown, s => s.Contains("Повторить расчет?"));
+			Assert.Equal("False", order.ExternalData["TimeoutData"].Value);
+			Assert.Equal(0m, Discount(order));
+			Assert.DoesNotContain("бонусов", run.Host.Printed.Last());
 			Assert.True(run.Host.PayAndClose(order));
 		}
 

@@ -9,7 +9,7 @@ using Xunit;
 namespace Plugin.Tests.Jobs
 {
 	/// <summary>Печать (D1–D3) через плагин, запущенный EntryPoint, против замены SailPlay.</summary>
-	[Collection(SailPlayServerCollection.Name)]
+	[Collection(PluginCollection.Name)]
 	public sealed class PrintingJobsTests
 	{
 		private readonly SailPlayServerFixture _server;
