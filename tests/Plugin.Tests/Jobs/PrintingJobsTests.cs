@@ -56,7 +56,9 @@ namespace Plugin.Tests.Jobs
 		public void D2_FiscalChequeGetsLoyaltyBlockWhenEnabled()
 		{
 			using var run = new PluginRun(_server, c => c["PrintAdditionalInformation"] = true);
-			var order = PaymentJobsTests.Order(run, PaymentJobsTests.NewGuest(run), 50);
+			// Акция coffee_gift из seed.json дарит товар с артикулом COFFEE в заказе от 1000.
+			run.Host.AddProduct("Кофе в подарок", "COFFEE", 150, null, "Касса 1");
+			var order = PaymentJobsTests.Order(run, PaymentJobsTests.NewGuest(run), 50, "Кофе в подарок");
 			run.Host.NavigateToPayment(order);
 
 			run.Host.PayAndClose(order);
@@ -64,7 +66,9 @@ namespace Plugin.Tests.Jobs
 			var block = run.Host.Printed.Last();
 			Assert.Contains("<left>Применена скидка 10% по промокоду</left>", block);
 			Assert.Contains("<pair left=\"Списано бонусов:\" right=\"-50\" />", block);
-			Assert.Contains("<pair left=\"Итого скидка:\" right=\"-150.00\" />", block);
+			Assert.Contains("<left>Подарки:</left>", block);
+			Assert.Contains("<left> Кофе в подарок</left>", block);
+			Assert.Contains("<pair left=\"Итого скидка:\" right=\"-300.00\" />", block);
 			Assert.Contains("<pair left=\"Накоплено бонусов:\" right=\"42\" />", block);
 		}
 
