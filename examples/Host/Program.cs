@@ -28,9 +28,12 @@ namespace Host
   points <сумма>              добавить оплату баллами SailPlay
   close                       оплатить остаток наличными и закрыть заказ
   storno                      сторнировать текущий заказ
-  task <метод> <json>         задача терминального сервиса
+  task <метод> <json>         задача терминального сервиса ({order} в json — id текущего заказа)
   config <json>               изменить конфигурацию плагина (поля сливаются с текущей)
   op <служба> <операция> <json>  вызвать внешнюю операцию
+  waiter <запрос> [json]      запрос iikoWaiter по текущему заказу: checkin {""Value"":""телефон""}, cancelcheckin, loyalty, paymentlimits
+  diag                        собрать диагностику терминала
+  answer <текст>              ответ на следующий диалог (например, PIN-код)
   wait <секунды>              подождать
   show                        показать текущий заказ
   quit                        остановить плагин и выйти";
@@ -64,7 +67,7 @@ namespace Host
 				while ((line = Console.ReadLine()) != null)
 				{
 					var parts = line.Trim().Split(new[] { ' ' }, 2);
-					var rest = parts.Length > 1 ? parts[1] : "";
+					var rest = (parts.Length > 1 ? parts[1] : "").Replace("{order}", order?.Id.ToString());
 					var messages = host.Messages.Count;
 					var printed = host.Printed.Count;
 					try
@@ -109,6 +112,17 @@ namespace Host
 								var o = rest.Split(new[] { ' ' }, 3);
 								Console.WriteLine(host.CallExternalOperation(o[0], o[1], o.Length > 2 ? o[2] : "{}"));
 								break;
+							case "waiter":
+								var w = rest.Split(new[] { ' ' }, 2);
+								var reply = Plugin.App.PluginContext.Container.Resolve<Server.IikoWaiter.Services.IikoWaiterServer>().Handle(
+									(Server.IikoWaiter.Services.IikoWaiterOperation)Enum.Parse(typeof(Server.IikoWaiter.Services.IikoWaiterOperation), w[0], true), order.Id, w.Length > 1 ? w[1] : null);
+								Console.WriteLine($"iikoWaiter: {reply.StatusCode} {reply.Body}");
+								break;
+							case "diag":
+								foreach (var d in Plugin.App.PluginContext.Container.Resolve<TerminalMonitoring.Sdk.Services.TerminalMonitor>().Collect())
+									Console.WriteLine($"Диагностика {d.DiagnosticKey}: {(d.Success ? "успешно" : "ошибка")} {d.Description}");
+								break;
+							case "answer": host.ViewManager.Answers.Enqueue(rest); break;
 							case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest))); break;
 							case "show": break;
 							default: Console.WriteLine(Help); continue;

@@ -1,6 +1,4 @@
 using System;
-using System.Collections.Concurrent;
-using System.Reactive.Disposables;
 using Newtonsoft.Json;
 using Plugin.Sdk.Models.Payload;
 using Resto.Front.Api;
@@ -11,8 +9,6 @@ namespace Plugin.Sdk.Extensions.Operations
 	/// <summary>Типизированные внешние операции iiko: запрос — JSON входа, ответ — <see cref="ExternalOperationResponse{T}"/> в JSON.</summary>
 	public static class ExternalOperationExtensions
 	{
-		private static readonly ConcurrentDictionary<string, bool> Registered = new ConcurrentDictionary<string, bool>();
-
 		/// <summary>
 		/// Зарегистрировать операцию. Ошибка обработчика при <paramref name="throwOnError"/> уходит вызывающему исключением,
 		/// иначе возвращается в поле Error ответа.
@@ -20,7 +16,7 @@ namespace Plugin.Sdk.Extensions.Operations
 		public static IDisposable RegisterExternalOperation<TIn, TOut>(this IOperationService operationService, string serviceName, string operationName,
 			Func<(TIn request, string token, int timeout, Guid guid), TOut> handler, ILogger logger, bool throwOnError)
 		{
-			var registration = operationService.RegisterExternalOperation(serviceName, operationName, args =>
+			return operationService.RegisterExternalOperation(serviceName, operationName, args =>
 			{
 				var response = new ExternalOperationResponse<TOut>();
 				try
@@ -38,18 +34,11 @@ namespace Plugin.Sdk.Extensions.Operations
 				}
 				return JsonConvert.SerializeObject(response);
 			});
-			var key = Key(serviceName, operationName);
-			Registered[key] = true;
-			return Disposable.Create(() =>
-			{
-				registration.Dispose();
-				Registered.TryRemove(key, out _);
-			});
 		}
 
-		/// <summary>Зарегистрирована ли операция через SDK в этом процессе (для плагина с номером модуля <paramref name="moduleId"/>).</summary>
+		/// <summary>Зарегистрирована ли операция в iiko каким-либо плагином (вызывающий — модуль <paramref name="moduleId"/>).</summary>
 		public static bool IsOperationRegistered(this IOperationService operationService, int moduleId, string serviceName, string operationName, bool throwOnError) =>
-			Registered.ContainsKey(Key(serviceName, operationName));
+			operationService.IsExternalOperationRegistered(serviceName, operationName);
 
 		/// <summary>
 		/// Вызвать операцию. Ошибку (отказ iiko или поле Error ответа) при <paramref name="throwOnError"/> бросает,
@@ -74,7 +63,5 @@ namespace Plugin.Sdk.Extensions.Operations
 				return default;
 			}
 		}
-
-		private static string Key(string serviceName, string operationName) => serviceName + "." + operationName;
 	}
 }

@@ -305,7 +305,7 @@ namespace Plugin.App.Services {
                 throw new Exception($"Неизвестный тип Number {request.Type}.");
             }
 
-            if( userData is null )
+            if( userData?.Status != Clients.SailPlay.Enums.ResponceStatus.Success )
             {
                 throw new Exception($"Не удалось получить данные от SailPlay по пользователю {request.Number}.");
             }

@@ -65,7 +65,8 @@ namespace Plugin
 			builder.RegisterType<SailPlayEndpointStateService>().As<ISailPlayEndpointStateService>().SingleInstance();
 			builder.RegisterType<ToppenClient>().As<IToppenClient>();
 
-			builder.RegisterType<VtbIntegrationService>().AsSelf().SingleInstance();
+			builder.RegisterType<VtbIntegrationService>().AsSelf().SingleInstance().AutoActivate();
+			builder.RegisterBuildCallback(c => c.Resolve<IGuestScreenContextService>().Register());
 
 			builder.RegisterType<ExternalDataService>().As<IExternalDataService>().SingleInstance().OnActivated(e=>
 			{

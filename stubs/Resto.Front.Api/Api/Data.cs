@@ -386,7 +386,9 @@ namespace Resto.Front.Api.Data.Search
 	public enum ClientFields
 	{
 		/// <summary>Телефон.</summary>
-		Telephone = 1
+		Telephone = 1,
+		/// <summary>Номер карты.</summary>
+		CardNumber = 2
 	}
 }
 

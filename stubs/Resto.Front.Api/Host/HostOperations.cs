@@ -378,8 +378,13 @@ namespace Resto.Front.Api.Host
 		/// <summary>Гость по телефону (сравниваются цифры).</summary>
 		public IClient TryGetClientByPhone(string phone, ICredentials credentials) => FindByPhone(phone).FirstOrDefault();
 
-		/// <summary>Поиск гостей по телефону.</summary>
-		public IEnumerable<IClient> SearchClients(string searchText, ICredentials credentials, Data.Search.SearchType searchType, Data.Search.ClientFields fields) => FindByPhone(searchText);
+		/// <summary>Поиск гостей по полям <paramref name="fields"/>: телефону и (или) номеру карты.</summary>
+		public IEnumerable<IClient> SearchClients(string searchText, ICredentials credentials, Data.Search.SearchType searchType, Data.Search.ClientFields fields)
+		{
+			lock (Sync)
+				return (fields.HasFlag(Data.Search.ClientFields.Telephone) ? FindByPhone(searchText) : new List<IClient>())
+					.Union(_host.Clients.Where(c => fields.HasFlag(Data.Search.ClientFields.CardNumber) && c.CardNumber == searchText)).ToList();
+		}
 
 		private List<IClient> FindByPhone(string phone)
 		{

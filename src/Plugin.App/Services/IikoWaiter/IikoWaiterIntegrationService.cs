@@ -72,7 +72,7 @@ namespace Plugin.App.Services.IikoWaiter
                 checkInType = CheckInType.Card;
             }
 
-            if (userData == null)
+            if (userData?.Status != Clients.SailPlay.Enums.ResponceStatus.Success)
             {
                 throw new UserFacingException("Не удалось получить информацию о госте в системе SailPlay");
             }

@@ -88,6 +88,7 @@ public sealed class SailPlayBasketService : ISailPlayBasketService
     /// </summary>
     public void SendNomenclature()
     {
+        UpdateBrandName();
         ProductSendSettings sendSettings = GetSendingSettings();
         int parallelism = GetNomenclatureMaxParallelism();
         var metrics = new NomenclatureSyncMetrics();

@@ -419,7 +419,7 @@ public sealed class OrderUserService : IOrderUserService
         }
 
         return operationService
-               .SearchClients(userData.OriginUserId, _credentials, Resto.Front.Api.Data.Search.SearchType.TelephoneExactMatch, Resto.Front.Api.Data.Search.ClientFields.Telephone)
+               .SearchClients(userData.OriginUserId, _credentials, Resto.Front.Api.Data.Search.SearchType.TelephoneExactMatch, Resto.Front.Api.Data.Search.ClientFields.CardNumber)
                .FirstOrDefault();
     }
 }
