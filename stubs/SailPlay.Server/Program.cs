@@ -72,6 +72,12 @@ app.MapGet("/_stand/sms", (string phone) =>
 		return Results.Json(new { messages = store.Sms.Where(x => x.Phone == Store.Digits(phone)).Select(x => x.Text).ToList() });
 });
 
+app.MapGet("/_stand/basket/{sku}", (string sku) =>
+{
+	lock (store)
+		return store.Products.TryGetValue(sku, out var product) ? Results.Json(new { name = product.Name, category_sku = product.Parent }) : Results.NotFound();
+});
+
 Console.WriteLine($"Замена SailPlay слушает https://localhost:{port}/, сертификат {certPath}");
 app.Run();
 
@@ -165,7 +171,8 @@ class Store
 	readonly List<User> _users;
 	readonly Dictionary<string, Purchase> _purchases = new();
 	readonly List<string> _purchaseAttributes;
-	readonly Dictionary<string, (string Name, string Parent)> _categories = new(), _products = new();
+	readonly Dictionary<string, (string Name, string Parent)> _categories = new();
+	public readonly Dictionary<string, (string Name, string Parent)> Products = new();
 	readonly HashSet<string> _usedCodes = new(StringComparer.OrdinalIgnoreCase);
 	readonly Dictionary<string, (string Code, DateTime Expires)> _otp = new();
 	long _nextId = 1;
@@ -246,7 +253,7 @@ class Store
 				return Basket(_categories, path.EndsWith("add"), F("name"), F("sku"), F("parent_sku"), _categories, "Category");
 			case "basket/products/add":
 			case "basket/products/edit":
-				return Basket(_products, path.EndsWith("add"), F("name"), F("sku"), F("category_sku"), _categories, "Product");
+				return Basket(Products, path.EndsWith("add"), F("name"), F("sku"), F("category_sku"), _categories, "Product");
 			case "users/send-sms-code":
 				var code = RandomNumberGenerator.GetInt32(1000, 10000).ToString(CultureInfo.InvariantCulture);
 				Sms.Add((Digits(F("user_phone")), $"Код подтверждения: {code}"));

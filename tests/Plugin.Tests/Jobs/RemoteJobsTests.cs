@@ -12,6 +12,7 @@ using Plugin.App.Models.Configs;
 using Plugin.Sdk.Interfaces;
 using Plugin.Sdk.Services;
 using Plugin.Tests.Clients;
+using RestSharp;
 using Resto.Front.Api.Host;
 using Server.IikoWaiter.Services;
 using TerminalMonitoring.Sdk.Services;
@@ -128,9 +129,12 @@ namespace Plugin.Tests.Jobs
 			var (status, _) = Task(run, "send_sailplay_nomenclature", new { });
 
 			Assert.Equal(TerminalTaskStatus.Completed, status);
-			var basket = run.Container.Resolve<IBasketClient>();
-			Assert.Contains("already exists", basket.AddProduct("x", pizza.Id.ToString(), null).Content);
-			Assert.Contains("\"name\":\"[Демо] Пицца Маргарита\"", basket.EditProduct("[Демо] Пицца Маргарита", pizza.Id.ToString(), pizza.Parent.Id.ToString()).Content);
+			using (var stand = new RestClient(_server.Url))
+			{
+				var product = JObject.Parse(stand.Execute(new RestRequest("_stand/basket/" + pizza.Id)).Content);
+				Assert.Equal("[Демо] Пицца Маргарита", (string)product["name"]);
+				Assert.Equal(pizza.Parent.Id.ToString(), (string)product["category_sku"]);
+			}
 			Assert.Equal(1, Logged(run, "Продукты в группах: синхронизировано=6"));
 
 			run.Host.ViewManager.Answers.Enqueue("0000");
@@ -208,15 +212,15 @@ namespace Plugin.Tests.Jobs
 
 				run.Host.ConfigsDirectory = Path.Combine(root, "Plugin");
 				var config = JObject.FromObject(run.Container.Resolve<RemoteConfigurationService<SailPlayPluginConfig>>().Get());
-				config["IikoWaiterServerConfig"] = new JObject { ["Enabled"] = true, ["Host"] = "127.0.0.1", ["Port"] = 9050 };
+				config["IikoWaiterServerConfig"]["Enabled"] = true;
 				run.Terminal.UpdateConfiguration(config.ToString());
 
 				var loyalty = JObject.Parse(File.ReadAllText(file))["Loyalty"]["ExternalLoyalty"];
 				Assert.True((bool)loyalty["Enabled"]);
-				Assert.Equal("http://127.0.0.1:9050", (string)loyalty["Url"]);
+				Assert.Equal("http://127.0.0.1:8888", (string)loyalty["Url"]);
 				Assert.Equal(run.Host.PaymentTypes.Single(t => t.PaymentSystemKey == "sp_points").Id, (Guid)loyalty["BonusPaymentTypeId"]);
 				Assert.True(server.IsRunning);
-				Assert.Equal(9050, server.Port);
+				Assert.Equal(8888, server.Port);
 
 				Assert.Equal(400, server.Handle(IikoWaiterOperation.CheckIn, order.Id, "{\"Value\":\"79990009999\"}").StatusCode);
 				Assert.Empty(order.CustomerIdList);
@@ -231,6 +235,13 @@ namespace Plugin.Tests.Jobs
 				Assert.Empty(order.CustomerIdList);
 				Assert.Equal(204, server.Handle(IikoWaiterOperation.Loyalty, order.Id).StatusCode);
 				Assert.Equal(404, server.Handle(IikoWaiterOperation.PaymentLimits, Guid.NewGuid()).StatusCode);
+
+				config["IikoWaiterServerConfig"]["Enabled"] = false;
+				run.Terminal.UpdateConfiguration(config.ToString());
+				var written = JObject.Parse(File.ReadAllText(file));
+				Assert.False((bool)written["Loyalty"]["ExternalLoyalty"]["Enabled"]);
+				Assert.Equal(1, (int)written["Other"]);
+				Assert.Equal(503, server.Handle(IikoWaiterOperation.Loyalty, order.Id).StatusCode);
 			}
 			finally
 			{

@@ -66,7 +66,7 @@ namespace Plugin.App.Services.IikoWaiter
                 }
             }
 
-            if (config.Host != _config.Host || config.Port != _config.Port)
+            if (config.Host != _config.Host || config.Port != _config.Port || config.Enabled != _config.Enabled)
             {
                 if (TryChangeIikoWaiterConfig(config) && config.Enabled)
                 {
