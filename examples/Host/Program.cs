@@ -26,8 +26,10 @@ namespace Host
   pay                         перейти к оплате
   bill | unbill               напечатать пречек | отменить пречек
   points <сумма>              добавить оплату баллами SailPlay
+  writeoff <баллы>            списать баллы в текущем заказе (задача write_off_points)
   close                       оплатить остаток наличными и закрыть заказ
   storno                      сторнировать текущий заказ
+  delivery <телефон> <блюда через запятую> | delivery  заказ доставки без источника (ждали час назад) | доставить текущий сейчас
   task <метод> <json>         задача терминального сервиса ({order} в json — id текущего заказа)
   config <json>               изменить конфигурацию плагина (поля сливаются с текущей)
   op <служба> <операция> <json>  вызвать внешнюю операцию
@@ -94,8 +96,16 @@ namespace Host
 							case "bill": host.PrintBill(order); break;
 							case "unbill": host.CancelBill(order); break;
 							case "points": host.AddPayment(order, host.PaymentTypes.First(t => t.PaymentSystemKey == "sp_points"), decimal.Parse(rest)); break;
+							case "writeoff": Console.WriteLine(terminal.GetTaskResult(terminal.PostTask("write_off_points", $"{{\"order_id\":\"{order.Id}\",\"bonuses_spend\":{rest}}}"))?.Result); break;
 							case "close": Console.WriteLine(host.PayAndClose(order) ? "Заказ закрыт" : "Заказ не закрыт"); break;
 							case "storno": host.Storno(order); break;
+							case "delivery":
+								if (rest == "") { host.ChangeDeliveryStatus((HostDeliveryOrder)order, DeliveryStatus.Closed, DateTime.Now); break; }
+								var d = rest.Split(new[] { ' ' }, 2);
+								order = host.CreateDeliveryOrder(null, host.AddClient("Гость доставки", d[0]), DateTime.Now.AddHours(-1));
+								foreach (var dish in d[1].Split(',').Select(x => x.Trim()))
+									host.AddItem(order, host.Products.FirstOrDefault(x => x.Name == dish) ?? host.AddProduct(dish, "9" + host.Products.Count, 0m));
+								break;
 							case "task":
 								var t = rest.Split(new[] { ' ' }, 2);
 								var id = terminal.PostTask(t[0], t.Length > 1 ? t[1] : "{}");
@@ -119,8 +129,8 @@ namespace Host
 								Console.WriteLine($"iikoWaiter: {reply.StatusCode} {reply.Body}");
 								break;
 							case "diag":
-								foreach (var d in Plugin.App.PluginContext.Container.Resolve<TerminalMonitoring.Sdk.Services.TerminalMonitor>().Collect())
-									Console.WriteLine($"Диагностика {d.DiagnosticKey}: {(d.Success ? "успешно" : "ошибка")} {d.Description}");
+								foreach (var item in Plugin.App.PluginContext.Container.Resolve<TerminalMonitoring.Sdk.Services.TerminalMonitor>().Collect())
+									Console.WriteLine($"Диагностика {item.DiagnosticKey}: {(item.Success ? "успешно" : "ошибка")} {item.Description}");
 								break;
 							case "answer": host.ViewManager.Answers.Enqueue(rest); break;
 							case "wait": Thread.Sleep(TimeSpan.FromSeconds(double.Parse(rest))); break;

@@ -378,7 +378,9 @@ namespace Resto.Front.Api.Data.Search
 	public enum SearchType
 	{
 		/// <summary>Точное совпадение телефона.</summary>
-		TelephoneExactMatch
+		TelephoneExactMatch,
+		/// <summary>Точное совпадение.</summary>
+		ExactMatch
 	}
 
 	/// <summary>Поля поиска гостей.</summary>
