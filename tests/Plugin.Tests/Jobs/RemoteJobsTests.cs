@@ -101,7 +101,7 @@ namespace Plugin.Tests.Jobs
 		}
 
 		[Fact]
-		public void WriteOffTaskClampsToMaximumAndPaymentWritesPointsOffInSailPlay()
+		public void WriteOffTaskClampsToMaximumPaymentWritesPointsOffAndWaiterSeesFavouriteDish()
 		{
 			using var run = Run(_server);
 			var phone = NewGuest(run);
@@ -118,6 +118,12 @@ namespace Plugin.Tests.Jobs
 			Assert.Equal(100m, order.PaymentList.Single(p => p.Type.Name == "SailPlay").Sum);
 			Assert.True(run.Host.PayAndClose(order));
 			Assert.Equal(45m, Points(run, phone));
+
+			var waiter = run.Container.Resolve<IikoWaiterServer>();
+			waiter.Start("127.0.0.1", 8888);
+			var next = Order(run, 1);
+			Assert.Equal(200, waiter.Handle(IikoWaiterOperation.CheckIn, next.Id, $"{{\"Value\":\"{phone}\"}}").StatusCode);
+			Assert.Equal("101", (string)JObject.Parse(waiter.Handle(IikoWaiterOperation.Loyalty, next.Id).Body)["ProductSKUs"].Single());
 		}
 
 		[Fact]
