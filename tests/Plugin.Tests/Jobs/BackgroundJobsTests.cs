@@ -60,10 +60,8 @@ namespace Plugin.Tests.Jobs
 			var order = Order(run);
 			order.ExternalData["lorneno.iikowaiter.checkinscannedvalue"] = ("79990000002", false);
 
-			run.Container.Resolve<CheckInWorker>().Elapsed();
-
+			Assert.True(Until(() => !order.ExternalData.ContainsKey("lorneno.iikowaiter.checkinscannedvalue"), 15));
 			Assert.Equal("Борис", Client(run, order).Name);
-			Assert.DoesNotContain("lorneno.iikowaiter.checkinscannedvalue", order.ExternalData.Keys);
 		}
 
 		[Fact]
@@ -92,10 +90,8 @@ namespace Plugin.Tests.Jobs
 			Assert.False(delivery.HasProblem);
 			Assert.Contains(delivery.PaymentList, p => p.Type.Name == "SailPlay" && p.Sum > 0);
 
-			run.Container.Resolve<DeliveryCheckInWorker>().Elapsed();
-
+			Assert.True(Until(() => delivery.ExternalData["DeletedPromocodeProduct"].Value == "True", 15));
 			Assert.DoesNotContain(delivery.ItemList.OfType<HostProductItem>(), i => i.Product == marker && !i.Deleted);
-			Assert.Equal("True", delivery.ExternalData["DeletedPromocodeProduct"].Value);
 			Assert.DoesNotContain(delivery.ItemList.OfType<HostProductItem>(), i => i.Product == writeOff && !i.Deleted);
 		}
 
