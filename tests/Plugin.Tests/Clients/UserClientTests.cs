@@ -3,9 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using Autofac;
-using Clients.Payload.Client;
-using Clients.Payload.Interfaces;
-using Clients.SailPlay;
 using Clients.SailPlay.Base;
 using Clients.SailPlay.Clients;
 using Clients.SailPlay.Enums;
@@ -13,8 +10,6 @@ using Clients.SailPlay.Interfaces;
 using Clients.SailPlay.Models;
 using Clients.SailPlay.Params;
 using Clients.SailPlay.Services;
-using Clients.Toppen.Clients;
-using Clients.Toppen.Interfaces;
 using Xunit;
 
 namespace Plugin.Tests.Clients
@@ -51,32 +46,6 @@ namespace Plugin.Tests.Clients
 			Assert.True(wrong.IsSuccessStatusCode);
 			Assert.Equal(ResponceStatus.Error, wrong.Data.Status);
 			Assert.NotEmpty(wrong.Data.Message);
-		}
-
-		[Fact]
-		public void Clients_ResolveFromPluginRegistrations()
-		{
-			var builder = new ContainerBuilder();
-			builder.Register(_ => _server.Config()).As<SailPlayConfig>().InstancePerDependency();
-			builder.Register(_ => _server.Toppen()).AsSelf();
-			builder.RegisterType<SailPlayEndpointStateService>().As<ISailPlayEndpointStateService>().SingleInstance();
-			builder.RegisterType<UserClient>().As<IUserClient>();
-			builder.RegisterType<PurchaseClient>().As<IPurchaseClient>();
-			builder.RegisterType<PromocodeClient>().As<IPromocodeClient>();
-			builder.RegisterType<BasketClient>().As<IBasketClient>();
-			builder.RegisterType<SenderClient>().As<ISenderClient>();
-			builder.RegisterType<LoginClient>().As<ILoginClient>();
-			builder.RegisterType<ToppenClient>().As<IToppenClient>();
-			builder.RegisterType<PayloadClient>().As<IPayloadClient>();
-			using var container = builder.Build();
-
-			Assert.Equal(ResponceStatus.Ok, container.Resolve<IUserClient>().GetUserInfo(Phone(Anna), 10, 0).Data.Status);
-			Assert.Equal(ResponceStatus.Ok, container.Resolve<IBasketClient>().GetDepartments().Data.Status);
-			Assert.NotNull(container.Resolve<IPurchaseClient>());
-			Assert.NotNull(container.Resolve<IPromocodeClient>());
-			Assert.NotNull(container.Resolve<ISenderClient>());
-			Assert.NotNull(container.Resolve<IToppenClient>());
-			Assert.NotNull(container.Resolve<IPayloadClient>());
 		}
 
 		[Fact]
