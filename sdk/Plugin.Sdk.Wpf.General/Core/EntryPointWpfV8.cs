@@ -76,7 +76,7 @@ namespace Plugin.Sdk
 				builder.RegisterType<LocalCacheService>().As<ILocalCacheService>().SingleInstance();
 				builder.RegisterType<AssortmentService>().As<IAssortmentService>().SingleInstance();
 				builder.RegisterType<DeviceService>().As<IDeviceService>().SingleInstance();
-				builder.RegisterModule(new WpfModule(assembly));
+				builder.RegisterModule(new WpfModule());
 				PreBuild(builder, assembly);
 				_plugin.Configuration(builder);
 				_container = builder.Build();
