@@ -15,7 +15,7 @@ using static Plugin.Tests.Jobs.CheckinJobsTests;
 namespace Plugin.Tests.Jobs
 {
 	/// <summary>Фоновые работы плагина: воркеры и обработчики изменений заказов и доставок.</summary>
-	[Collection(SailPlayServerCollection.Name)]
+	[Collection(PluginCollection.Name)]
 	public sealed class BackgroundJobsTests
 	{
 		private const string Anna = "79990000001";

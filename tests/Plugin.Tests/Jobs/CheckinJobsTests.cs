@@ -21,7 +21,7 @@ using Xunit;
 namespace Plugin.Tests.Jobs
 {
 	/// <summary>Чекин гостя на экране заказа: кнопка «Лояльность», автооткрытие при оплате, сканы телефона, карты и QR, регистрация гостя iiko в SailPlay.</summary>
-	[Collection(SailPlayServerCollection.Name)]
+	[Collection(PluginCollection.Name)]
 	public sealed class CheckinJobsTests
 	{
 		private const string Anna = "79990000001";

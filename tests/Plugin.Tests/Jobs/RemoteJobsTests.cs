@@ -22,7 +22,7 @@ using Xunit;
 namespace Plugin.Tests.Jobs
 {
 	/// <summary>Удалённые задачи и интеграции: задачи терминального сервиса, номенклатура, ВТБ, экран гостя, iikoWaiter, диагностика.</summary>
-	[Collection(SailPlayServerCollection.Name)]
+	[Collection(PluginCollection.Name)]
 	public sealed class RemoteJobsTests
 	{
 		private const string Anna = "79990000001";
@@ -47,17 +47,6 @@ namespace Plugin.Tests.Jobs
 			Assert.NotNull(result);
 			return (result.Status, JObject.Parse(result.Result));
 		}
-
-		/// <summary>Новый гость SailPlay с баллами за регистрацию, чтобы не трогать баланс гостей из seed.json.</summary>
-		private static string NewGuest(PluginRun run)
-		{
-			var phone = "7998" + new Random().Next(1000000, 9999999);
-			run.Container.Resolve<IUserClient>().CreateUser(new Dictionary<UserIdParam, object> { { UserIdParam.Phone, phone } }, null);
-			return phone;
-		}
-
-		private static decimal? Points(PluginRun run, string phone) =>
-			run.Container.Resolve<IUserClient>().GetUserInfo(new KeyValuePair<UserIdParam, object>(UserIdParam.Phone, phone), 10, 0).Data?.Points?.Confirmed;
 
 		private static int Logged(PluginRun run, string text)
 		{
@@ -104,7 +93,7 @@ namespace Plugin.Tests.Jobs
 		public void WriteOffTaskClampsToMaximumPaymentWritesPointsOffAndWaiterSeesFavouriteDish()
 		{
 			using var run = Run(_server);
-			var phone = NewGuest(run);
+			var phone = PaymentJobsTests.NewGuest(run);
 			var order = Order(run);
 			Assert.Equal(TerminalTaskStatus.Completed, Task(run, "guest_checkin", new { order_id = order.Id, guest_phone = phone }).Status);
 
@@ -117,7 +106,7 @@ namespace Plugin.Tests.Jobs
 			Assert.True(run.Host.NavigateToPayment(order));
 			Assert.Equal(100m, order.PaymentList.Single(p => p.Type.Name == "SailPlay").Sum);
 			Assert.True(run.Host.PayAndClose(order));
-			Assert.Equal(45m, Points(run, phone));
+			Assert.Equal(45m, PaymentJobsTests.Points(run, phone));
 
 			var waiter = run.Container.Resolve<IikoWaiterServer>();
 			waiter.Start("127.0.0.1", 8888);
@@ -157,7 +146,7 @@ namespace Plugin.Tests.Jobs
 		public void VtbLoyaltyExchangeOperationsCheckinStatusPaymentAndSettings()
 		{
 			using var run = Run(_server);
-			var phone = NewGuest(run);
+			var phone = PaymentJobsTests.NewGuest(run);
 			var order = Order(run);
 			JObject Call(string operation, object request) =>
 				JObject.Parse(run.Host.CallExternalOperation("LoyaltyExchange", operation, JObject.FromObject(request).ToString()));

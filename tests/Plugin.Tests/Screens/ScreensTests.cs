@@ -287,13 +287,7 @@ namespace Plugin.Tests.Screens
 
 		private static Exception Innermost(Exception e) => e.InnerException == null ? e : Innermost(e.InnerException);
 
-		private static void Until(Func<bool> done)
-		{
-			var deadline = DateTime.UtcNow.AddSeconds(20);
-			while (!done() && DateTime.UtcNow < deadline)
-				Thread.Sleep(50);
-			Assert.True(done());
-		}
+		private static void Until(Func<bool> done) => Assert.True(Jobs.CheckinJobsTests.Until(done, 20));
 
 		private string LastSms(string phone)
 		{
