@@ -80,10 +80,10 @@ namespace Host
 							case "quit": return 0;
 							case "order": order = host.CreateOrder(); host.OpenOrder(order); break;
 							case "item":
-								var itemArgs = rest.Split(' ');
-								var amount = itemArgs.Length > 1 && decimal.TryParse(itemArgs.Last(), out var a) ? a : 1;
-								var name = amount == 1 && itemArgs.Length == 1 ? rest : string.Join(" ", itemArgs.Take(itemArgs.Length - (itemArgs.Length > 1 && decimal.TryParse(itemArgs.Last(), out _) ? 1 : 0)));
-								host.AddItem(order, host.Product(name), amount);
+								var cut = rest.LastIndexOf(' ');
+								var amount = 1m;
+								var counted = cut > 0 && decimal.TryParse(rest.Substring(cut + 1), out amount);
+								host.AddItem(order, host.Product(counted ? rest.Substring(0, cut) : rest), counted ? amount : 1);
 								break;
 							case "client":
 								var c = rest.Split(' ');
