@@ -142,7 +142,8 @@ namespace Host
 					{
 						Console.WriteLine($"Ошибка: {ex.GetType().Name}: {ex.Message}");
 					}
-					host.Messages.Skip(messages).ToList().ForEach(m => Console.WriteLine("Сообщение: " + m));
+					lock (host.Messages)
+						host.Messages.Skip(messages).ToList().ForEach(m => Console.WriteLine("Сообщение: " + m));
 					host.Printed.Skip(printed).ToList().ForEach(p => Console.WriteLine("Печать:\n" + p));
 					if (order != null)
 						Console.WriteLine(Describe(host.FindOrder(order.Id)));

@@ -57,6 +57,13 @@ namespace Plugin.Tests.Jobs
 				return run.Host.Messages.ToList();
 		}
 
+		/// <summary>Есть ли кнопка «Лояльность» на экране заказа.</summary>
+		internal static bool HasLoyaltyButton(PluginRun run)
+		{
+			lock (run.Host.OrderEditButtons)
+				return run.Host.OrderEditButtons.Any(b => b.Caption == "Лояльность");
+		}
+
 		private static bool Opened(PluginRun run, string viewModel) => Messages(run).Any(m => m.Contains($"Открытие окна \"{viewModel}\""));
 
 		[Fact]
@@ -195,7 +202,7 @@ namespace Plugin.Tests.Jobs
 			}
 
 			Switch(true);
-			Assert.True(Until(() => run.Host.OrderEditButtons.All(b => b.Caption != "Лояльность")));
+			Assert.True(Until(() => !HasLoyaltyButton(run)));
 			Thread.Sleep(600);
 			var order = Order(run);
 			Assert.False(run.Host.ScanBarcode(order, Anna));
@@ -204,7 +211,7 @@ namespace Plugin.Tests.Jobs
 			Assert.Empty(order.CustomerIds);
 
 			Switch(false);
-			Assert.True(Until(() => run.Host.OrderEditButtons.Any(b => b.Caption == "Лояльность")));
+			Assert.True(Until(() => HasLoyaltyButton(run)));
 		}
 
 		[Fact]

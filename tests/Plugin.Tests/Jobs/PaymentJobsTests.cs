@@ -134,7 +134,7 @@ namespace Plugin.Tests.Jobs
 			Assert.Equal(92m, guest.Points.Confirmed);
 			Assert.Equal($"{order.Number} / {order.Id}", guest.History.Single(h => h.Action == "purchase").OrderNum);
 			Assert.Equal("True", order.ExternalData[$"CheckSent-{order.Id}"].Value);
-			Assert.DoesNotContain(run.Host.Messages, m => m.Contains("Exception"));
+			Assert.DoesNotContain(CheckinJobsTests.Messages(run), m => m.Contains("Exception"));
 		}
 
 		[Fact]
@@ -155,7 +155,7 @@ namespace Plugin.Tests.Jobs
 			Assert.False(run.Host.PayAndClose(order));
 
 			Assert.Equal(OrderStatus.New, order.Status);
-			Assert.Contains(run.Host.Messages, m => m.Contains("Не удалось списать бонусы в SailPlay"));
+			Assert.Contains(CheckinJobsTests.Messages(run), m => m.Contains("Не удалось списать бонусы в SailPlay"));
 		}
 
 		[Fact]
@@ -168,7 +168,7 @@ namespace Plugin.Tests.Jobs
 				Assert.Null(run.Host.AddPayment(order, run.Host.PaymentTypes.Single(t => t.PaymentSystemKey == key), 10));
 
 			Assert.Empty(order.PaymentList);
-			Assert.Contains(run.Host.Messages, m => m.Contains("не может быть добавлен вручную"));
+			Assert.Contains(CheckinJobsTests.Messages(run), m => m.Contains("не может быть добавлен вручную"));
 		}
 
 		[Fact]

@@ -24,7 +24,7 @@ namespace Plugin.Tests.Jobs
 				var config = run.Container.Resolve<RemoteConfigurationService<SailPlayPluginConfig>>().Get();
 				Assert.Equal(_server.Url, config.FirstSailPlayAccount.Server);
 				Assert.NotNull(run.Container.Resolve<ILoyaltySailPlayService>());
-				Assert.Contains(run.Host.OrderEditButtons, b => b.Caption == "Лояльность");
+				Assert.True(CheckinJobsTests.HasLoyaltyButton(run));
 
 				run.Terminal.UpdateConfiguration($"{{\"FirstSailPlayAccount\":{{\"Server\":\"{_server.Url}\",\"StoreDepartmentId\":\"1002\",\"StoreDepartmentKey\":\"demo-key\",\"PinCode\":\"1234\"}}}}");
 				Assert.Equal("1002", run.Terminal.Attributes["SailPlay.StoreDepartment.Id"]);

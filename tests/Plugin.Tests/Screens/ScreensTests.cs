@@ -251,7 +251,7 @@ namespace Plugin.Tests.Screens
 			using var run = new ScreenRun(_server);
 			var dialogs = run.Resolve<IDialogService>();
 			var vm = dialogs.Navigate<SailPlayConfiguratorViewModel>(run.Screen(), new NamedParameter("viewManager", run.Host.ViewManager));
-			Until(() => vm.Server != null);
+			Until(() => vm.RangeCountCharCardNumber != null);
 			Assert.Equal(_server.Url, vm.Server);
 			Assert.Equal("10", vm.RangeCountCharCardNumber);
 
