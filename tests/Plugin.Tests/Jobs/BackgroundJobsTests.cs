@@ -37,7 +37,7 @@ namespace Plugin.Tests.Jobs
 
 			var history = Users(_server).GetUserInfo(Phone(Anna), 10, 1).Data.History;
 			Assert.Contains(history, h => h.OrderNum?.Contains(order.Id.ToString()) == true && h.Price == 500m);
-			Assert.Contains(order.ExternalData.Keys, k => k.Contains("CheckSent"));
+			Assert.True(order.ExternalData.ContainsKey($"CheckSent-{order.Id}"));
 		}
 
 		[Fact]
@@ -50,7 +50,7 @@ namespace Plugin.Tests.Jobs
 
 			run.Container.Resolve<SendOrdersWorker>().Elapsed();
 
-			Assert.DoesNotContain(order.ExternalData.Keys, k => k.Contains("CheckSent"));
+			Assert.False(order.ExternalData.ContainsKey($"CheckSent-{order.Id}"));
 		}
 
 		[Fact]
