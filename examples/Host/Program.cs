@@ -18,6 +18,7 @@ namespace Host
 	{
 		private const string Help = @"Действия:
   order                       новый заказ (становится текущим)
+  select <номер>              сделать текущим заказ с этим номером
   item <товар> [кол-во]       добавить блюдо в текущий заказ
   client <имя> <телефон> [карта]  гость iiko в текущий заказ
   button <надпись>            нажать кнопку плагина на экране заказа
@@ -29,6 +30,8 @@ namespace Host
   writeoff <баллы>            списать баллы в текущем заказе (задача write_off_points)
   close                       оплатить остаток наличными и закрыть заказ
   storno                      сторнировать текущий заказ
+  split                       разделить текущий заказ по кассам (номера дочерних заказов)
+  waiterscan <телефон|карта>  iikoWaiter отсканировал гостя: записать значение во внешние данные текущего заказа
   delivery <телефон> <блюда через запятую> | delivery  заказ доставки без источника (ждали час назад) | доставить текущий сейчас
   task <метод> <json>         задача терминального сервиса ({order} в json — id текущего заказа)
   config <json>               изменить конфигурацию плагина (поля сливаются с текущей)
@@ -79,6 +82,7 @@ namespace Host
 							case "": continue;
 							case "quit": return 0;
 							case "order": order = host.CreateOrder(); host.OpenOrder(order); break;
+							case "select": order = host.Orders.First(x => x.Number == int.Parse(rest)); host.OpenOrder(order); break;
 							case "item":
 								var cut = rest.LastIndexOf(' ');
 								var amount = 1m;
@@ -99,6 +103,8 @@ namespace Host
 							case "writeoff": Console.WriteLine(terminal.GetTaskResult(terminal.PostTask("write_off_points", $"{{\"order_id\":\"{order.Id}\",\"bonuses_spend\":{rest}}}"))?.Result); break;
 							case "close": Console.WriteLine(host.PayAndClose(order) ? "Заказ закрыт" : "Заказ не закрыт"); break;
 							case "storno": host.Storno(order); break;
+							case "split": Console.WriteLine("Дочерние заказы: " + string.Join(", ", host.SplitByCashRegisters(order).Select(x => "№" + x.Number))); break;
+							case "waiterscan": host.Operations.AddOrderExternalData("lorneno.iikowaiter.checkinscannedvalue", rest, false, order, host.Operations.GetCredentials()); break;
 							case "delivery":
 								if (rest == "") { host.ChangeDeliveryStatus((HostDeliveryOrder)order, DeliveryStatus.Closed, DateTime.Now); break; }
 								var d = rest.Split(new[] { ' ' }, 2);
