@@ -106,11 +106,11 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 
 				if (string.IsNullOrEmpty(Card))
 				{
-					tags = _sailPlayUserService.GetTagsByPhone(_phone)?.ToList();
+					tags = _sailPlayUserService.GetTagsByPhone(_phone)?.ToList() ?? new List<TagModel>();
 				}
 				else
 				{
-					tags = _sailPlayUserService.GetTags(_card)?.ToList();
+					tags = _sailPlayUserService.GetTags(_card)?.ToList() ?? new List<TagModel>();
 				}
 
 				if (tags.Any())
@@ -146,9 +146,15 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 				{
 					WindowVisible = false;
 					_visibilityChange(false);
-					manualTags = _viewService.ShowTagsEditDialog(ViewManager, _phone, _card);
-					_visibilityChange(true);
-					WindowVisible = true;
+					try
+					{
+						manualTags = _viewService.ShowTagsEditDialog(ViewManager, _phone, _card);
+					}
+					finally
+					{
+						_visibilityChange(true);
+						WindowVisible = true;
+					}
 				});
 				if (manualTags != null)
 				{

@@ -614,21 +614,27 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
             {
                 WindowVisible = false;
                 _visibilityChange.Invoke(obj: false);
-                List<PromocodeModel> list = _viewService.ShowPromocodesEditDialog(ViewManager, _order, Phone);
-                if (list != null)
+                try
                 {
-                    List<string> list2 = list.Select((PromocodeModel x) => x.Name).ToList();
-                    if (!list2.SequenceEqual(_promocodeService.GetPromocodes(_order)))
+                    List<PromocodeModel> list = _viewService.ShowPromocodesEditDialog(ViewManager, _order, Phone);
+                    if (list != null)
                     {
-                        _promocodeService.SetPromocodes(_order, list2);
-                        AppliedPromocodes = list2;
-                        EnteredPromocode = string.Empty;
-                        _gsContextService.UpdateContext(_order);
-                        RefreshMaxPoints();
+                        List<string> list2 = list.Select((PromocodeModel x) => x.Name).ToList();
+                        if (!list2.SequenceEqual(_promocodeService.GetPromocodes(_order)))
+                        {
+                            _promocodeService.SetPromocodes(_order, list2);
+                            AppliedPromocodes = list2;
+                            EnteredPromocode = string.Empty;
+                            _gsContextService.UpdateContext(_order);
+                            RefreshMaxPoints();
+                        }
                     }
                 }
-                _visibilityChange.Invoke(obj: true);
-                WindowVisible = true;
+                finally
+                {
+                    _visibilityChange.Invoke(obj: true);
+                    WindowVisible = true;
+                }
             });
         }
         catch (Exception ex)
@@ -749,6 +755,10 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
             _order = _operationService.GetOrderById(_order.Id);
             _loyaltySailPlayService.ClearProvisionalPoints(_order);
             RefreshMaxPoints();
+            Dispatcher.Invoke(delegate
+            {
+                AppliedPoints = ProvisionalPoints();
+            });
         }
         catch (Exception ex)
         {
