@@ -104,6 +104,7 @@ namespace Plugin.App.Wpf.ViewModels
                 {
                     if (route is ActionChoiceViewModel)
                     {
+                        _subscriptionToScan?.Dispose();
                         _subscriptionToScan = _notifyService.BarcodeScanned
                             .Where(q => !string.IsNullOrEmpty(q))
                             .Subscribe(s => { OnScan(s.UseScanRule(_config)); });
@@ -112,7 +113,8 @@ namespace Plugin.App.Wpf.ViewModels
                     {
                         _subscriptionToScan?.Dispose();
                     }
-                });
+                })
+                .DisposeWith(_disposables);
 
                   GuestCheckinCommand.ThrownExceptions.Subscribe(CommandThrownExceptionsHandler)
                  .DisposeWith(_disposables);

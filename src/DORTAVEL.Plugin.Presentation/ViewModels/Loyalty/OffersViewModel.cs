@@ -255,7 +255,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
                 {
                     string[] skus = clientData.IsUseCard ? _sailPlayUserService.GetFavoriteProducts(clientData.Card) : _sailPlayUserService.GetFavoriteProductsByPhone(clientData.Phone);
                     IEnumerable<AddProductItem> result = GetProducts(skus);
-                    if (!result.Any(item => item.Name != null))
+                    if (result.Any(item => item.Name != null))
                     {
                         entry.AbsoluteExpiration = DateTimeOffset.Now.AddSeconds(120);
                     }
@@ -292,7 +292,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
                         .SelectMany(s => s.Skus)
                         .ToArray();
                     IEnumerable<AddProductItem> result = GetProducts(skus);
-                    if (!result.Any(item => item.Name != null))
+                    if (result.Any(item => item.Name != null))
                     {
                         entry.AbsoluteExpiration = DateTimeOffset.Now.AddSeconds(120);
                     }
@@ -325,7 +325,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
                     string[] skus = clientData.IsUseCard ? _sailPlayUserService.GetBonusProducts(clientData.Card) : _sailPlayUserService.GetBonusProductsByPhone(clientData.Phone);
                     IEnumerable<AddProductItem> result = GetProducts(skus);
 
-                    if (!result.Any(item => item.Name != null))
+                    if (result.Any(item => item.Name != null))
                     {
                         entry.AbsoluteExpiration = DateTimeOffset.Now.AddSeconds(120);
                     }

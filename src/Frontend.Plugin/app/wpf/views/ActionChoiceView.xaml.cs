@@ -35,10 +35,10 @@ namespace Plugin.App.Wpf.Views
                 this.BindCommand(ViewModel, x => x.CloseCommand, x => x.CloseButton).DisposeWith(disposable);
 
                 this.OneWayBind(ViewModel, vm => vm.RegistrationEnabled, v => v.IssueGuestCardButton.Visibility,
-                    x => x ? Visibility.Visible : Visibility.Collapsed);
+                    x => x ? Visibility.Visible : Visibility.Collapsed).DisposeWith(disposable);
 
                 this.OneWayBind(ViewModel, vm => vm.RegistrationEnabled, v => v.GuestRegistrationButton.Visibility,
-                    x => x ? Visibility.Visible : Visibility.Collapsed);
+                    x => x ? Visibility.Visible : Visibility.Collapsed).DisposeWith(disposable);
             });
 
             Locator.Current.GetService<Sdk.Wpf.Services.ResourceService>()?.SetTheme(Resources);

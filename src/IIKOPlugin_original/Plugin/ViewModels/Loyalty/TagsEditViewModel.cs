@@ -170,6 +170,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
             catch (Exception ex)
             {
                 _logger.Error(ex, ex.Message);
+                this.Dispatcher.Invoke(() => { _dialogService.ShowNotification("Ошибка", "Не удалось загрузить теги пользователя", "Ок"); });
             }
         }
 
@@ -241,6 +242,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
             catch (Exception ex)
             {
                 _logger.Error(ex, ex.Message);
+                this.Dispatcher.Invoke(() => { _dialogService.ShowNotification("Ошибка", "Не удалось сохранить теги пользователя", "Ок"); });
             }
         }
         public IObservable<Unit> SaveObservable() => Observable.StartAsync(() =>

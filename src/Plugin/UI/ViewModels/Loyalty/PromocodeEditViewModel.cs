@@ -134,7 +134,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 					promocodes.Add(new PromocodeModel
 					{
 						Name = promo,
-						MarketingActionsNames = _promocodeService.GetPromocodeInfo(promo, _phone).MarketingAction.Select(a => a.Name).ToArray()
+						MarketingActionsNames = _promocodeService.GetPromocodeInfo(promo, _phone)?.MarketingAction?.Select(a => a.Name).ToArray()
 					});
 				});
 
