@@ -107,18 +107,25 @@ namespace Plugin.Tests.Jobs
 		}
 
 		[Fact]
-		public void LateCourierDelivery_TagsGuestInSailPlay()
+		public void LateCourierDeliveries_ClosedTogether_TagEachGuestInSailPlay()
 		{
-			var phone = UserClientTests.NewPhone();
-			Users(_server).CreateUser(new Dictionary<UserIdParam, object> { { UserIdParam.Phone, phone } }, null);
 			using var run = new PluginRun(_server, c => c["OrderHandlingRule"] = new Newtonsoft.Json.Linq.JObject { ["SendingDeliveryOrders"] = true, ["SendingDeliveryWithoutSource"] = true, ["DeltaDeliveryLate"] = 30 });
-			var delivery = run.Host.CreateDeliveryOrder(null, run.Host.AddClient("Гость", phone), DateTime.Now.AddHours(-2));
-			run.Host.AddItem(delivery, run.Host.Product("Пицца Маргарита"));
+			var deliveries = new[] { UserClientTests.NewPhone(), UserClientTests.NewPhone() }.ToDictionary(phone => phone, phone =>
+			{
+				Users(_server).CreateUser(new Dictionary<UserIdParam, object> { { UserIdParam.Phone, phone } }, null);
+				var delivery = run.Host.CreateDeliveryOrder(null, run.Host.AddClient("Гость", phone), DateTime.Now.AddHours(-2));
+				run.Host.AddItem(delivery, run.Host.Product("Пицца Маргарита"));
+				return delivery;
+			});
 
-			run.Host.ChangeDeliveryStatus(delivery, DeliveryStatus.Closed, DateTime.Now);
+			foreach (var delivery in deliveries.Values)
+				run.Host.ChangeDeliveryStatus(delivery, DeliveryStatus.Closed, DateTime.Now);
 
-			Assert.True(Until(() => delivery.ExternalData.ContainsKey("IsSendTagDeliveryLate")));
-			Assert.Contains(Users(_server).GetUserTags(Phone(phone), new List<string> { "Опоздание заказа" }).Data.Events, e => e.Name == "Опоздание заказа");
+			foreach (var pair in deliveries)
+			{
+				Assert.True(Until(() => pair.Value.ExternalData.ContainsKey("IsSendTagDeliveryLate")));
+				Assert.Contains(Users(_server).GetUserTags(Phone(pair.Key), new List<string> { "Опоздание заказа" }).Data.Events, e => e.Name == "Опоздание заказа");
+			}
 		}
 	}
 }

@@ -177,16 +177,20 @@ namespace Plugin.Tests.Jobs
 		}
 
 		[Fact]
-		public void GuestAttachedInIiko_IsRegisteredInSailPlayWithAutoTag()
+		public void GuestsAttachedInIikoToTwoOrders_AreEachRegisteredInSailPlayWithAutoTag()
 		{
 			using var run = new PluginRun(_server, c => c["AutoRegistrationEnabled"] = true);
-			var phone = UserClientTests.NewPhone();
-			run.Host.SetClient(Order(run), run.Host.AddClient("Вера", phone));
-			var id = new KeyValuePair<UserIdParam, object>(UserIdParam.Phone, phone);
+			var guests = new[] { "Вера", "Глеб" }.ToDictionary(name => name, name => UserClientTests.NewPhone());
+			foreach (var guest in guests)
+				run.Host.SetClient(Order(run), run.Host.AddClient(guest.Key, guest.Value));
 
-			Assert.True(Until(() => Users(_server).GetUserInfo(id, 10, 0).Data.Status == ResponceStatus.Ok));
-			Assert.True(Until(() => Users(_server).GetUserTags(id, new List<string> { "Registration Platform Plugin Auto" }).Data?.Events.Any() == true));
-			Assert.Equal("Вера", Users(_server).GetUserInfo(id, 10, 0).Data.FirstName);
+			foreach (var guest in guests)
+			{
+				var id = new KeyValuePair<UserIdParam, object>(UserIdParam.Phone, guest.Value);
+				Assert.True(Until(() => Users(_server).GetUserInfo(id, 10, 0).Data.Status == ResponceStatus.Ok));
+				Assert.True(Until(() => Users(_server).GetUserTags(id, new List<string> { "Registration Platform Plugin Auto" }).Data?.Events.Any() == true));
+				Assert.Equal(guest.Key, Users(_server).GetUserInfo(id, 10, 0).Data.FirstName);
+			}
 		}
 
 		[Fact]

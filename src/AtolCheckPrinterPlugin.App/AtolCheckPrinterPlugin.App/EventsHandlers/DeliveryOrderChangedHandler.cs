@@ -50,10 +50,12 @@ namespace Plugin.App.EventsHandlers
             configurationService.Changed
                 .WhereNotNull()
                 .Throttle(500.Milliseconds())
-                .Subscribe(config => _config = config);
+                .Subscribe(config => _config = config)
+                .DisposeWith(_disposables);
 
             notificationService.DeliveryOrderChanged
-                .Throttle(TimeSpan.FromMilliseconds(500))
+                .GroupBy(eventArgs => eventArgs.Entity.Id)
+                .SelectMany(order => order.Throttle(TimeSpan.FromMilliseconds(500)))
                 .Where(eventArgs => !IsSetUserTag(eventArgs.Entity))
                 .Where(
                     eventArgs => eventArgs.Entity.OrderType.OrderServiceType == OrderServiceTypes.DeliveryByCourier)

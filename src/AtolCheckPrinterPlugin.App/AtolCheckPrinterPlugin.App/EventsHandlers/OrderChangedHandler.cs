@@ -53,11 +53,13 @@ namespace Plugin.App.EventsHandlers
 
             _configurationService
                 .Changed
-                .Subscribe(item => _config = item);
+                .Subscribe(item => _config = item)
+                .DisposeWith(_disposable);
 
             _notificationService.OrderChanged
                 .Select(x => x.Entity)
-                .Throttle(2.Seconds())
+                .GroupBy(order => order.Id)
+                .SelectMany(order => order.Throttle(2.Seconds()))
                 .Subscribe(EnsureClientCreated)
                 .DisposeWith(_disposable);
 
