@@ -4,6 +4,7 @@ using System.Threading.Tasks;
 using Autofac;
 using Plugin.App.Interfaces;
 using Plugin.App.Models.Configs;
+using Plugin.App.Models.Tasks;
 using Plugin.Sdk.Attributes;
 using Plugin.Sdk.Extensions;
 using Plugin.Sdk.Interfaces;
@@ -51,23 +52,26 @@ namespace Plugin.App.EventsHandlers
 
         private void SendSailPlayNomenclature(TerminalTask<object> task)
         {
-            SendSailPlayNomenclature();
+            var error = SendSailPlayNomenclature();
             _terminalService.TaskCompleteAsync(task.Id, 
-                                               TerminalTaskStatus.Completed,
-                                               new { });
+                                               error == null ? TerminalTaskStatus.Completed : TerminalTaskStatus.Failed,
+                                               error == null ? (object)new { } : new TaskFailedResult { ErrorMessage = error });
         }
 
-        private void SendSailPlayNomenclature()
+        /// <returns>Текст ошибки синхронизации или null, если она прошла</returns>
+        private string SendSailPlayNomenclature()
         {
             try
             {
                 _operations.AddNotificationMessage("Запущена синхронизация номенклатуры.");
                 _basketService.SendNomenclature();
                 _operations.AddNotificationMessage("Завершена синхронизация номенклатуры.");
+                return null;
             }
             catch (Exception e)
             {
                 _logger.Error(e, e.Message);
+                return e.Message;
             }
         }
 

@@ -120,23 +120,30 @@ namespace Plugin.App.EventsHandlers
         }
         private void OnWriteOff(TerminalTask<WriteOffPayload> task)
         {
-            var order = _operationService.GetOrderById(task.Payload.OrderId);
-
-            if (order == null)
+            try
             {
-                SendTaskFailedWithLog(task.Id, task.Method, $"Не удалось найти заказ по Id:{task.Payload.OrderId}");
-                return;
-            }
+                var order = _operationService.GetOrderById(task.Payload.OrderId);
 
-            if (!task.Payload.IsBonusesSpendMax && task.Payload.BonusesSpend <= 0)
+                if (order == null)
+                {
+                    SendTaskFailedWithLog(task.Id, task.Method, $"Не удалось найти заказ по Id:{task.Payload.OrderId}");
+                    return;
+                }
+
+                if (!task.Payload.IsBonusesSpendMax && task.Payload.BonusesSpend <= 0)
+                {
+                    SendTaskFailedWithLog(task.Id, task.Method, "В теле запроса не было информации о списании");
+                    return;
+                }
+
+                var writeOffResult = ApplyWriteOff(order, task.Payload.BonusesSpend, task.Payload.IsBonusesSpendMax);
+
+                _terminalService.TaskCompleteAsync(task.Id, TerminalTaskStatus.Completed, writeOffResult);
+            }
+            catch (Exception e)
             {
-                SendTaskFailedWithLog(task.Id, task.Method, "В теле запроса не было информации о списании");
-                return;
+                SendTaskFailedWithLog(task.Id, task.Method, e.Message);
             }
-
-            var writeOffResult = ApplyWriteOff(order, task.Payload.BonusesSpend, task.Payload.IsBonusesSpendMax);
-
-            _terminalService.TaskCompleteAsync(task.Id, TerminalTaskStatus.Completed, writeOffResult);
         }
         private WriteOffResult ApplyWriteOff(IOrder order, decimal bonusesSpend, bool isBonusesSpendMax)
         {
@@ -162,7 +169,7 @@ namespace Plugin.App.EventsHandlers
                 return null;
             }
 
-            _logger.Debug("Запрос списания применит {Points} бонусов к заказу {Id}:{Number}", bonusesSpend, order.Number, order.Id);
+            _logger.Debug("Запрос списания применит {Points} бонусов к заказу {Number}:{Id}", bonusesSpend, order.Number, order.Id);
             LoyaltyService.AddProvisionalPoints(bonusesSpend, order);
             
             return new WriteOffResult

@@ -7,7 +7,9 @@ using Autofac;
 using Clients.SailPlay.Interfaces;
 using Clients.SailPlay.Params;
 using Newtonsoft.Json.Linq;
+using Plugin.App.EventsHandlers;
 using Plugin.App.Interfaces;
+using Plugin.App.Models;
 using Plugin.App.Models.Configs;
 using Plugin.Sdk.Interfaces;
 using Plugin.Sdk.Services;
@@ -98,6 +100,8 @@ namespace Plugin.Tests.Jobs
 			Assert.Equal(TerminalTaskStatus.Completed, Task(run, "guest_checkin", new { order_id = order.Id, guest_phone = phone }).Status);
 
 			Assert.Equal(TerminalTaskStatus.Failed, Task(run, "write_off_points", new { order_id = order.Id }).Status);
+			Assert.Equal(TerminalTaskStatus.Failed, Task(run, "write_off_points", new { order_id = Guid.NewGuid(), bonuses_spend = 10 }).Status);
+			Assert.Equal(1, Logged(run, "\"write_off_points\", error message: \"Заказ"));
 			var (status, result) = Task(run, "write_off_points", new { order_id = order.Id, bonuses_spend = 1000 });
 
 			Assert.Equal(TerminalTaskStatus.Completed, status);
@@ -140,6 +144,27 @@ namespace Plugin.Tests.Jobs
 			run.Host.PressPluginsMenuButton("Отправка номенклатуры SailPlay");
 			Assert.True(SpinWait.SpinUntil(() => Logged(run, "Завершена синхронизация номенклатуры") == 2, 30000));
 			Assert.Equal(1, Logged(run, "Продукты в группах: синхронизировано=0, пропуск кеш=6"));
+		}
+
+		private sealed class FailingBasket : ISailPlayBasketService
+		{
+			public ProductSendSettings GetSendingSettings() => new ProductSendSettings();
+
+			public void SendNomenclature() => throw new InvalidOperationException("SailPlay не ответил");
+		}
+
+		[Fact]
+		public void NomenclatureTaskFailsWhenSendingThrows()
+		{
+			using var run = Run(_server);
+			using var scope = run.Container.BeginLifetimeScope(b => b.RegisterInstance<ISailPlayBasketService>(new FailingBasket()));
+			// Обработчик плагина отвечает на задачу первым, итог задачи — ответ этого, подписанного последним
+			using var handler = new SailPlayNomenclatureSyncHandler(scope);
+
+			var (status, result) = Task(run, "send_sailplay_nomenclature", new { });
+
+			Assert.Equal(TerminalTaskStatus.Failed, status);
+			Assert.Equal("SailPlay не ответил", (string)result["error_message"]);
 		}
 
 		[Fact]
