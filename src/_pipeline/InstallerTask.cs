@@ -22,7 +22,7 @@ namespace PipelineTask {
         public static void Execute (string[] arg) {
             
             var args = arg.Count() > 6 
-                ? arg : new [] { @"D:\iikoRepos\SailplayPlugin\Plugin\bin\Release" };
+                ? arg : new [] { @"D:\iikoRepos\SailplayPlugin\Plugin\bin\Release", null, @"D:\iikoRepos\SailplayPlugin\Plugin", null, null, null, "Release" };
 
             var assemblyPath = $"{args[0]}/{ConstantHelper.PLUGIN_ASSEMBLY_FILENAME}";
 
