@@ -203,6 +203,7 @@ namespace Plugin.App.EventsHandlers
         public void Dispose()
         {
             _subscription.Dispose();
+            _loyaltyBtnSubscription?.Dispose();
             GC.SuppressFinalize(this);
         }
     }

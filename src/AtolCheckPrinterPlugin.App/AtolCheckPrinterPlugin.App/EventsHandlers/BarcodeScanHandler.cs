@@ -131,6 +131,7 @@ namespace Plugin.App.EventsHandlers
             catch (Exception ex)
             {
                 _logger?.Error(ex, ex.Message);
+                _operationService.AddErrorMessage("Не удалось получить информацию о госте.");
                 return false;
             }
         }

@@ -76,7 +76,7 @@ namespace Plugin.App.EventsHandlers
 			_configurationService.Changed.Subscribe(item =>
 			{
 				_config = item;
-			});
+			}).DisposeWith(_disposable);
 		}
 
 		/// <summary>
@@ -159,7 +159,7 @@ namespace Plugin.App.EventsHandlers
 
 				if (args.Order == null)
 				{
-					_logger.Debug("Заказ {Number}:{Id}. Операция обновления скидок пропущена, т.к. происходит оплата заказа", args.Order.Number, args.Order.Id);
+					_logger.Debug("Операция обновления скидок пропущена, т.к. заказ не передан");
 					return;
 				}
 

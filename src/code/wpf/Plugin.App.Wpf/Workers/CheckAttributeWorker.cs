@@ -62,7 +62,7 @@ namespace Plugin.App.Workers
                         }
                         else
                         {
-                            _logger?.Information(createRespone?.ErrorException, "[Error] Create purchase attribute in error: {0}", createRespone?.ErrorException?.Message);
+                            _logger?.Error(createRespone?.ErrorException, "[Error] Create purchase attribute in error: {0}", createRespone?.ErrorException?.Message);
                         }
                     }
                 }
