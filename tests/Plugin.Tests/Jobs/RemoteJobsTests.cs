@@ -274,5 +274,16 @@ namespace Plugin.Tests.Jobs
 			Assert.Equal(TerminalTaskStatus.Failed, Task(run, "guest_checkin", new { order_id = order.Id, guest_phone = "7997" + new Random().Next(1000000, 9999999) }).Status);
 			Assert.Empty(order.CustomerIdList);
 		}
+
+		[Fact]
+		public void NomenclatureNotSentToUnreachableSailPlayIsNotSkippedNextTime()
+		{
+			using var run = new PluginRun(_server, c => c["FirstSailPlayAccount"]["Server"] = "https://localhost:1");
+
+			Task(run, "send_sailplay_nomenclature", new { });
+			Task(run, "send_sailplay_nomenclature", new { });
+
+			Assert.Equal(2, Logged(run, "Продукты в группах: синхронизировано=0, пропуск кеш=0, ответ API error=6"));
+		}
 	}
 }

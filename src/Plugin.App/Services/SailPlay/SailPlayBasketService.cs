@@ -298,9 +298,9 @@ public sealed class SailPlayBasketService : ISailPlayBasketService
 
             RestResponse rest = _basketClient.AddCategory(name, sku, parentSku);
 
-            if (rest?.Content != null && rest.Content.IndexOf("already exist", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (rest?.Content != null && rest.Content.IndexOf("already exist", StringComparison.OrdinalIgnoreCase) >= 0
+                && !IsSailPlayBasketErrorResponse(rest = _basketClient.EditCategory(name, sku, parentSku)))
             {
-                _basketClient.EditCategory(name, sku, parentSku);
                 RememberBasketCategory(name, sku, parentSku);
                 metrics.CategorySynced();
             }
@@ -349,9 +349,9 @@ public sealed class SailPlayBasketService : ISailPlayBasketService
 
             RestResponse rest = _basketClient.AddProduct(name, sku, categorySku);
 
-            if (rest?.Content != null && rest.Content.IndexOf("already exist", StringComparison.OrdinalIgnoreCase) >= 0)
+            if (rest?.Content != null && rest.Content.IndexOf("already exist", StringComparison.OrdinalIgnoreCase) >= 0
+                && !IsSailPlayBasketErrorResponse(rest = _basketClient.EditProduct(name, sku, categorySku)))
             {
-                _basketClient.EditProduct(name, sku, categorySku);
                 RememberBasketProduct(name, sku, categorySku);
                 if (scope == ProductMetricScope.InGroup)
                 {
@@ -453,10 +453,16 @@ public sealed class SailPlayBasketService : ISailPlayBasketService
 
     /// <summary>
     /// Сервер иногда возвращает HTTP 2xx с телом вроде <c>{"code":null,"status":"error",...}</c> — это нужно считать ошибкой.
+    /// Ошибкой считается и ответ без успеха: таймаут, сбой сети, HTTP-статус ошибки.
     /// </summary>
     private static bool IsSailPlayBasketErrorResponse(RestResponse rest)
     {
-        if (rest?.Content == null)
+        if (rest is not { IsSuccessful: true })
+        {
+            return true;
+        }
+
+        if (rest.Content == null)
         {
             return false;
         }
