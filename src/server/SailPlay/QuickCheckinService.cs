@@ -118,13 +118,16 @@ namespace Plugin.App.Services.SailPlay
 			var quickCheckin = ConvertFromBarcode(scanValue);
 
 			if (quickCheckin == null)
+			{
 				operationService.AddWarningMessage("Отсканирован некорректный qr-код");
+				return false;
+			}
 
 			if (quickCheckin.HasGuest())
 			{
 				if (!TryAddUser(quickCheckin, operationService, order))
 				{
-					_operationService.AddErrorMessage("Не удалось получить информацию о госте.");
+					operationService.AddErrorMessage("Не удалось получить информацию о госте.");
 					return false;
 				}
 

@@ -152,6 +152,8 @@ namespace Plugin.Tests.Jobs
 		{
 			using var run = new PluginRun(_server);
 			var order = Order(run);
+			Assert.False(run.Host.ScanBarcode(order, "s_p:не json"));
+			Assert.Single(Messages(run), "Предупреждение: Отсканирован некорректный qr-код");
 
 			// Окно под Mono не открывается: обработка идёт до вызова диалога, поэтому результат скана не проверяется.
 			run.Host.ScanBarcode(order, "s_p:{\"gst\":{\"p_n\":\"79990000002\"},\"p_code\":\"SALE10\"}");

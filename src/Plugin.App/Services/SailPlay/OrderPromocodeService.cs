@@ -170,7 +170,7 @@ namespace Plugin.App.Services.SailPlay
             );
 
             return result != null && result.StatusCode != 0
-                ? result.Data.Promocodes.FirstOrDefault(x =>
+                ? result.Data?.Promocodes?.FirstOrDefault(x =>
                     x.Number.ToUpper().Trim() == promocode.ToUpper().Trim()
                 )
                 : default(Promocode);
