@@ -10,6 +10,8 @@ using LazyCache;
 using Plugin.App.Enums;
 using Plugin.App.Services.SailPlay;
 using Plugin.Sdk.Models;
+using Resto.Front.Api;
+using Resto.Front.Api.Host;
 using Serilog;
 using TerminalService.Sdk.Services;
 using Xunit;
@@ -36,17 +38,23 @@ namespace Plugin.Tests.Clients
 			Assert.Equal(PromocodeStatus.NotFound, Service(null).CheckPromocode("NO-SUCH"));
 			Assert.Equal(PromocodeStatus.NotFound, Service("https://localhost:1").CheckPromocode("SALE10"));
 			Assert.Equal(new[] { "Скидка 10% по промокоду" }, Service(null).GetPromocodeInfo("SALE10").MarketingAction.Select(a => a.Name));
+			Assert.Null(Service(null).GetPromocodeInfo("NO-SUCH"));
+			Assert.Null(Service(_server.Url + "/no-api").GetPromocodeInfo("SALE10"));
+		}
+
+		private SailPlayUserService UserService(IAppCache cache, string server = null, IOperationService operations = null)
+		{
+			var directory = Path.Combine(Path.GetTempPath(), "sailplay-user-service-" + Guid.NewGuid().ToString("N"));
+			var config = new SailPlayPluginConfigurationService(new LocalTerminalService(Path.Combine(directory, LocalTerminalService.FileName)),
+				new GeneralTerminalInfo { ConfigsDirectoryPath = directory }, cache, Logger);
+			return new SailPlayUserService(Logger, new UserClient(_server.Config(server), new SailPlayEndpointStateService()), null, cache, config, operations);
 		}
 
 		[Fact]
 		public void SailPlayUserService_ReadsGuestHistoryTagsAndNotFound()
 		{
-			var directory = Path.Combine(Path.GetTempPath(), "sailplay-user-service-" + Guid.NewGuid().ToString("N"));
-			var cache = new CachingService();
-			var config = new SailPlayPluginConfigurationService(new LocalTerminalService(Path.Combine(directory, LocalTerminalService.FileName)),
-				new GeneralTerminalInfo { ConfigsDirectoryPath = directory }, cache, Logger);
 			var client = new UserClient(_server.Config(), new SailPlayEndpointStateService());
-			var service = new SailPlayUserService(Logger, client, null, cache, config, null);
+			var service = UserService(new CachingService());
 			var phone = UserClientTests.NewPhone();
 			client.CreateUser(new Dictionary<UserIdParam, object> { { UserIdParam.Phone, phone } }, null);
 
@@ -61,6 +69,21 @@ namespace Plugin.Tests.Clients
 			Assert.Equal("Регистрация", history.Title);
 			Assert.Equal(100, history.DeltaPoints);
 			Assert.Equal(100, history.CurrentPointBalance);
+		}
+
+		[Fact]
+		public void SailPlayUserService_WithSailPlayUnreachable_ShowsUpdateErrorAndKeepsNoEmptyHistory()
+		{
+			var cache = new CachingService();
+			var host = new FrontHost();
+			var down = UserService(cache, "https://localhost:1", host.Operations);
+			var phone = UserClientTests.NewPhone();
+			new UserClient(_server.Config(), new SailPlayEndpointStateService()).CreateUser(new Dictionary<UserIdParam, object> { { UserIdParam.Phone, phone } }, null);
+
+			Assert.Null(down.UpdateUserDataByPhone(phone, newFirstName: "Мария"));
+			Assert.Contains("Ошибка: Не удалось сохранить данные пользователя. Вы можете пропустить этот этап.", host.Messages);
+			Assert.Null(down.GetPointsHistoryByPhone(phone));
+			Assert.Equal("Регистрация", UserService(cache).GetPointsHistoryByPhone(phone).Single().Title);
 		}
 	}
 }

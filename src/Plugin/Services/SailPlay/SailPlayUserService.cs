@@ -781,6 +781,7 @@ namespace Plugin.App.Services.SailPlay
             catch (Exception e)
             {
                 _logger.Error(e, "{0}", e.Message);
+                entry.AbsoluteExpiration = DateTimeOffset.Now.AddMilliseconds(0);
                 return null;
             }
         }
@@ -929,9 +930,11 @@ namespace Plugin.App.Services.SailPlay
             if (newGender.HasValue)
                 updateParams.Add(UpdateUserParam.Gender, newGender);
 
-            var result = _userClient
-                .UpdateUser(new KeyValuePair<UserIdParam, object>(UserIdParam.Phone, user.Phone), updateParams)
-                ?.Data;
+            var result = user == null
+                ? null
+                : _userClient
+                    .UpdateUser(new KeyValuePair<UserIdParam, object>(UserIdParam.Phone, user.Phone), updateParams)
+                    ?.Data;
 
             if (result?.Status != ResponceStatus.Success)
             {
@@ -1109,10 +1112,10 @@ namespace Plugin.App.Services.SailPlay
                             .Where(item => item.Status == 2) // Status 2 - активно
                             .Where(item => !string.IsNullOrWhiteSpace(item.Name))
                             .Where(item =>
-                                item.Attributes.Any(attribute => attribute.Key.Equals("type", StringComparison.OrdinalIgnoreCase)) &&
-                                item.Attributes.Any(attribute => attribute.Value.Equals("coupon", StringComparison.OrdinalIgnoreCase)) ||
-                                item.Attributes.Any(attribute => attribute.Key.Equals("Personal", StringComparison.OrdinalIgnoreCase)) &&
-                                item.Attributes.Any(attribute => attribute.Value.Equals("1", StringComparison.OrdinalIgnoreCase)))
+                                item.Attributes.Any(attribute => attribute.Key.Equals("type", StringComparison.OrdinalIgnoreCase) &&
+                                    attribute.Value.Equals("coupon", StringComparison.OrdinalIgnoreCase)) ||
+                                item.Attributes.Any(attribute => attribute.Key.Equals("Personal", StringComparison.OrdinalIgnoreCase) &&
+                                    attribute.Value.Equals("1", StringComparison.OrdinalIgnoreCase)))
                             .Select(item => new MarketingAction
                             {
                                 Description = item?.Name ?? "Нет описания.",
