@@ -605,7 +605,7 @@ namespace Plugin.App.Services.SailPlay
             var parentOrderId = order.GetParentId(_externalDataService);
 
             return parentOrderId.HasValue
-                ? _orderService.GetSailPlayOrder(order).DiscountPoints
+                ? _orderService.GetSailPlayOrder(order)?.DiscountPoints ?? 0
                 : GetProvisionalPoints(order);
         }
 
@@ -615,7 +615,7 @@ namespace Plugin.App.Services.SailPlay
                 "total_points = {TotalPoints}, total_discount_points_max_for_user = {TotalPointsForUser}\n" +
                 "sum of cart: price = {OldPrice}, new_price = {NewPrice}, discount_points = {Discount}", 
                                 order.Number, order.Id, key, calc.Cart?.TotalPoints, 
-                calc.Cart.TotalDiscountPointsMaxForUser,
+                calc.Cart?.TotalDiscountPointsMaxForUser,
                 calc.Cart?.Positions?.Sum(i => i.Price),
                 calc.Cart?.Positions?.Sum(i => i.NewPrice),
                 calc.Cart?.Positions?.Sum(i => i.DiscountPoints));
@@ -629,13 +629,13 @@ namespace Plugin.App.Services.SailPlay
         {
             if (_paymentService.GetPointsCount(order) > 0)
             {
-                order = operationService.GetOrderById(order.Id);
                 var pointsType = _paymentService.GetPointPaymentType();
-                var payment = order.Payments.First(item => item.Type.Id == pointsType.Id);
                 try
                 {
                     RetryIfEntityModified(() =>
                     {
+                        order = operationService.GetOrderById(order.Id);
+                        var payment = order.Payments.First(item => item.Type.Id == pointsType.Id);
                         operationService.DeletePaymentItem(payment, order, _credentials);
                     });
                 }
