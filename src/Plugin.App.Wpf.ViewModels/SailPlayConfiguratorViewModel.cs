@@ -62,6 +62,7 @@ namespace Plugin.App.Wpf.ViewModels
             OpenOrderHandlingSettingsCommand =
                 ReactiveCommand.CreateFromObservable(OpenOrderHandlingSettings).DisposeWith(_compositeDisposable);
             
+            LoadCommand.ThrownExceptions.Subscribe(WriteExceptionToLog).DisposeWith(_compositeDisposable);
             SaveConfigCommand.ThrownExceptions.Subscribe(WriteExceptionToLog).DisposeWith(_compositeDisposable);
             OpenOrderHandlingSettingsCommand.ThrownExceptions.Subscribe(WriteExceptionToLog).DisposeWith(_compositeDisposable);
             
@@ -319,6 +320,7 @@ namespace Plugin.App.Wpf.ViewModels
                 catch (Exception ex)
                 {
                     _logger.Error(ex, "Ошибка при сохранении конфигурации", ex.Message);
+                    _dialogService.ShowNotification("Ошибка", "Не удалось сохранить настройки: " + ex.Message, "Назад");
                 }
             }
             catch (Exception ex)

@@ -89,9 +89,9 @@ namespace Plugin.App.Wpf.ViewModels
                 HostScreen.Router.NavigateBack.Execute();
             }).DisposeWith(_disposable);
 
-            AddModifyToOrderCommand = ReactiveCommand.Create(AddModifyToOrder, this.WhenAnyValue(x => x.AddedModifyCount, (count) => count > 0)).DisposeWith(_disposable);
+            AddModifyToOrderCommand = ReactiveCommand.Create(AddModifyToOrder, this.WhenAnyValue(x => x.AddedModifyCount, x => x.MinModifyCount, (count, min) => count >= min)).DisposeWith(_disposable);
 
-            AddedModifyCommand = ReactiveCommand.Create<ModifyItem>(AddedModify, this.WhenAnyValue(x => x.AddedModifyCount, (count) => count < MaxModifyCount)).DisposeWith(_disposable);
+            AddedModifyCommand = ReactiveCommand.Create<ModifyItem>(AddedModify, this.WhenAnyValue(x => x.AddedModifyCount, x => x.MaxModifyCount, (count, max) => count < max)).DisposeWith(_disposable);
 
             RemoveModifyCommand = ReactiveCommand.Create<ModifyItem>(RemoveModify, this.WhenAnyValue(x => x.AddedModifyCount, (count) => count > 0)).DisposeWith(_disposable);
         }
@@ -137,7 +137,7 @@ namespace Plugin.App.Wpf.ViewModels
 
         private void SetValue(IGroupModifier groupModifier)
         {
-            AddedModifyCount = 0;
+            AddedModifyCount = groupModifier.Items.Sum(s => s.DefaultAmount);
 
             MaxModifyCount = groupModifier.MaximumAmount;
 

@@ -192,21 +192,9 @@ namespace Plugin.App.Wpf.ViewModels
 
         public void CreateGuest()
         {
-            if (_toppenConfig.UseToppenSms)
+            if (!IsCodeVerified())
             {
-                var response = _toppenClient.VerifyCode(Phone, PinCode);
-
-                if (response.StatusCode != HttpStatusCode.NoContent)
-                {
-                    if (response.StatusCode == HttpStatusCode.BadRequest)
-                    {
-                        _operationService.AddErrorMessage($"Ошибка при проверке кода: {response.Content}", 5.Seconds());
-                        return;
-                    }
-
-                    _operationService.AddErrorMessage("Не удалось проверить введенный код", 5.Seconds());
-                    return;
-                }
+                return;
             }
 
             try
@@ -288,6 +276,11 @@ namespace Plugin.App.Wpf.ViewModels
 
         public void CreateNewCard()
         {
+            if (!IsCodeVerified())
+            {
+                return;
+            }
+
             try
             {
                 ViewManager.ChangeProgressBarMessage("Регистрация новой карты гостя.");
@@ -342,6 +335,29 @@ namespace Plugin.App.Wpf.ViewModels
         #endregion
 
         #region Helpers
+        /// <summary>Проверяет введённый код на сервере Toppen, если коды отправляет Toppen (иначе код сверяет CanContinue); при ошибке показывает её и возвращает false.</summary>
+        private bool IsCodeVerified()
+        {
+            if (_toppenConfig.UseToppenSms)
+            {
+                var response = _toppenClient.VerifyCode(Phone, PinCode);
+
+                if (response.StatusCode != HttpStatusCode.NoContent)
+                {
+                    if (response.StatusCode == HttpStatusCode.BadRequest)
+                    {
+                        _operationService.AddErrorMessage($"Ошибка при проверке кода: {response.Content}", 5.Seconds());
+                        return false;
+                    }
+
+                    _operationService.AddErrorMessage("Не удалось проверить введенный код", 5.Seconds());
+                    return false;
+                }
+            }
+
+            return true;
+        }
+
         private void OnPhoneChange(string value)
         {
             if (string.IsNullOrWhiteSpace(value))

@@ -291,6 +291,8 @@ namespace Resto.Front.Api
 		IUser GetCurrentUser();
 		/// <summary>Учётные данные по PIN; EntityNotFoundException, если PIN неверен.</summary>
 		ICredentials AuthenticateByPin(string pin);
+		/// <summary>Есть ли у пользователя учётных данных право с кодом <paramref name="permissionCode"/>.</summary>
+		bool CheckPermission(ICredentials credentials, string permissionCode);
 		/// <summary>Учётные данные пользователя плагина.</summary>
 		ICredentials GetCredentials();
 	}

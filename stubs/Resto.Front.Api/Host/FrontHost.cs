@@ -20,15 +20,19 @@ namespace Resto.Front.Api.Host
 	/// <summary>Простой iiko Front в памяти: состояние, действия кассира и уведомления плагину.</summary>
 	public sealed class FrontHost : IDisposable
 	{
+		/// <summary>Код права администратора.</summary>
+		public const string AdminPermissionCode = "ADMIN";
+
 		internal readonly object Sync = new object();
 		private int _lastNumber;
 
-		/// <summary>Хост с терминалом, отделением, пользователем (PIN 1111) и небольшим меню.</summary>
+		/// <summary>Хост с терминалом, отделением, кассиром (PIN 1111), администратором (PIN 9999) и небольшим меню.</summary>
 		public FrontHost()
 		{
 			Operations = new HostOperations(this);
 			Sections.Add(new HostPlace { Name = "Зал" });
 			CurrentUser = AddUser("Кассир", "1111");
+			AddUser("Администратор", "9999").Permissions.Add(AdminPermissionCode);
 			SeedMenu();
 		}
 

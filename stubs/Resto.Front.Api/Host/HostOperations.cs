@@ -463,6 +463,9 @@ namespace Resto.Front.Api.Host
 			return new HostCredentials(user);
 		}
 
+		/// <summary>Есть ли у пользователя право.</summary>
+		public bool CheckPermission(ICredentials credentials, string permissionCode) => ((HostCredentials)credentials).User.Permissions.Contains(permissionCode);
+
 		/// <summary>Учётные данные текущего пользователя.</summary>
 		public ICredentials GetCredentials() => new HostCredentials(_host.CurrentUser);
 

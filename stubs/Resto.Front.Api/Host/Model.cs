@@ -22,6 +22,8 @@ namespace Resto.Front.Api.Host
 		public string Name { get; set; }
 		/// <summary>PIN-код.</summary>
 		public string Pin { get; set; }
+		/// <summary>Коды прав пользователя.</summary>
+		public HashSet<string> Permissions { get; } = new HashSet<string>();
 		/// <summary>Имя пользователя.</summary>
 		public override string ToString() => Name;
 	}

@@ -136,7 +136,7 @@ namespace Plugin.Tests.Jobs
 			run.Host.PressPluginsMenuButton("Отправка номенклатуры SailPlay");
 			Assert.Equal(1, Logged(run, "Завершена синхронизация номенклатуры"));
 
-			run.Host.ViewManager.Answers.Enqueue("1111");
+			run.Host.ViewManager.Answers.Enqueue("9999");
 			run.Host.PressPluginsMenuButton("Отправка номенклатуры SailPlay");
 			Assert.True(SpinWait.SpinUntil(() => Logged(run, "Завершена синхронизация номенклатуры") == 2, 30000));
 			Assert.Equal(1, Logged(run, "Продукты в группах: синхронизировано=0, пропуск кеш=6"));

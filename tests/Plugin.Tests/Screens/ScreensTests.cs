@@ -9,6 +9,7 @@ using Autofac.Core;
 using Clients.SailPlay.Enums;
 using Clients.SailPlay.Interfaces;
 using DynamicData;
+using LazyCache;
 using Newtonsoft.Json.Linq;
 using Plugin.App.Enums;
 using Plugin.App.Interfaces;
@@ -19,6 +20,7 @@ using Plugin.App.Wpf.Models;
 using Plugin.App.Wpf.Validators;
 using Plugin.App.Wpf.ViewModels;
 using Plugin.App.Wpf.ViewModels.Loyalty;
+using Plugin.Sdk.Models;
 using Plugin.Sdk.Services;
 using Plugin.Sdk.Wpf.Extensions;
 using Plugin.Sdk.Wpf.Interfaces;
@@ -26,6 +28,8 @@ using Plugin.Tests.Clients;
 using Plugin.Tests.Jobs;
 using ReactiveUI;
 using Resto.Front.Api.Data.Orders;
+using Resto.Front.Api.Host;
+using TerminalService.Sdk.Interfaces;
 using Xunit;
 
 namespace Plugin.Tests.Screens
@@ -197,6 +201,41 @@ namespace Plugin.Tests.Screens
 		}
 
 		[Fact]
+		public void ModifyChange_CountsDefaults_AndKeepsGroupLimits()
+		{
+			using var run = new ScreenRun(_server);
+			var cappuccino = run.Host.Product("Капучино");
+			((HostGroupModifier)cappuccino.GroupModifiers.Single()).MinimumAmount = 2;
+			var sugar = run.Host.AddGroup("Сахар", "SUGAR");
+			run.Host.AddProduct("Сахар белый", "WHITE", 0m, sugar);
+			run.Host.AddGroupModifier(cappuccino, sugar, 0, 1).Modifiers.Single().DefaultAmount = 1;
+			var dish = new AddProductItem { Id = cappuccino.Id, Name = cappuccino.Name, Order = run.Order, OperationService = run.Host.Operations };
+			var modify = (ModifyChangeViewModel)run.Resolve<IViewService>()
+				.NavigateToModifyChangeDialog(run.Screen(), dish, run.Host.Operations.GetGroupModifiers(cappuccino, null));
+
+			modify.ModifyItems[0].Amount = 1;
+			modify.AddedModifyCount = 1;
+			Assert.True(CanExecute(modify.AddedModifyCommand));
+			Assert.False(CanExecute(modify.AddModifyToOrderCommand));
+			modify.ModifyItems[1].Amount = 1;
+			modify.AddedModifyCount = 2;
+			modify.AddModifyToOrderCommand.Execute().Wait();
+
+			Assert.Equal(1, modify.AddedModifyCount);
+			Assert.False(CanExecute(modify.AddedModifyCommand));
+			var amounts = new List<int>();
+			modify.ModifyItems.Single().WhenAnyValue(i => i.Amount).Subscribe(amounts.Add);
+			modify.ModifyItems.Single().Amount = 0;
+			modify.AddedModifyCount = 0;
+			Assert.Equal(new[] { 1, 0 }, amounts);
+			Assert.True(CanExecute(modify.AddModifyToOrderCommand));
+			modify.AddModifyToOrderCommand.Execute().Wait();
+
+			var added = run.Order.Items.OfType<IOrderProductItem>().Single(i => i.Product.Name == "Капучино");
+			Assert.Equal(new[] { "Ваниль", "Карамель" }, added.AssignedModifiers.Select(m => m.Product.Name));
+		}
+
+		[Fact]
 		public void HistoriesAndPrivileges_OfCheckedInGuest()
 		{
 			using var run = new ScreenRun(_server);
@@ -259,11 +298,24 @@ namespace Plugin.Tests.Screens
 			Assert.True(range.Validate("8-12").IsValid);
 			Assert.False(range.Validate("8-x").IsValid);
 
-			run.Host.AddUser("Администратор", "7777");
+			run.Host.AddUser("Администратор", "7777").Permissions.Add(FrontHost.AdminPermissionCode);
 			run.Host.ViewManager.Answers.Enqueue("0000");
+			Assert.False(run.Host.ViewManager.CheckAdminPermission());
+			run.Host.ViewManager.Answers.Enqueue("1111");
 			Assert.False(run.Host.ViewManager.CheckAdminPermission());
 			run.Host.ViewManager.Answers.Enqueue("7777");
 			Assert.True(run.Host.ViewManager.CheckAdminPermission());
+		}
+
+		[Fact]
+		public void Configurator_LoadFailure_IsLoggedNotThrown()
+		{
+			using var run = new ScreenRun(_server);
+			run.Resolve<IDialogService>().Navigate<SailPlayConfiguratorViewModel>(run.Screen(), new NamedParameter("viewManager", run.Host.ViewManager),
+				new TypedParameter(typeof(RemoteConfigurationService<SailPlayPluginConfig>), new UnavailableConfig(run)));
+
+			Until(() => run.Errors.Count > 0 || CheckinJobsTests.Messages(run.Plugin).Any(m => m.Contains(UnavailableConfig.Error)));
+			Assert.Empty(run.Errors);
 		}
 
 		[Fact]
@@ -288,6 +340,20 @@ namespace Plugin.Tests.Screens
 		private static Exception Innermost(Exception e) => e.InnerException == null ? e : Innermost(e.InnerException);
 
 		private static void Until(Func<bool> done) => Assert.True(Jobs.CheckinJobsTests.Until(done, 20));
+
+		/// <summary>Конфигурация, которую не удаётся загрузить (сервер недоступен).</summary>
+		private sealed class UnavailableConfig : RemoteConfigurationService<SailPlayPluginConfig>
+		{
+			public const string Error = "Сервер конфигурации недоступен";
+
+			public UnavailableConfig(ScreenRun run) : base(run.Resolve<ITerminalService>(), run.Resolve<GeneralTerminalInfo>(), run.Resolve<IAppCache>(), null) { }
+
+			protected override string ConfigFileName => "unavailable.json";
+
+			protected override SailPlayPluginConfig GetDefaultConfig() => null;
+
+			public override SailPlayPluginConfig Load() => throw new WebException(Error);
+		}
 
 		private string LastSms(string phone)
 		{

@@ -7,7 +7,10 @@ namespace Plugin.Sdk.Wpf.Extensions
 	/// <summary>Расширения окна iiko Front для плагина.</summary>
 	public static class ViewManagerExtensions
 	{
-		/// <summary>Запрашивает PIN-код администратора на экранной клавиатуре iiko и проверяет его в iiko Front.</summary>
+		/// <summary>Код права администратора в iiko Front.</summary>
+		public const string AdminPermissionCode = "ADMIN";
+
+		/// <summary>Запрашивает PIN-код администратора на экранной клавиатуре iiko и проверяет в iiko Front, что у его владельца есть право администратора.</summary>
 		public static bool CheckAdminPermission(this IViewManager viewManager)
 		{
 			var pin = viewManager.ShowKeyboard("Введите PIN-код администратора", isPassword: true);
@@ -16,7 +19,8 @@ namespace Plugin.Sdk.Wpf.Extensions
 
 			try
 			{
-				return PluginContext.Operations.AuthenticateByPin(pin) != null;
+				var credentials = PluginContext.Operations.AuthenticateByPin(pin);
+				return credentials != null && PluginContext.Operations.CheckPermission(credentials, AdminPermissionCode);
 			}
 			catch (EntityNotFoundException)
 			{

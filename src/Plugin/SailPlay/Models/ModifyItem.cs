@@ -1,3 +1,4 @@
+using ReactiveUI;
 using ReactiveUI.Fody.Helpers;
 using System;
 
@@ -6,7 +7,7 @@ namespace Plugin.App.Models.SailPlay
     /// <summary>
     /// Модификатор продукта
     /// </summary>
-    public class ModifyItem
+    public class ModifyItem : ReactiveObject
     {
         /// <summary>
         /// Идентификатор

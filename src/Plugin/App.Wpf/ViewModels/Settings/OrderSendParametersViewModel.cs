@@ -174,6 +174,7 @@ namespace Plugin.App.Wpf.ViewModels {
                     catch (Exception ex)
                     {
                         this._logger.Error(ex, ex.Message);
+                        _dialogService.ShowNotification("Ошибка", "Не удалось сохранить настройки отправки заказов: " + ex.Message, "Назад");
                     }
                 }
                 else

@@ -50,7 +50,7 @@ namespace Plugin.App.Wpf.Views
             this.Bind(ViewModel, vm => vm.SendDeliveryOrders, v => v.SendDeliveryWithoutSourceBlock.IsEnabled).DisposeWith(disposable);
             this.OneWayBind(ViewModel, vm => vm.SendDeliveryOrders, v => v.SourceForSendingList.Opacity, sendDeliveryOrders => sendDeliveryOrders ? 1.0d : 0.25d).DisposeWith(disposable);
             this.OneWayBind(ViewModel, vm => vm.SendDeliveryOrders, v => v.SourceForSendingList.IsEnabled, sendDeliveryOrders => sendDeliveryOrders).DisposeWith(disposable);
-            this.OneWayBind(ViewModel, vm => vm.SendDeliveryOrders, v => v.SendDeliveryWithoutSourceCheckBox.IsChecked, sendDeliveryOrders => (bool?) false).DisposeWith(disposable);
+            this.OneWayBind(ViewModel, vm => vm.SendDeliveryOrders, v => v.SendDeliveryWithoutSourceCheckBox.IsChecked, sendDeliveryOrders => (bool?) (sendDeliveryOrders && ViewModel.SendDeliveryOrdersWithoutSource)).DisposeWith(disposable);
             this.OneWayBind(ViewModel, vm => vm.SendDeliveryOrders, v => v.SendDeliveryWithoutSourceBlock.Opacity, sendDeliveryOrders => sendDeliveryOrders ? 1.0d : 0.25d).DisposeWith(disposable);
             this.OneWayBind(ViewModel, vm => vm.SendDeliveryOrders, v => v.SourceForSendingInput.IsEnabled, sendDeliveryOrders => sendDeliveryOrders).DisposeWith(disposable);
             this.OneWayBind(ViewModel, vm => vm.SendDeliveryOrders, v => v.AddSourceForSendingButton.IsEnabled, sendDeliveryOrders => sendDeliveryOrders).DisposeWith(disposable);
