@@ -77,7 +77,7 @@ namespace Plugin.App.Services
             try
             {
                 var request = new RestRequest("/", Method.Get);
-                var client = new RestClient(_configurationService.Get().FirstSailPlayAccount.Server);
+                using var client = new RestClient(_configurationService.Get().FirstSailPlayAccount.Server);
                 var result = client.Execute(request);
 
                 if (result.StatusCode == 0)

@@ -226,7 +226,8 @@ namespace Plugin.App.Services {
         {
             if( order.Status == OrderStatus.Bill )
             {
-                _operationService.CancelBill( order, _credentials );
+                operationService.CancelBill( order, _credentials );
+                order = operationService.GetOrderById( order.Id );
 
                 CheckinResponse result = MakeCheckin( order, userData, checkinType, operationService );
                 order = operationService.GetOrderById( order.Id );
@@ -250,7 +251,7 @@ namespace Plugin.App.Services {
                                 
             CalcData calc = _loyaltyService.GetCalc( order );
 
-            _discountService.UpdateDiscount( order, calc.Cart, os );
+            _discountService.UpdateDiscount( order, calc?.Cart, os );
                                 
             CheckinResponse response = new()
             {
@@ -264,10 +265,10 @@ namespace Plugin.App.Services {
                 Balance = new BalanceInfo()
                 {
                     Bonus           = userData.Points.Confirmed                                 ,
-                    MaxToApply      = calc.Cart?.TotalDiscountPointsMaxForUser ?? decimal.Zero  ,
+                    MaxToApply      = calc?.Cart?.TotalDiscountPointsMaxForUser ?? decimal.Zero ,
                     SmsConfirmation = false                                            
                 }                                           ,
-                Discount        = calc.Cart?.Positions?.Sum(x => x.Discount)
+                Discount        = calc?.Cart?.Positions?.Sum(x => x.Discount)
             };
 
             return response;

@@ -54,6 +54,9 @@ namespace Plugin.Tests.Jobs
 				return run.Host.Messages.Count(m => m.Contains(text));
 		}
 
+		private static JObject Vtb(PluginRun run, string operation, object request) =>
+			JObject.Parse(run.Host.CallExternalOperation("LoyaltyExchange", operation, JObject.FromObject(request).ToString()));
+
 		private static string GuestPhone(PluginRun run, HostOrder order) =>
 			run.Host.Clients.Single(c => c.Id == order.CustomerIdList.Single()).PhoneList.Single().Value;
 
@@ -148,8 +151,7 @@ namespace Plugin.Tests.Jobs
 			using var run = Run(_server);
 			var phone = PaymentJobsTests.NewGuest(run);
 			var order = Order(run);
-			JObject Call(string operation, object request) =>
-				JObject.Parse(run.Host.CallExternalOperation("LoyaltyExchange", operation, JObject.FromObject(request).ToString()));
+			JObject Call(string operation, object request) => Vtb(run, operation, request);
 
 			var unknown = Call("Checkin", new { orderId = order.Id, type = "phone", number = "79990009999" });
 			Assert.True((bool)unknown["error"]);
@@ -169,6 +171,25 @@ namespace Plugin.Tests.Jobs
 			Assert.Equal(60m, order.PaymentList.Single(p => p.Type.Name == "SailPlay").Sum);
 
 			Assert.Equal("Sailplay", (string)Call("LoyaltySettings", new { })["loyalty_name"]);
+		}
+
+		[Fact]
+		public void VtbCheckinAttachesGuestWhenSailPlayGivesNoCalculation()
+		{
+			using var run = Run(_server);
+			var phone = "7900" + new Random().Next(1000000, 9999999);
+			var card = "vtb" + phone;
+			run.Container.Resolve<IUserClient>().CreateUser(new Dictionary<UserIdParam, object> { { UserIdParam.Phone, phone }, { UserIdParam.Card, card } }, null);
+			// у гостя iiko с этой картой старый телефон: расчёт SailPlay по нему гостя не находит
+			var guest = run.Host.AddClient("Гость", "79990009999", card);
+			var order = Order(run);
+
+			var checkin = Vtb(run, "Checkin", new { orderId = order.Id, type = "phone", number = phone });
+
+			Assert.False((bool)checkin["error"]);
+			Assert.Equal(phone, (string)checkin["client"]["phone"]);
+			Assert.Equal(0m, (decimal)checkin["balance"]["max_to_apply"]);
+			Assert.Equal(guest.Id, order.CustomerIdList.Single());
 		}
 
 		[Fact]

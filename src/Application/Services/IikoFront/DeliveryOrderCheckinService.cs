@@ -141,7 +141,7 @@ namespace Plugin.App.Services.IikoFront
                 }
                 catch (Exception e)
                 {
-                    _logger.Debug("Не удалось обновить бонусы в заказе доставки {Num}:{Id}, ошибка: {ErMsg}",
+                    _logger.Error(e, "Не удалось обновить бонусы в заказе доставки {Num}:{Id}, ошибка: {ErMsg}",
                         order.Number, order.Id, e.Message);
                 }
             }

@@ -226,6 +226,11 @@ namespace Plugin.App.Services.IikoFront
                 if (GetAppliedSailPlayDiscount(order) != null)
                 {
                     DeleteDiscount(order, operationService);
+                    if (GetAppliedSailPlayDiscount(operationService.GetOrderById(order.Id)) != null)
+                    {
+                        return;
+                    }
+
                     _logger.Debug("Из заказа была удалена установленная ранее скидка");
                 }
 

@@ -60,7 +60,7 @@ namespace Plugin.App.Services.IikoFront
                     ? _sailPlayUserService.GetTags(userData.OriginUserId)?.Select(x => x.TagValue)
                     : _sailPlayUserService.GetTagsByPhone(userData.Phone)?.Select(x => x.TagValue);
 
-                var comment = string.Join(",", tagValue);
+                var comment = string.Join(",", tagValue ?? Enumerable.Empty<string>());
                 if (string.IsNullOrEmpty(comment))
                     return;
 
@@ -96,9 +96,9 @@ namespace Plugin.App.Services.IikoFront
             {
                 var item = order.Items
                     .OfType<IOrderProductItem>()
-                    .FirstOrDefault(x => x.Product?.Number == "13579024680135790123");
+                    .FirstOrDefault(x => !x.Deleted && x.Product?.Number == "13579024680135790123");
 
-                if (item is null || item.Deleted)
+                if (item is null)
                     return;
 
                 if (item.Status == OrderItemStatus.Added)
@@ -109,7 +109,7 @@ namespace Plugin.App.Services.IikoFront
                 {
                     var items = order.Items
                         .OfType<IOrderRootItem>()
-                        .Where(item => (item as IOrderProductItem)?.Product?.Number == "13579024680135790123")
+                        .Where(item => !item.Deleted && (item as IOrderProductItem)?.Product?.Number == "13579024680135790123")
                         .ToList();
 
                     var removalType = operationService.GetActiveRemovalTypes().Last(rt => rt.WriteoffType.Equals(WriteoffType.None));

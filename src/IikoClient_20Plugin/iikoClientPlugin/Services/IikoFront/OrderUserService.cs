@@ -84,7 +84,7 @@ public sealed class OrderUserService : IOrderUserService
         order = OperationService.TryGetOrderById(order.Id);
         if (order is IDeliveryOrder deliveryOrder)
         {
-            if (deliveryOrder.Client?.Phones?.All(x => !x.IsMain && !string.IsNullOrEmpty(x.Value)) ?? false)
+            if ((deliveryOrder.Client?.Phones?.Any() ?? false) && deliveryOrder.Client.Phones.All(x => !x.IsMain && !string.IsNullOrEmpty(x.Value)))
             {
                 _logger.Fatal("Засечен случай когда у клиента доставки есть телефоны и ни одного главного: {@Phones}", deliveryOrder.Client?.Phones);
             }
@@ -104,7 +104,7 @@ public sealed class OrderUserService : IOrderUserService
             return null;
         }
 
-        if (client.Phones.All(x => !x.IsMain && !string.IsNullOrEmpty(x.Value)))
+        if (client.Phones.Any() && client.Phones.All(x => !x.IsMain && !string.IsNullOrEmpty(x.Value)))
         {
             _logger.Fatal("Засечен случай когда у клиента зала есть телефоны и ни одного главного: {@Phones}", client.Phones);
         }
@@ -354,7 +354,7 @@ public sealed class OrderUserService : IOrderUserService
             OperationService.TryEditCurrentOrder(args =>
                                                  {
                                                      order = args.os.TryGetOrderById(order.Id);
-                                                     AddClientToOrder(os, order, client, credentials);
+                                                     AddClientToOrder(args.os, order, client, credentials);
                                                      order = args.os.TryGetOrderById(order.Id);
                                                  });
         }

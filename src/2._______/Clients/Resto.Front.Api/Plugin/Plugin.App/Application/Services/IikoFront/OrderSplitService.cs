@@ -115,7 +115,7 @@ namespace Plugin.App.Services.IikoFront
             }
             catch (Exception e)
             {
-                _logger?.Information(e, "{0}", e.Message);
+                _logger?.Error(e, "{0}", e.Message);
             }
         }
 
@@ -131,9 +131,9 @@ namespace Plugin.App.Services.IikoFront
                 {
                     subOrder.SetParentProvisionalPoints(parentOrder.GetParentProvisionalPoints(_externalDataService) ?? 0m, _externalDataService);
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
-                    //ignored
+                    _logger.Error(ex, "Не удалось перенести предварительные баллы в заказ {Number}: {ErMsg}", subOrder.Number, ex.Message);
                 }
             }
         }
