@@ -159,7 +159,7 @@ namespace Plugin.App.EventsHandlers
 
 				if (args.Order == null)
 				{
-					_logger.Debug("Операция обновления скидок пропущена, т.к. заказ не передан");
+					_logger.Debug("Операция обновления скидок пропущена, т.к. происходит оплата заказа");
 					return;
 				}
 
