@@ -202,7 +202,7 @@ namespace Plugin.Tests.Jobs
 		public void VtbCheckinAttachesGuestWhenSailPlayGivesNoCalculation()
 		{
 			using var run = Run(_server);
-			var phone = "7900" + new Random().Next(1000000, 9999999);
+			var phone = UserClientTests.NewPhone();
 			var card = "vtb" + phone;
 			run.Container.Resolve<IUserClient>().CreateUser(new Dictionary<UserIdParam, object> { { UserIdParam.Phone, phone }, { UserIdParam.Card, card } }, null);
 			// у гостя iiko с этой картой старый телефон: расчёт SailPlay по нему гостя не находит
