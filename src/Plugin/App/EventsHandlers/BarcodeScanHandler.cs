@@ -57,21 +57,21 @@ namespace Plugin.App.EventsHandlers
                 .DisposeWith(_subscription);
         }
 
-        private bool OnBarcodeScanned((string, IOrder, IOperationService, IViewManager) arg)
+        private bool OnBarcodeScanned((string barcode, IOrder order, IOperationService operationService, IViewManager viewManager) arg)
         {
             if (_config.PluginDisabled)
                 return false;
 
-            _logger.Information("iiko barcode scanned: {ScanValue}", arg.Item1);
+            _logger.Information("iiko barcode scanned: {ScanValue}", arg.barcode);
 
             try
             {
-                arg.Item1 = arg.Item1.UseScanRule(_config);
+                arg.barcode = arg.barcode.UseScanRule(_config);
 
-                if (_validateService.QuickCheckin(arg.Item1))
+                if (_validateService.QuickCheckin(arg.barcode))
                     return false;
 
-                if (_validateService.ToppenCheckin(arg.Item1))
+                if (_validateService.ToppenCheckin(arg.barcode))
                     return false;
 
                 UserData userData;
@@ -79,29 +79,29 @@ namespace Plugin.App.EventsHandlers
                 string card = null;
                 CheckInType checkInType;
 
-                if (_validateService.Phone(arg.Item1))
+                if (_validateService.Phone(arg.barcode))
                 {
-                    var phoneNumber = arg.Item1.NormalizePhoneNumber();
+                    var phoneNumber = arg.barcode.NormalizePhoneNumber();
 
-                    arg.Item4.ChangeProgressBarMessage("Получение информации о пользователе через номер телефона.");
+                    arg.viewManager.ChangeProgressBarMessage("Получение информации о пользователе через номер телефона.");
 
                     userData = _sailPlayUserService.GetUserDataByPhone(phoneNumber);
 
                     phone = phoneNumber;
                     checkInType = CheckInType.Phone;
                 }
-                else if (_validateService.Card(arg.Item1))
+                else if (_validateService.Card(arg.barcode))
                 {
-                    arg.Item4.ChangeProgressBarMessage("Получение информации о пользователе через номер карты.");
+                    arg.viewManager.ChangeProgressBarMessage("Получение информации о пользователе через номер карты.");
 
-                    userData = _sailPlayUserService.GetUserData(arg.Item1);
+                    userData = _sailPlayUserService.GetUserData(arg.barcode);
 
-                    card = arg.Item1;
+                    card = arg.barcode;
                     checkInType = CheckInType.Card;
                 }
                 else
                 {
-                    _operationService.AddErrorMessage($"Значение '{arg.Item1}' не было определено как телефон или карта.");
+                    _operationService.AddErrorMessage($"Значение '{arg.barcode}' не было определено как телефон или карта.");
                     return false;
                 }
 
@@ -124,7 +124,7 @@ namespace Plugin.App.EventsHandlers
                     return false;
                 }
 
-                _orderUserService.AddUser(arg.Item2, userData, checkInType, arg.Item3);
+                _orderUserService.AddUser(arg.order, userData, checkInType, arg.operationService);
 
                 return true;
             }

@@ -55,7 +55,7 @@ namespace Plugin.App.EventsHandlers
 
             notificationService.DeliveryOrderChanged
                 .GroupBy(eventArgs => eventArgs.Entity.Id)
-                .SelectMany(order => order.Throttle(TimeSpan.FromMilliseconds(500)))
+                .SelectMany(orderEvents => orderEvents.Throttle(TimeSpan.FromMilliseconds(500)))
                 .Where(eventArgs => !IsSetUserTag(eventArgs.Entity))
                 .Where(
                     eventArgs => eventArgs.Entity.OrderType.OrderServiceType == OrderServiceTypes.DeliveryByCourier)

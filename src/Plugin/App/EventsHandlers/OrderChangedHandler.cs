@@ -59,7 +59,7 @@ namespace Plugin.App.EventsHandlers
             _notificationService.OrderChanged
                 .Select(x => x.Entity)
                 .GroupBy(order => order.Id)
-                .SelectMany(order => order.Throttle(2.Seconds()))
+                .SelectMany(orderEvents => orderEvents.Throttle(2.Seconds()))
                 .Subscribe(EnsureClientCreated)
                 .DisposeWith(_disposable);
 

@@ -100,7 +100,7 @@ namespace Plugin.App.EventsHandlers
             _logger.Debug("JSON словаря для заказа {OrderNumber}:{OrderId}: {JsonPreview}", order.Number, order.Id, jsonPreview);
 
             _externalDataService.SetOrderExternalData(
-                "SailPlayToIikoOrderItemDictionary",
+                Constants.SailPlayToIikoOrderItemDictionaryKey,
                 json,
                 order,
                 new ExternalDataCacheOptions
@@ -111,7 +111,7 @@ namespace Plugin.App.EventsHandlers
 
             _logger.Information(
                 "Словарь SailPlay->iiko сохранен в public external data. Заказ {OrderNumber}:{OrderId}, ключ {ExternalDataKey}, позиций в заказе {OrderPositionsCount}, элементов в cart {CartCount}, элементов в словаре {DictionaryCount}, длина JSON {JsonLength}",
-                order.Number, order.Id, "SailPlayToIikoOrderItemDictionary", orderItemsCount, cartItemsByPosition.Count, dictionary.Count, json.Length);
+                order.Number, order.Id, Constants.SailPlayToIikoOrderItemDictionaryKey, orderItemsCount, cartItemsByPosition.Count, dictionary.Count, json.Length);
 
             if (dictionary.Count != cartItemsByPosition.Count)
             {

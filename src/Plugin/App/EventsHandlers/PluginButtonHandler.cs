@@ -82,7 +82,7 @@ namespace Plugin.App.EventsHandlers
         }
         public ILoyaltySailPlayService LoyaltyService => _scope.Resolve<ILoyaltySailPlayService>();
 
-        private void OnLoyaltyButton((IOrder order, IOperationService Item2, IViewManager Item3) arg)
+        private void OnLoyaltyButton((IOrder order, IOperationService operationService, IViewManager viewManager) arg)
         {
             try
             {
@@ -95,11 +95,11 @@ namespace Plugin.App.EventsHandlers
                 if (_configurationService.Get().SkipActionChoice &&
                     _orderUserService.GetOrderClient(arg.order) != null)
                 {
-                    _viewService.ShowLoyaltyDialog(arg.Item3, arg.Item2, arg.order, new WindowOptions { OpenKind = Enums.OpenKind.WithoutActionChoice });
+                    _viewService.ShowLoyaltyDialog(arg.viewManager, arg.operationService, arg.order, new WindowOptions { OpenKind = Enums.OpenKind.WithoutActionChoice });
                 }
                 else
                 {
-                    _viewService.ShowActionChoiceDialog(arg.Item3, arg.Item2, arg.order);
+                    _viewService.ShowActionChoiceDialog(arg.viewManager, arg.operationService, arg.order);
                 }
             }
             catch (OperationCanceledException)
@@ -167,12 +167,12 @@ namespace Plugin.App.EventsHandlers
                     _testPublicKeys.Add(publicKey);
                     var currentValue = $"public-{_testPublicKeyCounter}-{DateTime.UtcNow:O}";
 
-                    var guestData = new ExternalDataCacheOptions
+                    var publicCacheOptions = new ExternalDataCacheOptions
                     {
                         IsPublic = true
                     };
 
-                    _externalDataService.SetOrderExternalData(publicKey, currentValue, order, guestData);
+                    _externalDataService.SetOrderExternalData(publicKey, currentValue, order, publicCacheOptions);
 
                     foreach (var key in _testPublicKeys)
                     {

@@ -247,7 +247,7 @@ namespace Plugin.App.EventsHandlers
 						setPayloadModel.Payload = orderPayload;
 						_payloadClient.SetInfoAsync(sailplayOrderId, setPayloadModel, timeout: 10);
 
-						AddSelfCheckinQR(sailplayOrderId, ref infoCheque);
+						AddSelfCheckinQR(sailplayOrderId, infoCheque);
 
 					}
 					catch (Exception ex)
@@ -285,7 +285,7 @@ namespace Plugin.App.EventsHandlers
 			}
 		}
 
-		private void AddSelfCheckinQR(string payloadKey, ref XElement infoCheque)
+		private void AddSelfCheckinQR(string payloadKey, XElement infoCheque)
 		{
 			const string PayloadPlaceholder = "{checkin_code}";
 

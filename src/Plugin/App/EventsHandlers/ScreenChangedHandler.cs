@@ -146,7 +146,7 @@ namespace Plugin.App.EventsHandlers
 
 				Policy
 					.HandleInner<TimeoutException>()
-					.WaitAndRetry(25, item => TimeSpan.FromMilliseconds(10))
+					.WaitAndRetry(25, attempt => TimeSpan.FromMilliseconds(10))
 					.Execute(() =>
 					{
 						try
