@@ -45,7 +45,7 @@ namespace Plugin.App.Processors
         private readonly IOrderDiscountService _orderDiscountService;
         private readonly ISafeExternalDataService _externalDataService;
         private readonly IAssortmentService _assortmentService;
-        private readonly IOrderSplitService _orderService;
+        private readonly IOrderSplitService _orderSplitService;
         private readonly Sdk.Services.RemoteConfigurationService<SailPlayPluginConfig> _configurationService;
         private SailPlayPluginConfig _config;
         private ILoyaltySailPlayService _loyaltyService;
@@ -65,7 +65,7 @@ namespace Plugin.App.Processors
             _assortmentService = lifetimeScope.Resolve<IAssortmentService>();
             _loyaltyService = lifetimeScope.Resolve<ILoyaltySailPlayService>();
             _externalDataService = lifetimeScope.Resolve<ISafeExternalDataService>();
-            _orderService = lifetimeScope.Resolve<IOrderSplitService>();
+            _orderSplitService = lifetimeScope.Resolve<IOrderSplitService>();
             _configurationService = lifetimeScope.Resolve<Sdk.Services.RemoteConfigurationService<SailPlayPluginConfig>>();
             _config = _configurationService.Get();
 
@@ -131,8 +131,7 @@ namespace Plugin.App.Processors
 
                 var order = ExecuteMethodWithStopwatch(orderInfo,"Get current order",() =>  _operationService.GetOrderById(chequeTask.OrderId));
 
-                var useOrder = order.IsUseOrder(_config);
-                if (!useOrder)
+                if (!order.IsUseOrder(_config))
                 {
                     _logger.Information("Unable to add SailPlay print block – the printing operation was skipped.");
                     return new BeforeDoCheckActionResult();
@@ -207,8 +206,8 @@ namespace Plugin.App.Processors
                 
                 try
                 {
-                    var ccc = discount + points;
-                    if (ccc > 0)
+                    var totalDiscount = discount + points;
+                    if (totalDiscount > 0)
                     {
                         afterCheque.Add(new XElement("line"));
 
@@ -262,7 +261,7 @@ namespace Plugin.App.Processors
                         afterCheque.Add(new XElement("line"));
                         afterCheque.Add(new XElement("pair",
                             new XAttribute("left", "Итого скидка:"),
-                            new XAttribute("right", $"-{ccc:0.00}")));
+                            new XAttribute("right", $"-{totalDiscount:0.00}")));
                     }
                 }
                 catch (Exception ex)
@@ -276,9 +275,9 @@ namespace Plugin.App.Processors
 
                     if (user != null && user.Status == ResponceStatus.Success)
                     {
-                        var orderHaveParent = order.GetParentId(_externalDataService);
+                        var parentId = order.GetParentId(_externalDataService);
 
-                        if (orderHaveParent != null)
+                        if (parentId != null)
                         {
                             ExecuteMethodWithStopwatch(orderInfo,"Add User data to split cheque",
                                 () => AddUserDataToSplitCheque(in afterCheque, in user, in calc, order));
@@ -350,7 +349,7 @@ namespace Plugin.App.Processors
 
         private void AddUserDataToSplitCheque(in XElement afterCheque, in Clients.SailPlay.Models.UserData user, in CalcData calc, IOrder order)
         {
-            var sailPlayOrder = _orderService.GetSailPlayOrder(order);
+            var sailPlayOrder = _orderSplitService.GetSailPlayOrder(order);
 
             afterCheque.Add(new XElement("line"));
 
