@@ -46,23 +46,23 @@ namespace Plugin.App.Workers
 
         private void CheckPurchaseAttribute()
         {
-            var respone = _purchaseClient?.GetPurchaseAttribute();
-            if (respone?.IsSuccessStatusCode == true)
+            var response = _purchaseClient?.GetPurchaseAttribute();
+            if (response?.IsSuccessStatusCode == true)
             {
                 foreach (var attribute in _purchaseAttributes)
                 {
                     _logger?.Information($"Checking attribute {attribute}");
-                    var containAttribute = respone.Data.Attributes.Any(q => q.Alias.ToLower().Contains(attribute.ToLower()));
+                    var containAttribute = response.Data.Attributes.Any(q => q.Alias.ToLower().Contains(attribute.ToLower()));
                     if (!containAttribute)
                     {
-                        var createRespone = _purchaseClient.CreatePurchaseAttribute(attribute);
-                        if (createRespone.IsSuccessStatusCode)
+                        var createResponse = _purchaseClient.CreatePurchaseAttribute(attribute);
+                        if (createResponse.IsSuccessStatusCode)
                         {
-                            _logger?.Information("[Success] Create purchase attribute: {@0}", createRespone.Data);
+                            _logger?.Information("[Success] Create purchase attribute: {@0}", createResponse.Data);
                         }
                         else
                         {
-                            _logger?.Error(createRespone?.ErrorException, "[Error] Create purchase attribute in error: {0}", createRespone?.ErrorException?.Message);
+                            _logger?.Error(createResponse?.ErrorException, "[Error] Create purchase attribute in error: {0}", createResponse?.ErrorException?.Message);
                         }
                     }
                 }

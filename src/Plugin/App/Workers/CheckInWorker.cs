@@ -33,11 +33,10 @@ namespace Plugin.App.Workers
         private readonly ISailPlayBasketService _sailPlayBasketService;
         private readonly IOrderProductCommentService _orderProductCommentService;
         private readonly RemoteConfigurationService<SailPlayPluginConfig> _configurationService;
-        private readonly string _artickle = "13579024680135790123";
         private readonly string _checkInScannedValueKey = "lorneno.iikowaiter.checkinscannedvalue";
 
         public CheckInWorker(ILifetimeScope scope)
-            : base("SendOrdersWorker", 10.Seconds(), scope.Resolve<Serilog.ILogger>())
+            : base(nameof(CheckInWorker), 10.Seconds(), scope.Resolve<Serilog.ILogger>())
         {
             _lifetimeScope = scope;
             _credentials = scope.Resolve<ICredentials>();
@@ -72,7 +71,7 @@ namespace Plugin.App.Workers
 
                 var orders = OperationService.GetOrders(false, true)
                     .Where(o => o.Status < OrderStatus.Bill)
-                    .Where(o => o.Items != null && !o.Items.GetProducts(_sailPlayBasketService.GetSendingSettings()).Any(p => p.Sku == _artickle))
+                    .Where(o => o.Items != null && !o.Items.GetProducts(_sailPlayBasketService.GetSendingSettings()).Any(p => p.Sku == Constants.CommentProductArtickle))
                     .ToList();
 
                 TryAddCommentByOrderExternalData(orders);
@@ -100,21 +99,21 @@ namespace Plugin.App.Workers
                 foreach (IOrder order in orders)
                 {
                     IOrder currentOrder = OperationService.GetOrderById(order.Id);
-                    string externalDataContainsNumber = OperationService.TryGetOrderExternalDataByKey(currentOrder, _checkInScannedValueKey);
+                    string scannedValue = OperationService.TryGetOrderExternalDataByKey(currentOrder, _checkInScannedValueKey);
                     UserData userData = null;
 
-                    if (!string.IsNullOrEmpty(externalDataContainsNumber))
+                    if (!string.IsNullOrEmpty(scannedValue))
                     {
                         CheckInType type;
 
-                        if (CardValidate(externalDataContainsNumber))
+                        if (CardValidate(scannedValue))
                         {
-                            userData = _sailPlayUserService.GetUserData(externalDataContainsNumber);
+                            userData = _sailPlayUserService.GetUserData(scannedValue);
                             type = CheckInType.Card;
                         }
-                        else if (PhoneValidate(externalDataContainsNumber))
+                        else if (PhoneValidate(scannedValue))
                         {
-                            userData = _sailPlayUserService.GetUserDataByPhone(externalDataContainsNumber);
+                            userData = _sailPlayUserService.GetUserDataByPhone(scannedValue);
                             type = CheckInType.Phone;
                         }
                         else

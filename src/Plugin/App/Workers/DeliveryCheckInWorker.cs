@@ -33,7 +33,7 @@ namespace Plugin.App.Workers
             ISafeExternalDataService externalDataService,
             IOperationService operationService,
             Serilog.ILogger logger)
-            : base("TagsWorker", 10.Seconds(), logger)
+            : base(nameof(DeliveryCheckInWorker), 10.Seconds(), logger)
         {
             _configurationService = configurationService;
             _deliveryOrderCheckinService = deliveryOrderCheckinService;

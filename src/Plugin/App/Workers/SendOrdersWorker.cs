@@ -25,7 +25,7 @@ namespace Plugin.App.Workers
     {
         private readonly IOperationService _operationService;
         private readonly ISafeExternalDataService _externalDataService;
-        private readonly IOrderSplitService _orderService;
+        private readonly IOrderSplitService _orderSplitService;
         private readonly ILifetimeScope _scope;
         private ILoyaltySailPlayService LoyaltyService { get; set; }
         private SailPlayPluginConfig _pluginConfig;
@@ -35,20 +35,20 @@ namespace Plugin.App.Workers
         public SendOrdersWorker(
             Serilog.ILogger logger,
             IOperationService operationService,
-            IOrderSplitService orderService,
+            IOrderSplitService orderSplitService,
             ISafeExternalDataService safeExternalDataService,
-            RemoteConfigurationService<SailPlayPluginConfig> _configurationService,
+            RemoteConfigurationService<SailPlayPluginConfig> configurationService,
             ILifetimeScope scope)
             : base("SendOrdersWorker", 30.Seconds(), logger)
         {
             _scope = scope;
-            _orderService = orderService;
+            _orderSplitService = orderSplitService;
             _operationService = operationService;
             _externalDataService = safeExternalDataService;
 
             LoyaltyService = _scope.Resolve<ILoyaltySailPlayService>();
-            _pluginConfig = _configurationService.Get();
-            _configurationService
+            _pluginConfig = configurationService.Get();
+            configurationService
             .Changed
             .WhereNotNull()
             .Throttle(2.Seconds())
@@ -119,12 +119,12 @@ namespace Plugin.App.Workers
             catch (Exception ex)
             {
                 Logger.Fatal(ex, "Не удалось отправить заказ {Number}:{Id} из за ошибки: {ErMsg}. Заказ будет считаться отправленным.", order.Number, order.Id, ex.Message);
-                order.MarkAsSentWithSplit(_externalDataService, Logger, _orderService, _operationService, isSplit);
+                order.MarkAsSentWithSplit(_externalDataService, Logger, _orderSplitService, _operationService, isSplit);
                 return;
             }
 
             if (responceContent != null)
-                order.MarkAsSentWithSplit(_externalDataService, Logger, _orderService, _operationService, isSplit);
+                order.MarkAsSentWithSplit(_externalDataService, Logger, _orderSplitService, _operationService, isSplit);
         }
     }
 }
