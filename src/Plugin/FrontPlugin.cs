@@ -37,18 +37,12 @@ namespace Plugin
 		private SailPlayPluginConfig _config;
 		public Dictionary<string, string> GetTags(IComponentContext context)
 		{
-			var result = new Dictionary<string, string>();
-			
-			return result;
+			return new Dictionary<string, string>();
 		}
 
 		public void Configuration(ContainerBuilder builder)
 		{
-			builder.Register(context =>
-			{
-				var service = new CachingService();
-				return service;
-			}).As<IAppCache>().SingleInstance();
+			builder.Register(context => new CachingService()).As<IAppCache>().SingleInstance();
 
 			builder.RegisterType<ToppenCheckinService>().As<IToppenCheckinService>().SingleInstance().AutoActivate();
 			builder.RegisterType<QuickCheckinService>().As<IQuickCheckinService>().SingleInstance().AutoActivate();
