@@ -144,7 +144,7 @@ namespace Plugin.Tests.Screens
 			Assert.False(CanExecute(loyalty.ApplyPromocodeCommand));
 			loyalty.EnteredPromocode = "sale10";
 			Assert.True(CanExecute(loyalty.ApplyPromocodeCommand));
-			Assert.Equal(PromocodeStatus.Available, promos.CheckPromocode("sale10", phone));
+			Assert.Equal(PromocodeStatus.Ok, promos.CheckPromocode("sale10", phone));
 			promos.AddPromocode(run.Order, "sale10");
 			loyalty.AppliedPromocodes = promos.GetPromocodes(run.Order);
 			Assert.False(CanExecute(loyalty.ApplyPromocodeCommand));

@@ -5,8 +5,5 @@ namespace Plugin.App.Enums
 		Ok = 0,
 		NotFound = 1,
 		NotAvailable = 2,
-		Success = Ok,
-		Available = Ok,
-		Allowed = Ok,
 	}
 }

@@ -4,6 +4,5 @@ namespace Plugin.App.Enums
 	{
 		Handle = 0,
 		Auto = 1,
-		Manual = Handle,
 	}
 }

@@ -191,7 +191,7 @@ namespace Plugin.App.Services.IikoFront
             {
                 PromocodeStatus status = _promocodeService.CheckPromocode(promocode);
 
-                if (status == PromocodeStatus.Allowed)
+                if (status == PromocodeStatus.Ok)
                 {
                     _promocodeService.AddPromocode(order, promocode);
                     UnmarkDeliveryAsPromocodeProblem(order);

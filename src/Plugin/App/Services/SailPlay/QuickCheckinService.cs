@@ -208,7 +208,7 @@ namespace Plugin.App.Services.SailPlay
 			{
 				var result = _promocodeService.CheckPromocode(promocode, phone);
 
-				if (result == PromocodeStatus.Success)
+				if (result == PromocodeStatus.Ok)
 				{
 					try
 					{

@@ -590,7 +590,7 @@ namespace Plugin.App.Services.SailPlay
         public void AddRegistrationTypeTag(KeyValuePair<UserIdParam, object> userId, RegistrationType registrationType)
         {
             var tags = new List<string>();
-            if (registrationType == RegistrationType.Manual)
+            if (registrationType == RegistrationType.Handle)
             {
                 tags.Add("Registration Platform Plugin Handle");
             }

@@ -402,7 +402,7 @@ namespace Plugin.App.Wpf.ViewModels
 
                 switch (promocodeStatus)
                 {
-                    case PromocodeStatus.Success:
+                    case PromocodeStatus.Ok:
                         var o = _operationService.GetOrderById(_order.Id);
 
                         _promocodeService.AddPromocode(o, EnteredPromocode);

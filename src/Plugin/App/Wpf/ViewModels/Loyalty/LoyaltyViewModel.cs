@@ -553,7 +553,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
         try
         {
             PromocodeStatus promocodeStatus = _promocodeService.CheckPromocode(EnteredPromocode, Phone);
-            if (promocodeStatus == PromocodeStatus.Available)
+            if (promocodeStatus == PromocodeStatus.Ok)
             {
                 IOrder order = _operationService.GetOrderById(_order.Id);
                 _promocodeService.AddPromocode(order, EnteredPromocode);
