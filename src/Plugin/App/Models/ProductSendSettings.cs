@@ -6,7 +6,7 @@ namespace Plugin.App.Models
     public class ProductSendSettings
     {
         /// <summary>
-        /// Заказ отправлять по идентификатору
+        /// Товары отправлять по идентификатору
         /// </summary>
         public bool SendingById { get; set; }
         /// <summary>

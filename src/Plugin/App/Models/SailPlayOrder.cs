@@ -31,7 +31,7 @@ namespace Plugin.App.Models
         /// </summary>
         public Dictionary<int, Product> Products { get; set; }
         /// <summary>
-        /// Настройки дочерних заказов
+        /// Идентификаторы дочерних заказов
         /// </summary>
         public ICollection<Guid> ChildOrderIds { get; set; }
         /// <summary>

@@ -79,8 +79,7 @@ namespace Plugin.App.Models.Configs
         public int NomenclatureSyncMaxParallelism { get; set; } = 2;
 
         /// <summary>
-        /// Разрешено добавление в SailPlayOrderProcessor.GetSupportedPaymentSystemKeys
-        /// платежной системы.
+        /// Разрешён ручной чекин гостя (ввод телефона или карты)
         /// </summary>
         public bool IsAcceptManualCheckIn { get; set; } = true;
 

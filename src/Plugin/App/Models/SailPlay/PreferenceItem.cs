@@ -18,7 +18,7 @@ namespace Plugin.App.Models.SailPlay
         /// </summary>
         public string Name { get; set; }
         /// <summary>
-        /// Идентификатор
+        /// Алиас
         /// </summary>
         public string Alias { get; set; }
         /// <summary>

@@ -4,7 +4,7 @@ using System.Collections.Generic;
 namespace Plugin.App.Models.SailPlay
 {
     /// <summary>
-    /// Тег, присваемый заказу
+    /// Тег, присваиваемый гостю
     /// </summary>
     public class TagModel
     {
