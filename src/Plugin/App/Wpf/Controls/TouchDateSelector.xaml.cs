@@ -10,20 +10,20 @@ namespace Plugin.App.Wpf.Controls {
       
       private void PlusControl_OnClick (object sender, RoutedEventArgs e) {
          var value = 0;
-         var y = int.TryParse(YearControl.Text,out value) ? value : 0;
-         if(y >= 9999) {
-            y = DateTime.Now.Year; 
+         var year = int.TryParse(YearControl.Text,out value) ? value : 0;
+         if(year >= 9999) {
+            year = DateTime.Now.Year; 
          }
-         YearControl.Text = (y + 1).ToString();
+         YearControl.Text = (year + 1).ToString();
       }
 
       private void MinusControl_OnClick (object sender, RoutedEventArgs e) {
          var value = 0;
-         var y = int.TryParse(YearControl.Text,out value) ? value : 0;
-         if(y <= 1900) {
-            y = DateTime.Now.Year; 
+         var year = int.TryParse(YearControl.Text,out value) ? value : 0;
+         if(year <= 1900) {
+            year = DateTime.Now.Year; 
          }
-         YearControl.Text = (y -1).ToString();
+         YearControl.Text = (year -1).ToString();
       }
 
       private void SelectAll (object sender, RoutedEventArgs e) {

@@ -17,9 +17,9 @@ namespace Plugin.App.Wpf.Converters
                 return Visibility.Visible;
             }
 
-            if (values[0] is int count && values[1] is int item)
+            if (values[0] is int count && values[1] is int index)
             {
-                return item < count - 1 ? Visibility.Visible : Visibility.Collapsed;
+                return index < count - 1 ? Visibility.Visible : Visibility.Collapsed;
             }
 
             return Visibility.Visible;
