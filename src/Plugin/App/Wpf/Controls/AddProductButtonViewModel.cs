@@ -25,14 +25,12 @@ namespace Plugin.App.Wpf.Controls
 	        
 	        AddProductCommand = ReactiveCommand.CreateFromObservable(() => AddProduct());
 	        
-	        var disposable = new CompositeDisposable();
+	        _disposables = new CompositeDisposable();
 	        
-	        disposable.Add(AddProductCommand.ThrownExceptions
+	        _disposables.Add(AddProductCommand.ThrownExceptions
 		        .Subscribe(ex =>
 		        {
 		        }));
-	        
-	        _disposables = disposable;
         }
         
         [Reactive]
