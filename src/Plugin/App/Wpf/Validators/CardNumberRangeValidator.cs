@@ -34,11 +34,11 @@ namespace Plugin.App.Wpf.Validators
         }
 
         /// <inheritdoc />
-        public new ValidationResult Validate(string context)
+        public new ValidationResult Validate(string instance)
         {
-            context = context ?? string.Empty;
+            instance = instance ?? string.Empty;
 
-            return base.Validate(context);
+            return base.Validate(instance);
         }
     }
 }

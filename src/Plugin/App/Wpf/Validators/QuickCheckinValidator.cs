@@ -20,11 +20,11 @@ namespace Plugin.App.Wpf.Validators
         }
 
         /// <inheritdoc />
-        public new ValidationResult Validate(string context)
+        public new ValidationResult Validate(string instance)
         {
-            context = context ?? string.Empty;
-            context = context.Replace("\n", "");
-            return base.Validate(context);
+            instance = instance ?? string.Empty;
+            instance = instance.Replace("\n", "");
+            return base.Validate(instance);
         }
 
         private bool BeAValidQuickCheckinJson(string json)

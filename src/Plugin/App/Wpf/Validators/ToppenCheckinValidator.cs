@@ -21,13 +21,13 @@ namespace Plugin.App.Wpf.Validators
         /// <summary>
         /// Уберём переводы строк перед валидацией
         /// </summary>
-        /// <param name="context"></param>
+        /// <param name="instance"></param>
         /// <returns></returns>
-        public new ValidationResult Validate(string context)
+        public new ValidationResult Validate(string instance)
         {
-            context = context ?? string.Empty;
-            context = context.Replace("\n", "");
-            return base.Validate(context);
+            instance = instance ?? string.Empty;
+            instance = instance.Replace("\n", "");
+            return base.Validate(instance);
         }
 
         private bool BeAValidToppenCheckinJson(string json)
