@@ -4,7 +4,7 @@ using FluentValidation.Results;
 namespace Plugin.App.Wpf.Validators
 {
     /// <summary>
-    /// Валидатор для ввода суммы
+    /// Валидатор для ввода диапазона количества символов номера карты
     /// </summary>
     public class RangeCountCharValidator : AbstractValidator<string>
     {
