@@ -4,7 +4,7 @@ using FluentValidation.Results;
 namespace Plugin.App.Wpf.Validators
 {
     /// <summary>
-    /// Валидатор для ввода суммы
+    /// Валидатор для ввода диапазона количества символов номера карты
     /// </summary>
     public class RangeCountCharValidator : AbstractValidator<string>
     {
@@ -21,11 +21,11 @@ namespace Plugin.App.Wpf.Validators
         }
 
         /// <inheritdoc />
-        public new ValidationResult Validate(string context)
+        public new ValidationResult Validate(string instance)
         {
-            context = context ?? string.Empty;
+            instance = instance ?? string.Empty;
 
-            return base.Validate(context);
+            return base.Validate(instance);
         }
     }
 }
