@@ -64,7 +64,7 @@ namespace Plugin.App.Services.SailPlay
         private readonly ISailPlayBasketService _sailPlayBasketService;
         private readonly ILifetimeScope _scope;
         private readonly ISailPlayUserService _sailPlayUserService;
-        private readonly IOrderSplitService _orderService;
+        private readonly IOrderSplitService _orderSplitService;
         private readonly RemoteConfigurationService<SailPlayPluginConfig> _configurationService;
 
         /// <summary>
@@ -86,7 +86,7 @@ namespace Plugin.App.Services.SailPlay
             _externalDataService = lifetimeScope.Resolve<ISafeExternalDataService>();
             _sailPlayBasketService = lifetimeScope.Resolve<ISailPlayBasketService>();
             _sailPlayUserService = lifetimeScope.Resolve<ISailPlayUserService>();
-            _orderService = lifetimeScope.Resolve<IOrderSplitService>();
+            _orderSplitService = lifetimeScope.Resolve<IOrderSplitService>();
             _configurationService = lifetimeScope.Resolve<RemoteConfigurationService<SailPlayPluginConfig>>();
             _scope = lifetimeScope;
         }
@@ -176,8 +176,8 @@ namespace Plugin.App.Services.SailPlay
                 points.ToString(), order);
 
             order.SetParentProvisionalPoints(points, _externalDataService);
-            var canBeDeletedResult = _operationService.NeedToSplitOrderBeforePayment(order);
-            if (canBeDeletedResult.CheckSplitRequiredResult > EspResultCode.NO)
+            var splitCheckResult = _operationService.NeedToSplitOrderBeforePayment(order);
+            if (splitCheckResult.CheckSplitRequiredResult > EspResultCode.NO)
             {
                 _logger.Debug("Заказ {Id}:{Number} в дальнейшем будет разделен", order.Number, order.Id);
             }
@@ -196,15 +196,15 @@ namespace Plugin.App.Services.SailPlay
                 points = maxPoints;
             }
 
-            _orderService.GetSailPlayOrder(order, points);
+            _orderSplitService.GetSailPlayOrder(order, points);
             var childOrders = order.GetChildOrders(_operationService, _externalDataService);
             var pointsToOrders = childOrders.GetPointToOrders(GetCalc(order, points)?.Cart);
             
             foreach (var subOrder in childOrders)
             {
-                var provisionalItem = pointsToOrders.FirstOrDefault(x => x.Key == subOrder.Id).Value;
+                var childOrderPoints = pointsToOrders.FirstOrDefault(x => x.Key == subOrder.Id).Value;
                 var cacheKey = GetProvisionalPointsCacheKey(subOrder);
-                _externalDataService.SafeSetExternalData(cacheKey, provisionalItem.ToString(), subOrder);
+                _externalDataService.SafeSetExternalData(cacheKey, childOrderPoints.ToString(), subOrder);
             }
         }
         private void CorrectPayments(IOrder order, IOperationService operationService)
@@ -376,43 +376,43 @@ namespace Plugin.App.Services.SailPlay
         public Dictionary<CalcParam, object> GetCalcParameters(IOrder order, decimal? requestedPointsAmount = null)
         {
             var parentOrderId = order.GetParentId(_externalDataService);
-            var dictionary = new Dictionary<CalcParam, object>();
+            var calcParameters = new Dictionary<CalcParam, object>();
             var discountsByOrderItems = _orderDiscountService.GetAppliedSailPlayDiscount(order)?.DiscountSumByOrderItemId;
             decimal discountPoints;
             
             if (parentOrderId.HasValue)
             {
-                var splitOrderData = _orderService.GetSailPlayOrder(order, requestedPointsAmount);
+                var splitOrderData = _orderSplitService.GetSailPlayOrder(order, requestedPointsAmount);
                 if (splitOrderData == null)
                 {
-                    return dictionary;
+                    return calcParameters;
                 }
 
                 var childOrders = _operationService.GetOrders().Where(o => splitOrderData.ChildOrderIds.Contains(o.Id)).ToList();
-                dictionary.Add(CalcParam.Purchase, splitOrderData.Products);
-                dictionary.Add(CalcParam.Codes, childOrders.SelectMany(o => _promocodeService.GetPromocodes(o)).ToArray());
-                dictionary.Add(CalcParam.Attributes, _attributesService.GetSplitOrderAttributes(childOrders, splitOrderData));
+                calcParameters.Add(CalcParam.Purchase, splitOrderData.Products);
+                calcParameters.Add(CalcParam.Codes, childOrders.SelectMany(o => _promocodeService.GetPromocodes(o)).ToArray());
+                calcParameters.Add(CalcParam.Attributes, _attributesService.GetSplitOrderAttributes(childOrders, splitOrderData));
             }
             else
             {
-                dictionary.Add(CalcParam.Purchase, order.Items.GetCart(_sailPlayBasketService.GetSendingSettings(), discountsByOrderItems));
-                dictionary.Add(CalcParam.Codes, _promocodeService.GetPromocodes(order).ToArray());
-                dictionary.Add(CalcParam.Attributes, _attributesService.GetOrderAttributes(order, requestedPointsAmount));
+                calcParameters.Add(CalcParam.Purchase, order.Items.GetCart(_sailPlayBasketService.GetSendingSettings(), discountsByOrderItems));
+                calcParameters.Add(CalcParam.Codes, _promocodeService.GetPromocodes(order).ToArray());
+                calcParameters.Add(CalcParam.Attributes, _attributesService.GetOrderAttributes(order, requestedPointsAmount));
             }
 
 
-            dictionary.Add(CalcParam.UseBonuses, 1);
+            calcParameters.Add(CalcParam.UseBonuses, 1);
 
             discountPoints = requestedPointsAmount ?? GetCalcPoints(order);
 
             if (discountPoints >= 0)
             {
-                dictionary.Add(CalcParam.RequestedBonusesAmount, (int) discountPoints);
+                calcParameters.Add(CalcParam.RequestedBonusesAmount, (int) discountPoints);
             }
             else
             {
                 _logger.Fatal("Значение бонусов было минусовым");
-                dictionary.Add(CalcParam.RequestedBonusesAmount, 0);
+                calcParameters.Add(CalcParam.RequestedBonusesAmount, 0);
             }
 
             var phone = _orderUserService.GetUserPhone(order);
@@ -421,14 +421,14 @@ namespace Plugin.App.Services.SailPlay
             switch (checkinType)
             {
                 case CheckInType.Card:
-                    dictionary.Add(CalcParam.Card, card);
+                    calcParameters.Add(CalcParam.Card, card);
                     break;
                 case CheckInType.Phone:
-                    dictionary.Add(CalcParam.Phone, phone);
+                    calcParameters.Add(CalcParam.Phone, phone);
                     break;
             }
             
-            return dictionary;
+            return calcParameters;
         }
 
         /// <summary>
@@ -513,7 +513,7 @@ namespace Plugin.App.Services.SailPlay
         public DeletedPurchaseResponceContent DeleteOrder(IOrder order)
         {
             var response = _purchaseClient.DeletePurchase(order.Id.GetOrderNum(order.Number));
-            return response?.Data ?? null;
+            return response?.Data;
         }
 
         /// <summary>
@@ -544,7 +544,7 @@ namespace Plugin.App.Services.SailPlay
             }
             else
             {
-                var splitOrderData = _orderService.GetSailPlayOrder(order, null);
+                var splitOrderData = _orderSplitService.GetSailPlayOrder(order, null);
                 if (splitOrderData == null)
                 {
                     return null;
@@ -605,7 +605,7 @@ namespace Plugin.App.Services.SailPlay
             var parentOrderId = order.GetParentId(_externalDataService);
 
             return parentOrderId.HasValue
-                ? _orderService.GetSailPlayOrder(order)?.DiscountPoints ?? 0
+                ? _orderSplitService.GetSailPlayOrder(order)?.DiscountPoints ?? 0
                 : GetProvisionalPoints(order);
         }
 
@@ -644,7 +644,7 @@ namespace Plugin.App.Services.SailPlay
                     _logger.WithoutSentry().Error(exception, "Не удалось удалить бонусы из заказа {Number}: {ErMsg}", order.Number, exception.Message);
                     return;
                 }
-                catch (System.Exception exception)
+                catch (Exception exception)
                 {
                     _logger.Error(exception, "Не удалось удалить бонусы из заказа {Number}: {ErMsg}", order.Number, exception.Message);
                     return;
@@ -659,9 +659,9 @@ namespace Plugin.App.Services.SailPlay
                     {
                         order = operationService.GetOrderById(order.Id);
                         var session = operationService.CreateEditSession();
-                        var paymentTypeId = _paymentService.GetPointPaymentType();
+                        var pointsPaymentType = _paymentService.GetPointPaymentType();
                         var externalPaymentItemStub = session.AddPaymentItem(points,
-                            new ExternalPaymentItemAdditionalData {CustomData = Guid.NewGuid().ToString()}, paymentTypeId, order);
+                            new ExternalPaymentItemAdditionalData {CustomData = Guid.NewGuid().ToString()}, pointsPaymentType, order);
                         session.ChangePaymentItemSum(points, 0, points, externalPaymentItemStub, order);
                         try
                         {
@@ -696,7 +696,7 @@ namespace Plugin.App.Services.SailPlay
             order = _operationService.GetOrderById(order.Id);
             if (order is IDeliveryOrder deliveryOrder)
             {
-                return $"Provisional points {deliveryOrder.Id} {deliveryOrder.Client?.Id} {((IOrder)deliveryOrder).FullSum}";
+                return $"Provisional points {deliveryOrder.Id} {deliveryOrder.Client?.Id} {deliveryOrder.FullSum}";
             }
 
             return $"Provisional points {order.Id} {order.CustomerIds?.FirstOrDefault()} {order.FullSum}";
