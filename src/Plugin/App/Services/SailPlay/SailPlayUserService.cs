@@ -86,12 +86,12 @@ namespace Plugin.App.Services.SailPlay
             var isSuccess = true;
             if (tags.Count >= 10)
             {
-                var tagParse = tags
+                var tagChunks = tags
                     .Select((tag, index) => new { tag, index })
                     .GroupBy(x => x.index / 9)
                     .Select(g => g.Select(x => x.tag).ToList());
 
-                foreach (var chunkTags in tagParse)
+                foreach (var chunkTags in tagChunks)
                     if (_userClient.AddUserTags(userId, addParams, chunkTags)?.IsSuccessStatusCode != true)
                         isSuccess = false;
             }
@@ -120,12 +120,12 @@ namespace Plugin.App.Services.SailPlay
             var isSuccess = true;
             if (tags.Count >= 10)
             {
-                var tagParse = tags
+                var tagChunks = tags
                     .Select((tag, index) => new { tag, index })
                     .GroupBy(x => x.index / 9)
                     .Select(g => g.Select(x => x.tag).ToList());
 
-                foreach (var chunkTags in tagParse)
+                foreach (var chunkTags in tagChunks)
                     if (!_userClient.RemoveUserTags(userId, chunkTags).IsSuccessStatusCode)
                         isSuccess = false;
             }
@@ -386,7 +386,7 @@ namespace Plugin.App.Services.SailPlay
 
         public PointsHistoryRow[] GetPointsHistory(UserData user)
         {
-            var createdPoints = user.History
+            var debitedPoints = user.History
                 .Where(item => item.DebitedPointsDelta > 0)
                 .Select(item => new PointsHistoryRow
                 {
@@ -408,7 +408,7 @@ namespace Plugin.App.Services.SailPlay
                 })
                 .ToList();
 
-            history.AddRange(createdPoints);
+            history.AddRange(debitedPoints);
 
             int? points = (int)user.Points.Confirmed;
             return history.OrderByDescending(item => item.DateTime)
@@ -727,12 +727,10 @@ namespace Plugin.App.Services.SailPlay
                 return null;
             }
 
-            var result = mergeUserResponse;
-
             AddRegistrationTypeTag(new KeyValuePair<UserIdParam, object>(UserIdParam.Magnetic, newCard), registrationType);
 
             _operationService.AddNotificationMessage("Новая карта зарегистрирована");
-            return result;
+            return mergeUserResponse;
         }
         /// <inheritdoc/>
         public UserData UpdateUserData(string card, string newBirthDate = null, string newLastName = null,
@@ -1081,7 +1079,7 @@ namespace Plugin.App.Services.SailPlay
                 else
                     cacheKey = "MarketingAction by card " + user.OriginUserId;
 
-                var marketingActions = _appCache.GetOrAdd(
+                return _appCache.GetOrAdd(
                     cacheKey,
                     (entry) =>
                     {
@@ -1127,8 +1125,6 @@ namespace Plugin.App.Services.SailPlay
                         return activeActions;
                     }
                 );
-
-                return marketingActions;
             }
             catch (Exception e)
             {
@@ -1153,7 +1149,7 @@ namespace Plugin.App.Services.SailPlay
                 return false;
             }
 
-            var userData = (UserData)null;
+            UserData userData = null;
             var userIdParam = default(KeyValuePair<UserIdParam, object>);
 
             var phone = client.Phones.FirstOrDefault(x => x.IsMain)?.Value;
