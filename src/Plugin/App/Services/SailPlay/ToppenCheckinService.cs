@@ -48,7 +48,7 @@ namespace Plugin.App.Services.SailPlay
                 try
                 {
                     _logger.Information("[ToppenCheckin] Получаем QuickCheckin пэйлоад по ключу из топпена: {Barcode}", tuple.ScanValue);
-                    var quickCheckinPayload = GetQuickChekcinValueFromPayload(tuple.ScanValue);
+                    var quickCheckinPayload = GetQuickCheckinValueFromPayload(tuple.ScanValue);
                     if (!string.IsNullOrEmpty(quickCheckinPayload))
                     {
                         _quickCheckinService.TryHandleAndNavigate(quickCheckinPayload, tuple.Order,
@@ -79,7 +79,7 @@ namespace Plugin.App.Services.SailPlay
 				try
 				{
 					_logger.Information("[ToppenCheckin] Получаем QuickCheckin пэйлоад по ключу из топпена: {Barcode}", scanValue);
-					var quickCheckinPayload = GetQuickChekcinValueFromPayload(scanValue);
+					var quickCheckinPayload = GetQuickCheckinValueFromPayload(scanValue);
 					if (!string.IsNullOrEmpty(quickCheckinPayload))
 					{
 						_quickCheckinService.TryHandleAndNavigate(quickCheckinPayload, order, viewManager, operationService, screen, true);
@@ -99,15 +99,14 @@ namespace Plugin.App.Services.SailPlay
 
 		}
 
-        private string GetQuickChekcinValueFromPayload(string key)
+        private string GetQuickCheckinValueFromPayload(string key)
         {
             var response = Task.Run<GetPayloadResponse>(() => _payloadClient.GetInfoAsync(key, 10)).GetAwaiter().GetResult();
             if (response?.Payload == null) return null;
             JObject payload = response.Payload;
             if (payload?.HasValues == true)
             {
-                var payloadValue = payload.ToString(Newtonsoft.Json.Formatting.None);
-                return payloadValue;
+                return payload.ToString(Newtonsoft.Json.Formatting.None);
             }
             return null;
         }
