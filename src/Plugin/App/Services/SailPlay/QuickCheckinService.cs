@@ -23,7 +23,7 @@ namespace Plugin.App.Services.SailPlay
 	using Plugin.Sdk.Wpf.Interfaces;
 
 	/// <summary>
-	/// Сервис взаимодействия с плагином.
+	/// Сервис быстрого чекина гостя по отсканированному QR-коду.
 	/// </summary>
 	public sealed class QuickCheckinService : IQuickCheckinService, IDisposable
 	{
@@ -90,7 +90,7 @@ namespace Plugin.App.Services.SailPlay
 			{
 				if (scanValue.StartsWith("s_p:"))
 				{
-					scanValue = scanValue.Remove(0, "s_p:".Count());
+					scanValue = scanValue.Remove(0, "s_p:".Length);
 				}
 
 				_logger.Information("QuickCheckin QR scanned: {@QR}", scanValue);
@@ -155,7 +155,7 @@ namespace Plugin.App.Services.SailPlay
 			return false;
 		}
 
-		private bool OnBarcodeScanned((string ScanValue, IOrder Order, IOperationService OperationService, Resto.Front.Api.UI.IViewManager ViewManager) arg)
+		private bool OnBarcodeScanned((string ScanValue, IOrder Order, IOperationService OperationService, IViewManager ViewManager) arg)
 		{
 			if (_configurationService.Get().PluginDisabled)
 				return false;
