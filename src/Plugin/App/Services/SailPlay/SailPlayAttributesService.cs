@@ -258,13 +258,13 @@ namespace Plugin.App.Services.SailPlay
             try
             {
                 var pointsPaymentType = _paymentService.GetPointPaymentType();
-                var paymentsTypeUnType = payments.AsQueryable();
+                var paymentsWithoutPoints = payments.AsQueryable();
                 if (pointsPaymentType != null)
-                    paymentsTypeUnType = paymentsTypeUnType.Where(item => item.Type.Id != pointsPaymentType.Id);
+                    paymentsWithoutPoints = paymentsWithoutPoints.Where(item => item.Type.Id != pointsPaymentType.Id);
 
-                var kinds = paymentsTypeUnType.Select(item => item.Type.Kind).Distinct().ToList();
-                var itemsCount = kinds?.Count() ?? 0;
-                if (itemsCount == 1)
+                var kinds = paymentsWithoutPoints.Select(item => item.Type.Kind).Distinct().ToList();
+                var kindsCount = kinds.Count;
+                if (kindsCount == 1)
                 {
                     var kind = kinds.First();
                     return kind switch
@@ -282,7 +282,7 @@ namespace Plugin.App.Services.SailPlay
                         _ => "unknown",
                     };
                 }
-                else if (itemsCount > 1)
+                else if (kindsCount > 1)
                 {
                     return "combined";
                 }
