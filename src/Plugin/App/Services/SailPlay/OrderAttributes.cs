@@ -90,7 +90,7 @@ namespace Plugin.App.Services.SailPlay
         public decimal? ExternalDiscount { get; set; }
 
         /// <summary>
-        /// Сумма заказа
+        /// Сумма оплат заказа внешними скидками (iikoCard, списание)
         /// </summary>
         [JsonProperty("external_discount_payment", NullValueHandling = NullValueHandling.Ignore)]
         public decimal? ExternalDiscountPayment { get; set; }

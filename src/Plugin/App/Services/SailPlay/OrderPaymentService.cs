@@ -17,7 +17,7 @@ namespace Plugin.App.Services.SailPlay
         #region Свойства рида
 
         /// <summary>
-        /// Сервис операций офисного плагина
+        /// Сервис операций iikoFront
         /// </summary>
         private readonly IOperationService _operationService;
 
