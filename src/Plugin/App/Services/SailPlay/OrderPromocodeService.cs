@@ -91,9 +91,9 @@ namespace Plugin.App.Services.SailPlay
         /// <returns>Последний промокод заказа</returns>
         public string GetLastPromocode(IOrder order)
         {
-            var list = GetPromocodes(order);
+            var promocodes = GetPromocodes(order);
 
-            return list != null ? list.LastOrDefault() : string.Empty;
+            return promocodes != null ? promocodes.LastOrDefault() : string.Empty;
         }
 
         /// <summary>
@@ -105,14 +105,14 @@ namespace Plugin.App.Services.SailPlay
         {
             promocode = promocode.ToUpper();
 
-            var list = GetPromocodes(order);
-            if (!list.Contains(promocode))
+            var promocodes = GetPromocodes(order);
+            if (!promocodes.Contains(promocode))
             {
-                list.Add(promocode);
+                promocodes.Add(promocode);
 
                 _externalDataService.SafeSetExternalData(
                     _promocodesKey,
-                    list.ToJson(Formatting.Indented),
+                    promocodes.ToJson(Formatting.Indented),
                     order,
                     true,
                     _credentials
@@ -129,15 +129,15 @@ namespace Plugin.App.Services.SailPlay
         /// <returns>Список с промокодами</returns>
         public List<string> GetPromocodes(IOrder order)
         {
-            var list = new List<string>();
+            var promocodes = new List<string>();
 
             var data = _externalDataService.SafeGetExternalData(_promocodesKey, order);
             if (!string.IsNullOrWhiteSpace(data))
             {
-                list.AddRange(data.GetObjectFromJson<List<string>>());
+                promocodes.AddRange(data.GetObjectFromJson<List<string>>());
             }
 
-            return list;
+            return promocodes;
         }
 
         /// <summary>
