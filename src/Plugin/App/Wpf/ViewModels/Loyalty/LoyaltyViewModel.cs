@@ -207,18 +207,18 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
         _notificationService = notificationService;
         _order = order;
         HostScreen = screen;
-        _visibilityChange = delegate(bool v)
+        _visibilityChange = v =>
         {
             WindowVisible = v;
         };
-        _visibilityChange.Invoke(obj: true);
+        _visibilityChange(true);
         _windowOptions = windowOptions;
         _configurationService = configurationService;
         _config = configurationService.Get();
-        CanBackObservable = this.WhenAnyValue((LoyaltyViewModel x) => x.HostScreen.Router.NavigationStack.Count).Select((int count) => count > 0);
-        IsPointsMismatchObservable = this.WhenAnyValue((LoyaltyViewModel x) => x.AppliedPoints, (LoyaltyViewModel x) => x.EnteredPoints, IsPointsMismatch);
-        CanApplyPromocodeObservable = this.WhenAnyValue((LoyaltyViewModel x) => x.AppliedPromocodes, (LoyaltyViewModel x) => x.EnteredPromocode, CanApplyPromocode);
-        HasAppliedPromocodesObservable = this.WhenAnyValue((LoyaltyViewModel x) => x.AppliedPromocodes, (List<string> ap) => ap?.Any() ?? false);
+        CanBackObservable = this.WhenAnyValue(x => x.HostScreen.Router.NavigationStack.Count).Select(count => count > 0);
+        IsPointsMismatchObservable = this.WhenAnyValue(x => x.AppliedPoints, x => x.EnteredPoints, IsPointsMismatch);
+        CanApplyPromocodeObservable = this.WhenAnyValue(x => x.AppliedPromocodes, x => x.EnteredPromocode, CanApplyPromocode);
+        HasAppliedPromocodesObservable = this.WhenAnyValue(x => x.AppliedPromocodes, ap => ap?.Any() ?? false);
         LoadCommand = ReactiveCommand.CreateFromObservable(LoadObservable);
         ShowOrdersHistoryCommand = ReactiveCommand.CreateFromObservable(ShowOrdersHistoryObservable);
         ShowPointsHistoryCommand = ReactiveCommand.CreateFromObservable(ShowPointsHistoryObservable);
@@ -239,7 +239,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
         }
         try
         {
-            Dispatcher?.Invoke(delegate
+            Dispatcher?.Invoke(() =>
             {
                 if (_toppenCheckinService.TryHandleAndNavigate(value, _order, ViewManager, _operationService, HostScreen) || _quickCheckinService.TryHandleAndNavigate(value, _order, ViewManager, _operationService, HostScreen, tryNavigateOnly: false))
                 {
@@ -261,50 +261,50 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
             {
                 _disposables = new CompositeDisposable
                 {
-                    LoadCommand.ThrownExceptions.Subscribe(delegate(Exception ex)
+                    LoadCommand.ThrownExceptions.Subscribe(ex =>
                     {
                         _logger.Error(ex, ex.Message);
                     }),
-                    ShowOffersCommand.ThrownExceptions.Subscribe(delegate(Exception ex)
+                    ShowOffersCommand.ThrownExceptions.Subscribe(ex =>
                     {
                         _logger.Error(ex, ex.Message);
                     }),
-                    ShowOrdersHistoryCommand.ThrownExceptions.Subscribe(delegate(Exception ex)
+                    ShowOrdersHistoryCommand.ThrownExceptions.Subscribe(ex =>
                     {
                         _logger.Error(ex, ex.Message);
                     }),
-                    ShowPointsHistoryCommand.ThrownExceptions.Subscribe(delegate(Exception ex)
+                    ShowPointsHistoryCommand.ThrownExceptions.Subscribe(ex =>
                     {
                         _logger.Error(ex, ex.Message);
                     }),
-                    ShowPrivilegeCommand.ThrownExceptions.Subscribe(delegate(Exception ex)
+                    ShowPrivilegeCommand.ThrownExceptions.Subscribe(ex =>
                     {
                         _logger.Error(ex, ex.Message);
                     }),
-                    CloseCommand.ThrownExceptions.Subscribe(delegate(Exception ex)
+                    CloseCommand.ThrownExceptions.Subscribe(ex =>
                     {
                         _logger.Error(ex, ex.Message);
                     }),
-                    BackCommand.ThrownExceptions.Subscribe(delegate(Exception ex)
+                    BackCommand.ThrownExceptions.Subscribe(ex =>
                     {
                         _logger.Error(ex, ex.Message);
                     }),
-                    ApplyPointsCommand.ThrownExceptions.Subscribe(delegate(Exception ex)
+                    ApplyPointsCommand.ThrownExceptions.Subscribe(ex =>
                     {
                         _logger.Error(ex, ex.Message);
                     }),
-                    ApplyPromocodeCommand.ThrownExceptions.Subscribe(delegate(Exception ex)
+                    ApplyPromocodeCommand.ThrownExceptions.Subscribe(ex =>
                     {
                         _logger.Error(ex, ex.Message);
                     }),
-                    _configurationService.Changed.WhereNotNull().Throttle(500.Milliseconds()).Subscribe(delegate(SailPlayPluginConfig config)
+                    _configurationService.Changed.WhereNotNull().Throttle(500.Milliseconds()).Subscribe(config =>
                     {
                         _config = config;
                     }),
                     (from item in _notificationService.OrderChanged
                         where item.Entity.Id == _order.Id
                         select item).Subscribe(OnOrderChanged),
-                    _notifyService.BarcodeScanned.Where((string q) => !string.IsNullOrEmpty(q)).Subscribe(delegate(string s)
+                    _notifyService.BarcodeScanned.Where(q => !string.IsNullOrEmpty(q)).Subscribe(s =>
                     {
                         OnScan(s.UseScanRule(_config));
                     })
@@ -314,7 +314,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
             UserData user = _userService.GetUserData(_order, true);
             decimal num = ProvisionalPoints();
             decimal pointsMax = _loyaltyService.GetPointsMax(_order);
-            Dispatcher.Invoke(delegate
+            Dispatcher.Invoke(() =>
             {
                 FirstName = user.FirstName;
                 MiddleName = user.MiddleName;
@@ -350,7 +350,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
 
     public Task LoadTags()
     {
-        return Task.Run(delegate
+        return Task.Run(() =>
         {
             TagsVM = new TagsViewModel(_logger, _viewService, ViewManager, _sailPlayUserService, _order, Phone, Card, HostScreen, _visibilityChange);
             _disposables?.Add(TagsVM.TagsUpdated.Subscribe(OnTagsUpdated));
@@ -373,7 +373,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
         {
             _disposables?.Dispose();
             Dispatcher.Invoke(CloseActionChoiceWindow);
-            Task.Run(delegate
+            Task.Run(() =>
             {
                 try
                 {
@@ -405,7 +405,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
         try
         {
             _disposables?.Dispose();
-            Dispatcher.Invoke(delegate
+            Dispatcher.Invoke(() =>
             {
                 if (_windowOptions.OpenKind == OpenKind.WithoutActionChoice)
                 {
@@ -432,7 +432,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
     {
         try
         {
-            Dispatcher.Invoke(delegate
+            Dispatcher.Invoke(() =>
             {
                 Router.NavigateAndReset.Execute(_viewService.NavigateToPointsHistory(Router, HostScreen, _order));
             });
@@ -452,7 +452,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
     {
         try
         {
-            Dispatcher.Invoke(delegate
+            Dispatcher.Invoke(() =>
             {
                 Router.NavigateAndReset.Execute(_viewService.NavigateToOrdersHistory(Router, HostScreen, _order));
             });
@@ -472,7 +472,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
     {
         try
         {
-            Dispatcher.Invoke(delegate
+            Dispatcher.Invoke(() =>
             {
                 Router.NavigateAndReset.Execute(_viewService.NavigateToUserPrivilege(Router, HostScreen, _order));
             });
@@ -492,7 +492,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
     {
         try
         {
-            Dispatcher.Invoke(delegate
+            Dispatcher.Invoke(() =>
             {
                 Router.NavigateAndReset.Execute(_viewService.NavigateToOffers(Router, HostScreen, _operationService, _order));
             });
@@ -517,7 +517,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
             decimal num = ((EnteredPoints > MaxPoints) ? MaxPoints : EnteredPoints);
             _loyaltySailPlayService.AddProvisionalPoints(num, _order);
             decimal num2 = ProvisionalPoints();
-            Dispatcher.Invoke(delegate
+            Dispatcher.Invoke(() =>
             {
                 EnteredPoints = num;
                 AppliedPoints = num2;
@@ -536,7 +536,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
         catch (Exception ex)
         {
             _logger.Error(ex, ex.Message);
-            Dispatcher.Invoke(delegate
+            Dispatcher.Invoke(() =>
             {
                 PushPointsMessage(StatusPanelState.Error, "Не удалось добавить баллы в заказ: " + ex.Message);
             });
@@ -557,7 +557,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
             {
                 IOrder order = _operationService.GetOrderById(_order.Id);
                 _promocodeService.AddPromocode(order, EnteredPromocode);
-                Dispatcher.Invoke(delegate
+                Dispatcher.Invoke(() =>
                 {
                     AppliedPromocodes = _promocodeService.GetPromocodes(_order);
                     PromoCodeStatusText = "Промокод был добавлен";
@@ -569,7 +569,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
             }
             else if (promocodeStatus == PromocodeStatus.NotFound)
             {
-                Dispatcher.Invoke(delegate
+                Dispatcher.Invoke(() =>
                 {
                     PromoCodeStatusText = "Промокод не был найден";
                     PromocodeState = StatusPanelState.Error;
@@ -578,7 +578,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
             }
             else if (promocodeStatus == PromocodeStatus.NotAvailable)
             {
-                Dispatcher.Invoke(delegate
+                Dispatcher.Invoke(() =>
                 {
                     PromoCodeStatusText = "Промокод недоступен";
                     PromocodeState = StatusPanelState.Error;
@@ -587,7 +587,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
             }
             else
             {
-                Dispatcher.Invoke(delegate
+                Dispatcher.Invoke(() =>
                 {
                     PromoCodeStatusText = "Промокод не был добавлен";
                     PromocodeState = StatusPanelState.Error;
@@ -610,16 +610,16 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
     {
         try
         {
-            Dispatcher.Invoke(delegate
+            Dispatcher.Invoke(() =>
             {
                 WindowVisible = false;
-                _visibilityChange.Invoke(obj: false);
+                _visibilityChange(false);
                 try
                 {
                     List<PromocodeModel> list = _viewService.ShowPromocodesEditDialog(ViewManager, _order, Phone);
                     if (list != null)
                     {
-                        List<string> list2 = list.Select((PromocodeModel x) => x.Name).ToList();
+                        List<string> list2 = list.Select(x => x.Name).ToList();
                         if (!list2.SequenceEqual(_promocodeService.GetPromocodes(_order)))
                         {
                             _promocodeService.SetPromocodes(_order, list2);
@@ -632,7 +632,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
                 }
                 finally
                 {
-                    _visibilityChange.Invoke(obj: true);
+                    _visibilityChange(true);
                     WindowVisible = true;
                 }
             });
@@ -650,7 +650,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
 
     private async void ChangePromocodeState(string text, StatusPanelState state, TimeSpan duration)
     {
-        Dispatcher.Invoke(delegate
+        Dispatcher.Invoke(() =>
         {
             PromoCodeStatusText = text;
             PromocodeState = state;
@@ -661,7 +661,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
         {
             promoStatusText = "Для добавления промокода снимите пречек";
         }
-        Dispatcher.Invoke(delegate
+        Dispatcher.Invoke(() =>
         {
             PromoCodeStatusText = promoStatusText;
             PromocodeState = StatusPanelState.Default;
@@ -696,7 +696,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
         if (AppliedPoints > pointsMax)
         {
             _loyaltySailPlayService.AddProvisionalPoints(pointsMax, _order);
-            Dispatcher.Invoke(delegate
+            Dispatcher.Invoke(() =>
             {
                 MaxPoints = pointsMax;
                 EnteredPoints = MaxPoints;
@@ -706,7 +706,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
         }
         else if (MaxPoints != pointsMax)
         {
-            Dispatcher.Invoke(delegate
+            Dispatcher.Invoke(() =>
             {
                 AppliedPoints = ProvisionalPoints();
                 MaxPoints = pointsMax;
@@ -718,7 +718,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
 
     private void PushPointsMessage(StatusPanelState state, string text, TimeSpan timeout = default(TimeSpan))
     {
-        Dispatcher.Invoke(delegate
+        Dispatcher.Invoke(() =>
         {
             PointsState = state;
             PointsStatusText = text;
@@ -728,13 +728,13 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
             _pointsCts?.Cancel();
             _pointsCts = new CancellationTokenSource();
             CancellationTokenSource cts = _pointsCts;
-            Task.Run(delegate
+            Task.Run(() =>
             {
                 try
                 {
                     if (!cts.Token.WaitHandle.WaitOne(timeout) && _pointsCts == cts && !cts.IsCancellationRequested)
                     {
-                        Dispatcher.Invoke(delegate
+                        Dispatcher.Invoke(() =>
                         {
                             PointsState = StatusPanelState.Default;
                             PointsStatusText = string.Empty;
@@ -755,7 +755,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
             _order = _operationService.GetOrderById(_order.Id);
             _loyaltySailPlayService.ClearProvisionalPoints(_order);
             RefreshMaxPoints();
-            Dispatcher.Invoke(delegate
+            Dispatcher.Invoke(() =>
             {
                 AppliedPoints = ProvisionalPoints();
             });
@@ -782,7 +782,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
 
     private void CloseActionChoiceWindow()
     {
-        ((HostScreen.Router.NavigationStack.FirstOrDefault((IRoutableViewModel item) => item is ActionChoiceViewModel)) as ActionChoiceViewModel)?.Dispose();
+        (HostScreen.Router.NavigationStack.FirstOrDefault(item => item is ActionChoiceViewModel) as ActionChoiceViewModel)?.Dispose();
         (HostScreen as AppRouterScreen)?.View.Close();
     }
 }
