@@ -312,7 +312,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
             }
             ViewManager.SafeChangeProgressBarMessage("Получение информации о пользователе", _disposables, _logger);
             UserData user = _userService.GetUserData(_order, true);
-            decimal num = ProvisionalPoints();
+            decimal provisionalPoints = ProvisionalPoints();
             decimal pointsMax = _loyaltyService.GetPointsMax(_order);
             Dispatcher.Invoke(() =>
             {
@@ -323,8 +323,8 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
                 Card = user.OriginUserId;
                 PointsBalance = user.Points.Confirmed;
                 MaxPoints = pointsMax;
-                AppliedPoints = num;
-                EnteredPoints = ((num > 0m) ? num : pointsMax);
+                AppliedPoints = provisionalPoints;
+                EnteredPoints = ((provisionalPoints > 0m) ? provisionalPoints : pointsMax);
                 EnteredPromocode = _promocodeService.GetLastPromocode(_order);
                 AppliedPromocodes = _promocodeService.GetPromocodes(_order);
                 if (!string.IsNullOrEmpty(EnteredPromocode))
@@ -357,7 +357,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
         });
     }
 
-    private void OnTagsUpdated(List<TagModel> list)
+    private void OnTagsUpdated(List<TagModel> tags)
     {
         RefreshMaxPoints(4000);
     }
@@ -514,13 +514,13 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
         {
             _logger.Information("Была нажата кнопка списания на {Points} бонусов", EnteredPoints);
             bool overLimit = EnteredPoints > MaxPoints;
-            decimal num = ((EnteredPoints > MaxPoints) ? MaxPoints : EnteredPoints);
-            _loyaltySailPlayService.AddProvisionalPoints(num, _order);
-            decimal num2 = ProvisionalPoints();
+            decimal pointsToApply = ((EnteredPoints > MaxPoints) ? MaxPoints : EnteredPoints);
+            _loyaltySailPlayService.AddProvisionalPoints(pointsToApply, _order);
+            decimal appliedPoints = ProvisionalPoints();
             Dispatcher.Invoke(() =>
             {
-                EnteredPoints = num;
-                AppliedPoints = num2;
+                EnteredPoints = pointsToApply;
+                AppliedPoints = appliedPoints;
                 if (!overLimit)
                 {
                     PushPointsMessage(StatusPanelState.Success, "Баллы были добавлены в заказ");
@@ -616,14 +616,14 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
                 _visibilityChange(false);
                 try
                 {
-                    List<PromocodeModel> list = _viewService.ShowPromocodesEditDialog(ViewManager, _order, Phone);
-                    if (list != null)
+                    List<PromocodeModel> promocodes = _viewService.ShowPromocodesEditDialog(ViewManager, _order, Phone);
+                    if (promocodes != null)
                     {
-                        List<string> list2 = list.Select(x => x.Name).ToList();
-                        if (!list2.SequenceEqual(_promocodeService.GetPromocodes(_order)))
+                        List<string> promocodeNames = promocodes.Select(x => x.Name).ToList();
+                        if (!promocodeNames.SequenceEqual(_promocodeService.GetPromocodes(_order)))
                         {
-                            _promocodeService.SetPromocodes(_order, list2);
-                            AppliedPromocodes = list2;
+                            _promocodeService.SetPromocodes(_order, promocodeNames);
+                            AppliedPromocodes = promocodeNames;
                             EnteredPromocode = string.Empty;
                             _gsContextService.UpdateContext(_order);
                             RefreshMaxPoints();
