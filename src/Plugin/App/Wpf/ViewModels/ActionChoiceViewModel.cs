@@ -78,8 +78,8 @@ namespace Plugin.App.Wpf.ViewModels
             _toppenCheckinService = scope.Resolve<IToppenCheckinService>();
             _quickCheckinService = scope.Resolve<IQuickCheckinService>();
 
-            var config = scope.Resolve<RemoteConfigurationService<SailPlayPluginConfig>>();
-            _config = config.Get();
+            var configurationService = scope.Resolve<RemoteConfigurationService<SailPlayPluginConfig>>();
+            _config = configurationService.Get();
             HostScreen = screen;
 
             GuestCheckinCommand = ReactiveCommand.CreateFromObservable(() => GuestCheckinObservable());
@@ -90,7 +90,7 @@ namespace Plugin.App.Wpf.ViewModels
             CloseCommand = ReactiveCommand.CreateFromObservable(() => CloseObservable());
 
             RegistrationEnabled = _config.RegistrationEnabled;
-            config.Changed.WhereNotNull()
+            configurationService.Changed.WhereNotNull()
                 .Throttle(500.Milliseconds())
                 .Subscribe(conf =>
                 {

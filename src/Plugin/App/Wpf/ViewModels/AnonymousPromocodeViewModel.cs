@@ -403,9 +403,9 @@ namespace Plugin.App.Wpf.ViewModels
                 switch (promocodeStatus)
                 {
                     case PromocodeStatus.Success:
-                        var o = _operationService.GetOrderById(_order.Id);
+                        var order = _operationService.GetOrderById(_order.Id);
 
-                        _promocodeService.AddPromocode(o, EnteredPromocode);
+                        _promocodeService.AddPromocode(order, EnteredPromocode);
 
                         Dispatcher.Invoke(() =>
                         {

@@ -152,20 +152,20 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
         {
             try
             {
-                var _manualTags = _sailPlayUserService.GetCategoryTags(TagCategoryName.Manual, false).ToList();
+                var manualTags = _sailPlayUserService.GetCategoryTags(TagCategoryName.Manual, false).ToList();
                 if (string.IsNullOrEmpty(_card))
                 {
-                    this._userTags = _sailPlayUserService.GetTagsByPhone(this._phone, _manualTags).ToList();
+                    this._userTags = _sailPlayUserService.GetTagsByPhone(this._phone, manualTags).ToList();
                     this.Dispatcher.Invoke(() => { UserTags.AddRange(this._userTags); });
                 }
                 else
                 {
-                    this._userTags = _sailPlayUserService.GetTags(this._card, _manualTags).ToList();
+                    this._userTags = _sailPlayUserService.GetTags(this._card, manualTags).ToList();
                     this.Dispatcher.Invoke(() => { UserTags.AddRange(this._userTags); });
                 }
 
-                _manualTags.RemoveMany(UserTags.Items.ToList());
-                this.Dispatcher.Invoke(() => { Tags.AddRange(_manualTags); });
+                manualTags.RemoveMany(UserTags.Items.ToList());
+                this.Dispatcher.Invoke(() => { Tags.AddRange(manualTags); });
             }
             catch (Exception ex)
             {
