@@ -41,7 +41,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 			LoadCommand = ReactiveCommand.CreateFromObservable(LoadObservable);
 			CloseCommand = ReactiveCommand.CreateFromObservable(CloseObservable);
 			SaveCommand = ReactiveCommand.CreateFromObservable(SaveObservable);
-			RemovePromocodeCommand = ReactiveCommand.Create<string>(RemoveFromUserTags);
+			RemovePromocodeCommand = ReactiveCommand.Create<string>(RemovePromocode);
 
 			SearchStr = string.Empty;
 
@@ -113,7 +113,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
 
 		public RoutingState Router { get; }
 
-		private void RemoveFromUserTags(string promo)
+		private void RemovePromocode(string promo)
 		{
 			Promocodes.Remove(Promocodes.Items.FirstOrDefault(p => p.Name == promo));
 		}
