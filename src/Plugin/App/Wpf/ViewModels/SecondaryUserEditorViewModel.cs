@@ -56,7 +56,7 @@ namespace Plugin.App.Wpf.ViewModels
             SaveCommand = ReactiveCommand.CreateFromObservable(SaveObservable);
             NotSaveCommand = ReactiveCommand.CreateFromObservable(NotSaveObservable);
             
-            CompositeDisposable disposables = new CompositeDisposable {
+            _disposables = new CompositeDisposable {
                 SaveCommand.ThrownExceptions.Subscribe(ex => {
                     _logger.Error(ex, ex.Message);
                 }),
@@ -65,7 +65,6 @@ namespace Plugin.App.Wpf.ViewModels
                 }),
                 this.WhenAnyValue(vm => vm.BirthDate).Subscribe(OnBirthDateChange)
             };
-            _disposables = disposables;
         }
 
         /// <summary>
