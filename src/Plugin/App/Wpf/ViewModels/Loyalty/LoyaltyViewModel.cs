@@ -319,7 +319,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
                 FirstName = user.FirstName;
                 MiddleName = user.MiddleName;
                 BirthDay = user.BirthDate?.ToString("dd.MM.yyyy") ?? "не указана";
-                Phone = ((!string.IsNullOrEmpty(user.Phone)) ? ("+" + user.Phone.Replace("+", "")) : string.Empty);
+                Phone = !string.IsNullOrEmpty(user.Phone) ? "+" + user.Phone.Replace("+", "") : string.Empty;
                 Card = user.OriginUserId;
                 PointsBalance = user.Points.Confirmed;
                 MaxPoints = pointsMax;
@@ -723,7 +723,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
             PointsState = state;
             PointsStatusText = text;
         });
-        if (!(timeout == default(TimeSpan)))
+        if (timeout != default(TimeSpan))
         {
             _pointsCts?.Cancel();
             _pointsCts = new CancellationTokenSource();
