@@ -106,7 +106,7 @@ namespace Plugin.App.Extensions
         /// </summary>
         public static ICollection<Guid> GetChildIds(this IOrder order, ISafeExternalDataService safeExternalDataService)
         {
-            var value = safeExternalDataService?.SafeGetExternalData(СhildIdsKey, order);
+            var value = safeExternalDataService?.SafeGetExternalData(ChildIdsKey, order);
 
             if (string.IsNullOrWhiteSpace(value))
                 return Array.Empty<Guid>();
@@ -131,19 +131,19 @@ namespace Plugin.App.Extensions
         {
             if (childIds is null || childIds.Count == 0)
             {
-                safeExternalDataService.SafeSetExternalData(СhildIdsKey, null, order, withResend: true);
+                safeExternalDataService.SafeSetExternalData(ChildIdsKey, null, order, withResend: true);
                 return;
             }
 
             var value = string.Join(",", childIds);
 
-            safeExternalDataService.SafeSetExternalData(СhildIdsKey, value, order, withResend: true);
+            safeExternalDataService.SafeSetExternalData(ChildIdsKey, value, order, withResend: true);
         }
 
         /// <summary>
         /// Ключ с информацией о id дочерних заказов.
         /// </summary>
-        private const string СhildIdsKey = "ChildIds";
+        private const string ChildIdsKey = "ChildIds";
 
         /// <summary>
         /// Ключ с информацией о id родительского заказа.
