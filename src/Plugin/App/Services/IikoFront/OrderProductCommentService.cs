@@ -41,7 +41,7 @@ namespace Plugin.App.Services.IikoFront
             try
             {
                 // Ищем товар
-                var product = _assortmentService.GetProductByIdentifier("13579024680135790123");
+                var product = _assortmentService.GetProductByIdentifier(Constants.CommentProductArtickle);
 
                 if (product is null)
                     return;
@@ -53,7 +53,7 @@ namespace Plugin.App.Services.IikoFront
                 });
 
                 // Если товар уже есть в заказе - выходим
-                if (items.Any(item => item.Sku == "13579024680135790123"))
+                if (items.Any(item => item.Sku == Constants.CommentProductArtickle))
                     return;
 
                 var tagValue = string.IsNullOrEmpty(userData.Phone)
@@ -96,7 +96,7 @@ namespace Plugin.App.Services.IikoFront
             {
                 var item = order.Items
                     .OfType<IOrderProductItem>()
-                    .FirstOrDefault(x => !x.Deleted && x.Product?.Number == "13579024680135790123");
+                    .FirstOrDefault(x => !x.Deleted && x.Product?.Number == Constants.CommentProductArtickle);
 
                 if (item is null)
                     return;
@@ -109,7 +109,7 @@ namespace Plugin.App.Services.IikoFront
                 {
                     var items = order.Items
                         .OfType<IOrderRootItem>()
-                        .Where(item => !item.Deleted && (item as IOrderProductItem)?.Product?.Number == "13579024680135790123")
+                        .Where(item => !item.Deleted && (item as IOrderProductItem)?.Product?.Number == Constants.CommentProductArtickle)
                         .ToList();
 
                     var removalType = operationService.GetActiveRemovalTypes().Last(rt => rt.WriteoffType.Equals(WriteoffType.None));

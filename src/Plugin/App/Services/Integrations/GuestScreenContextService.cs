@@ -175,7 +175,7 @@ public sealed class GuestScreenContextService : IGuestScreenContextService, IDis
                 Promotions = GetPromotions(calc, userData),
                 IgnoredProductsIds =
                 [
-                    _assortmentService.GetProductByIdentifier("13579024680135790123")?.Id ?? Guid.Empty
+                    _assortmentService.GetProductByIdentifier(Constants.CommentProductArtickle)?.Id ?? Guid.Empty
                 ],
                 ExternalLoyaltyBonusSpent = bonus ?? _loyaltyService.GetProvisionalPoints(order),
                 Recomendations = GetRecomendations(calc, order),
