@@ -152,7 +152,7 @@ namespace Plugin.App.Services.IikoFront
         {
             operationService ??= _operationService;
 
-            if (!forceUpdateForBill && (int)order.Status >= (int)OrderStatus.Bill)
+            if (!forceUpdateForBill && order.Status >= OrderStatus.Bill)
             {
                 _logger.Debug("Заказ был в пречеке, операция обновления скидок пропущена");
                 return;
@@ -288,7 +288,7 @@ namespace Plugin.App.Services.IikoFront
         }
 
         /// <summary>
-        /// Проверить есть ли skipId в корзине и вернуть Discount по нему
+        /// Проверить есть ли sailPlayId в корзине и вернуть Discount по нему
         /// </summary>
         /// <param name="positions">Позиции корзины</param>
         /// <param name="sailPlayId">Sail Play id</param>
@@ -302,7 +302,7 @@ namespace Plugin.App.Services.IikoFront
             var discount = positions.FirstOrDefault(x => x.Num == sailPlayId)?.Discount;
             if (discount.HasValue)
             {
-                if (discount.GetValueOrDefault() > 0)
+                if (discount.Value > 0)
                 {
                     return discount.Value;
                 }
