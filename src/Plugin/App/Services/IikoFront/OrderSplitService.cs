@@ -63,10 +63,10 @@ namespace Plugin.App.Services.IikoFront
             notificationService.OrderBillCancelled.Subscribe(args => OrderBillCancelledHandler(args)).DisposeWith(_disposable);
         }
 
-        private void OrderBillCancelledHandler((IOrder, IUser) args)
+        private void OrderBillCancelledHandler((IOrder order, IUser user) args)
         {
             // Если заказ не является дочерним - выходим
-            if (args.Item1.GetParentId(_externalDataService) == null)
+            if (args.order.GetParentId(_externalDataService) == null)
                 return;
 
             _dialogService.ShowNotification(
@@ -165,7 +165,7 @@ namespace Plugin.App.Services.IikoFront
             if (parentId == null)
                 return null;
 
-            var sw = Stopwatch.StartNew();
+            var stopwatch = Stopwatch.StartNew();
 
             var subOrders = order.GetChildOrders(_operationService, _externalDataService);
 
@@ -176,7 +176,7 @@ namespace Plugin.App.Services.IikoFront
             string cacheKey = $"SailPlayOrder-{parentId.Value}-{sum}-{summaryPoints}";
 
             return _appCache.GetOrAdd(cacheKey,
-                entity =>
+                cacheEntry =>
                 {
                     try
                     {
@@ -210,10 +210,10 @@ namespace Plugin.App.Services.IikoFront
                             },
                         };
 
-                        entity.SlidingExpiration = 10.Minutes();
+                        cacheEntry.SlidingExpiration = 10.Minutes();
 
-                        _logger.Debug($"Вся операция сбора абстрактного родителя: {sw.ElapsedMilliseconds} ms");
-                        sw.Stop();
+                        _logger.Debug($"Вся операция сбора абстрактного родителя: {stopwatch.ElapsedMilliseconds} ms");
+                        stopwatch.Stop();
 
                         _logger.Debug("В кэш по ключу {Key} сохранен абстрактный заказ родитель: {@Order}", 
                             cacheKey, sailPlayOrder);
@@ -224,7 +224,7 @@ namespace Plugin.App.Services.IikoFront
                     {
                         _logger.Fatal(e, "Не удалось получить общий заказ из дочерних: {Msg}", e.Message);
 
-                        entity.AbsoluteExpiration = DateTimeOffset.Now;
+                        cacheEntry.AbsoluteExpiration = DateTimeOffset.Now;
                         return new SailPlayOrder();
                     }
                 });
