@@ -52,13 +52,13 @@ namespace Plugin.App.Services.IikoWaiter
 
         public void CancelCheckIn(Guid orderId)
         {
-            var iOrder = GetOrder(orderId);
-            _orderUserService.DeleteUser(iOrder, _operationService);
+            var order = GetOrder(orderId);
+            _orderUserService.DeleteUser(order, _operationService);
         }
 
         public CheckinResponse CheckIn(Guid orderId, CheckinRequest request)
         {
-            var iOrder = GetOrder(orderId);
+            var order = GetOrder(orderId);
             UserData userData = null;
             var checkInType = CheckInType.Unknown;
             if (_validateService.Phone(request.Value))
@@ -77,16 +77,16 @@ namespace Plugin.App.Services.IikoWaiter
                 throw new UserFacingException("Не удалось получить информацию о госте в системе SailPlay");
             }
 
-            _orderUserService.AddUser(iOrder, userData, checkInType, _operationService, false);
+            _orderUserService.AddUser(order, userData, checkInType, _operationService, false);
             return new CheckinResponse();
         }
 
         public LoyaltyResponse GetLoyalty(Guid orderId)
         {
-            var iOrder = GetOrder(orderId);
-            var phone = _orderUserService.GetUserPhone(iOrder);
-            var card = _orderUserService.GetUserCard(iOrder);
-            var checkInType = iOrder.GetCheckinType(phone, card, _safeExternalDataService, _logger);
+            var order = GetOrder(orderId);
+            var phone = _orderUserService.GetUserPhone(order);
+            var card = _orderUserService.GetUserCard(order);
+            var checkInType = order.GetCheckinType(phone, card, _safeExternalDataService, _logger);
             UserData userData;
             if (checkInType == CheckInType.Phone)
             {
@@ -121,8 +121,8 @@ namespace Plugin.App.Services.IikoWaiter
 
         public PaymentLimitsResponse GetPaymentLimits(Guid orderId)
         {
-            var iOrder = GetOrder(orderId);
-            var pointsMax = _loyaltySailPlayService.GetPointsMax(iOrder);
+            var order = GetOrder(orderId);
+            var pointsMax = _loyaltySailPlayService.GetPointsMax(order);
             return new PaymentLimitsResponse
             {
                 BonusSum = pointsMax,
@@ -155,10 +155,10 @@ namespace Plugin.App.Services.IikoWaiter
             foreach (var favoriteProduct in favoriteProducts)
             {
                 var product = _assortmentService.GetProductByIdentifier(favoriteProduct);
-                var deNumber = product?.Number ?? string.Empty;
-                if (!string.IsNullOrEmpty(deNumber))
+                var productNumber = product?.Number ?? string.Empty;
+                if (!string.IsNullOrEmpty(productNumber))
                 {
-                    result.Add(deNumber);
+                    result.Add(productNumber);
                 }
             }
 
@@ -167,13 +167,13 @@ namespace Plugin.App.Services.IikoWaiter
 
         private IOrder GetOrder(Guid orderId)
         {
-            var iOrder = _operationService.TryGetOrderById(orderId);
-            if (iOrder == null)
+            var order = _operationService.TryGetOrderById(orderId);
+            if (order == null)
             {
                 throw new OrderNotFoundException(orderId);
             }
 
-            return iOrder;
+            return order;
         }
     }
 }
