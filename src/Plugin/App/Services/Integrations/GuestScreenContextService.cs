@@ -250,8 +250,8 @@ public sealed class GuestScreenContextService : IGuestScreenContextService, IDis
         {
             response.Data.MarketingActionItems?
                 .Where(x => x.Attributes is not null &&
-                            x.Attributes.TryGetValue("all_guests", out var value) && value == "1" &&
-                            x.Attributes.TryGetValue("Show", out var value2) && value2 == "1")
+                            x.Attributes.TryGetValue("all_guests", out var allGuests) && allGuests == "1" &&
+                            x.Attributes.TryGetValue("Show", out var show) && show == "1")
                 .ToList()
                 .ForEach(x =>
                 {
@@ -312,7 +312,7 @@ public sealed class GuestScreenContextService : IGuestScreenContextService, IDis
         try
         {
             var cacheKey = $"{RecomendationsKey}-{order.Id}-{order.CustomerIds.FirstOrDefault()}";
-            var result = _appCache.GetOrAdd(cacheKey,
+            return _appCache.GetOrAdd(cacheKey,
                 entry =>
                 {
                     var skus = calcData.PossibleMarketingActions?.SelectMany(s => s.Rewards ?? Enumerable.Empty<Reward>())
@@ -331,8 +331,6 @@ public sealed class GuestScreenContextService : IGuestScreenContextService, IDis
                     entry.AbsoluteExpiration = DateTimeOffset.Now.AddSeconds(0);
                     return result;
                 });
-
-            return result;
         }
         catch (Exception ex)
         {
