@@ -89,7 +89,7 @@ namespace Plugin.App.Extensions
         }
 
         /// <summary>
-        /// Ключ даты полученного времени сервера СП.
+        /// Ключ признака таймаута запроса чек ина.
         /// </summary>
         private const string TimeoutDataKey = "TimeoutData";
 
