@@ -56,11 +56,11 @@ namespace Plugin.App.Services.IikoFront
                 if (items.Any(item => item.Sku == Constants.CommentProductArtickle))
                     return;
 
-                var tagValue = string.IsNullOrEmpty(userData.Phone)
+                var tagValues = string.IsNullOrEmpty(userData.Phone)
                     ? _sailPlayUserService.GetTags(userData.OriginUserId)?.Select(x => x.TagValue)
                     : _sailPlayUserService.GetTagsByPhone(userData.Phone)?.Select(x => x.TagValue);
 
-                var comment = string.Join(",", tagValue ?? Enumerable.Empty<string>());
+                var comment = string.Join(",", tagValues ?? Enumerable.Empty<string>());
                 if (string.IsNullOrEmpty(comment))
                     return;
 
