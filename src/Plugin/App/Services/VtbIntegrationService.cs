@@ -244,14 +244,14 @@ namespace Plugin.App.Services {
         private CheckinResponse MakeCheckin( IOrder                                 order       ,
                                              Clients.SailPlay.Models.UserData       userData    ,
                                              CheckInType                            checkinType ,
-                                             IOperationService                      os
+                                             IOperationService                      operationService
                                            )
         {
-            _orderUserService.AddUser( order, userData, checkinType, os );
+            _orderUserService.AddUser( order, userData, checkinType, operationService );
                                 
             CalcData calc = _loyaltyService.GetCalc( order );
 
-            _discountService.UpdateDiscount( order, calc?.Cart, os );
+            _discountService.UpdateDiscount( order, calc?.Cart, operationService );
                                 
             CheckinResponse response = new()
             {

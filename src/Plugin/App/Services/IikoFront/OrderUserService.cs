@@ -342,12 +342,12 @@ public sealed class OrderUserService : IOrderUserService
     /// <summary>
     /// Безопасное добавление гостя в заказ
     /// </summary>
-    private void SafeAddClientToOrder(IOperationService os, IOrder order, IClient client, ICredentials credentials)
+    private void SafeAddClientToOrder(IOperationService operationService, IOrder order, IClient client, ICredentials credentials)
     {
         try
         {
-            order = os.GetOrderById(order.Id);
-            AddClientToOrder(os, order, client, credentials);
+            order = operationService.GetOrderById(order.Id);
+            AddClientToOrder(operationService, order, client, credentials);
         }
         catch (EntityAlreadyInUseException)
         {
@@ -363,9 +363,9 @@ public sealed class OrderUserService : IOrderUserService
     /// <summary>
     /// Добавление гостя в заказ
     /// </summary>
-    private void AddClientToOrder(IOperationService os, IOrder order, IClient client, ICredentials credentials)
+    private void AddClientToOrder(IOperationService operationService, IOrder order, IClient client, ICredentials credentials)
     {
-        if (os.AddClientToOrder(order, client, credentials))
+        if (operationService.AddClientToOrder(order, client, credentials))
         {
             _logger.Information("В заказ {Num}:{Id} был добавлен гость: {@Client}", order.Number, order.Id, client);
         }
