@@ -29,7 +29,7 @@ namespace Plugin.App.Extensions {
                 return string.Empty;
             }
 
-            return new string(phoneNumber.Where((c, idx) => char.IsDigit(c)).ToArray());
+            return new string(phoneNumber.Where(c => char.IsDigit(c)).ToArray());
         }
     }
 }
