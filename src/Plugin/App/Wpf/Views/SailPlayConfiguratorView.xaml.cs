@@ -92,7 +92,7 @@ namespace Plugin.App.Wpf.Views
 					.Bind(
 						this.ViewModel,
 						model => model.SkipActionChoice,
-						view => view.SkipActionChoiсeCheckBox.IsChecked)
+						view => view.SkipActionChoiceCheckBox.IsChecked)
 					.DisposeWith(disposable);
 
 				this
