@@ -6,13 +6,6 @@ namespace Clients.SailPlay.Base
 	/// <summary>Общая часть ответов SailPlay: статус, код ошибки и сообщение.</summary>
 	public class BaseSailPlayResponceContent
 	{
-		/// <summary>Статусы ответа под именами, которыми их сравнивает касса.</summary>
-		public static class Statuses
-		{
-			/// <summary>Запрос выполнен.</summary>
-			public const ResponceStatus Success = ResponceStatus.Success;
-		}
-
 		/// <summary>Статус ("ok" или "error").</summary>
 		[JsonProperty("status")]
 		public ResponceStatus Status { get; set; }

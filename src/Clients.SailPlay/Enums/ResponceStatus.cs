@@ -5,21 +5,14 @@ namespace Clients.SailPlay.Enums
 {
 	/// <summary>
 	/// Статус ответа SailPlay (поле "status"): SailPlay отвечает только "ok" или "error".
-	/// Имена-синонимы одного ответа имеют одно значение, чтобы любое сравнение в коде означало то же, что ответ сервера.
 	/// </summary>
 	[JsonConverter(typeof(ResponceStatusJsonConverter))]
 	public enum ResponceStatus
 	{
 		/// <summary>Запрос выполнен ("ok").</summary>
 		Ok = 0,
-		/// <summary>То же, что <see cref="Ok"/>.</summary>
-		Success = Ok,
-		/// <summary>То же, что <see cref="Ok"/>.</summary>
-		SUCCESS = Ok,
 		/// <summary>Запрос не выполнен ("error").</summary>
-		Error = 1,
-		/// <summary>То же, что <see cref="Error"/>.</summary>
-		Failed = Error
+		Error = 1
 	}
 
 	/// <summary>Чтение и запись статуса SailPlay строкой "ok"/"error".</summary>

@@ -43,11 +43,4 @@ namespace Clients.SailPlay.Models
 		[JsonProperty("description")]
 		public string Description { get; set; }
 	}
-
-	/// <summary>Статусы ответа SailPlay под именами, которыми их сравнивает поиск промокодов.</summary>
-	public static class SailPlayApiStatus
-	{
-		/// <summary>Запрос выполнен.</summary>
-		public const ResponceStatus Ok = ResponceStatus.Ok;
-	}
 }

@@ -8,11 +8,7 @@ namespace Clients.SailPlay.Params
 		/// <summary>Телефон (user_phone).</summary>
 		Phone = 0,
 		/// <summary>Номер карты (origin_user_id).</summary>
-		Magnetic = 1,
-		/// <summary>То же, что <see cref="Magnetic"/>: номер карты.</summary>
-		Card = Magnetic,
-		/// <summary>То же, что <see cref="Magnetic"/>: номер карты.</summary>
-		Id = Magnetic
+		Magnetic = 1
 	}
 
 	/// <summary>Гость, из которого переносится аккаунт при слиянии.</summary>

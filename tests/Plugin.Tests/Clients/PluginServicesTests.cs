@@ -63,7 +63,7 @@ namespace Plugin.Tests.Clients
 			var tags = service.GetTagsByPhone("79990000001");
 			var history = service.GetPointsHistory(service.GetUserDataByPhone(phone)).Single();
 
-			Assert.Equal(ResponceStatus.Success, anna.Status);
+			Assert.Equal(ResponceStatus.Ok, anna.Status);
 			Assert.Equal(ResponceStatusCode.NotFound, unknown.StatusCode);
 			Assert.Contains(tags, t => t.TagValue == "VIP" && t.TagCategory == TagCategoryName.Visible);
 			Assert.Equal("Регистрация", history.Title);

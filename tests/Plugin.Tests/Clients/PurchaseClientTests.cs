@@ -59,7 +59,7 @@ namespace Plugin.Tests.Clients
 				{ CalcParam.Phone, phone }
 			}, forceRequestTimeout: 3000).Data;
 
-			Assert.Equal(ResponceStatus.SUCCESS, calc.Status);
+			Assert.Equal(ResponceStatus.Ok, calc.Status);
 			Assert.Equal(75m, calc.Cart.Positions.Sum(p => p.Discount));
 			Assert.Equal(80m, calc.Cart.Positions.Sum(p => p.DiscountPoints));
 			Assert.Equal(595m, calc.Cart.Positions.Sum(p => p.NewPrice));
@@ -151,11 +151,11 @@ namespace Plugin.Tests.Clients
 			var unknown = _promocodes.SearchPromocode("NO-SUCH", Phone(null));
 			var finished = _promocodes.SearchPromocode("OLD50", Phone(null)).Data.Promocodes.Single();
 
-			Assert.Equal(SailPlayApiStatus.Ok, sale.Status);
+			Assert.Equal(ResponceStatus.Ok, sale.Status);
 			Assert.True(sale.Promocodes.Single(p => p.Number.ToUpper() == "SALE10").CanBeApplied);
 			Assert.NotEmpty(sale.Promocodes[0].MarketingAction[0].Name);
 			Assert.NotEqual(0, (int)unknown.StatusCode);
-			Assert.NotEqual(SailPlayApiStatus.Ok, unknown.Data.Status);
+			Assert.NotEqual(ResponceStatus.Ok, unknown.Data.Status);
 			Assert.False(finished.CanBeApplied);
 		}
 

@@ -41,7 +41,7 @@ namespace Plugin.Tests.Clients
 			var product = basket.AddProduct("Маргарита", "P-" + sku, sku);
 			var orphan = basket.AddProduct("Маргарита", "P2-" + sku, "no-such-category");
 
-			Assert.Equal(ResponceStatus.Success, departments.Status);
+			Assert.Equal(ResponceStatus.Ok, departments.Status);
 			Assert.Equal("Демо", departments.Departments.Single(d => d.Id == "1001").Attributes.Single(a => a.AttributeName == "brand").AttributeValue);
 			Assert.Contains("\"status\":\"ok\"", added.Content);
 			Assert.Contains("already exist", repeated.Content);

@@ -54,7 +54,7 @@ namespace Plugin.Tests.Clients
 			var byPhone = _users.GetUserInfo(Phone(Anna), 10, 1).Data;
 			var byCard = _users.GetUserInfo(new KeyValuePair<UserIdParam, object>(UserIdParam.Magnetic, "1000000001"), 10, 0).Data;
 
-			Assert.Equal(BaseSailPlayResponceContent.Statuses.Success, byPhone.Status);
+			Assert.Equal(ResponceStatus.Ok, byPhone.Status);
 			Assert.Equal("1000000001", byPhone.OriginUserId);
 			Assert.Equal(new DateTime(1990, 5, 1), byPhone.BirthDate);
 			Assert.True(byPhone.Points.Confirmed >= 0);
@@ -67,12 +67,12 @@ namespace Plugin.Tests.Clients
 		public void GetUserInfo_UnknownGuest_MatchesEveryNotFoundName()
 		{
 			var data = _users.GetUserInfo(Phone(NewPhone()), 10, 1).Data;
-			var byCard = _users.GetUserInfo(new KeyValuePair<UserIdParam, object>(UserIdParam.Card, "no-such-card"), 10, 1).Data;
+			var byCard = _users.GetUserInfo(new KeyValuePair<UserIdParam, object>(UserIdParam.Magnetic, "no-such-card"), 10, 1).Data;
 
-			Assert.True(data.Status.Equals(ResponceStatus.Failed));
-			Assert.NotEqual(ResponceStatus.Success, data.Status);
-			Assert.True(data.StatusCode == ResponceStatusCode.NotFound && data.StatusCode == ResponceStatusCode.Error_PhoneNotFound);
-			Assert.True(byCard.StatusCode == ResponceStatusCode.UnableFindByCard && byCard.StatusCode == ResponceStatusCode.UnableFindByPhone);
+			Assert.True(data.Status.Equals(ResponceStatus.Error));
+			Assert.NotEqual(ResponceStatus.Ok, data.Status);
+			Assert.Equal(ResponceStatusCode.NotFound, data.StatusCode);
+			Assert.Equal(ResponceStatusCode.NotFound, byCard.StatusCode);
 		}
 
 		[Fact]
@@ -88,7 +88,7 @@ namespace Plugin.Tests.Clients
 			var again = _users.CreateUser(new Dictionary<UserIdParam, object> { { UserIdParam.Phone, phone } }, null).Data;
 			var found = _users.GetUserInfo(Phone(phone), 10, 1).Data;
 
-			Assert.Equal(ResponceStatus.Success, created.Status);
+			Assert.Equal(ResponceStatus.Ok, created.Status);
 			Assert.Equal(ResponceStatus.Error, again.Status);
 			Assert.Equal("Вера", found.FirstName);
 			Assert.Equal(new DateTime(2000, 2, 3), found.BirthDate);
@@ -102,13 +102,13 @@ namespace Plugin.Tests.Clients
 			var phone = NewPhone();
 			var card = "C" + phone;
 			_users.CreateUser(new Dictionary<UserIdParam, object> { { UserIdParam.Phone, phone } }, null);
-			Assert.Equal(ResponceStatus.Success, _users.CreateUser(new Dictionary<UserIdParam, object> { { UserIdParam.Magnetic, card } }, null).Data.Status);
+			Assert.Equal(ResponceStatus.Ok, _users.CreateUser(new Dictionary<UserIdParam, object> { { UserIdParam.Magnetic, card } }, null).Data.Status);
 
 			var merged = _users.MergeUsers(new KeyValuePair<FromUserParam, object>(FromUserParam.Magnetic, card),
 				new KeyValuePair<ToUserParam, object>(ToUserParam.Phone, phone)).Data;
 			var byCard = _users.GetUserInfo(new KeyValuePair<UserIdParam, object>(UserIdParam.Magnetic, card), 10, 0).Data;
 
-			Assert.Equal(ResponceStatus.Success, merged.Status);
+			Assert.Equal(ResponceStatus.Ok, merged.Status);
 			Assert.Equal(phone, byCard.Phone);
 			Assert.Equal(200, byCard.Points.Confirmed);
 		}
@@ -125,7 +125,7 @@ namespace Plugin.Tests.Clients
 				{ UpdateUserParam.Gender, (Gender?)Gender.Male }
 			}).Data;
 
-			Assert.Equal(ResponceStatus.Success, updated.Status);
+			Assert.Equal(ResponceStatus.Ok, updated.Status);
 			Assert.Equal(phone, updated.Phone);
 			var found = _users.GetUserInfo(Phone(phone), 10, 0).Data;
 			Assert.Equal("Ильич", found.MiddleName);
@@ -143,7 +143,7 @@ namespace Plugin.Tests.Clients
 			_users.RemoveUserTags(Phone(phone), new List<string> { "VIP" });
 			var left = _users.GetUserTags(Phone(phone), null).Data;
 
-			Assert.Equal(ResponceStatus.Success, added.Data.Status);
+			Assert.Equal(ResponceStatus.Ok, added.Data.Status);
 			Assert.Equal(new[] { "VIP" }, listed.Events.Where(e => e.Kind == "flag" && e.IsChainsEvent && e.IsCampaignsEvent).Select(e => e.Name));
 			Assert.Equal(new[] { "Веган" }, left.Events.Select(e => e.Name));
 		}
@@ -156,7 +156,7 @@ namespace Plugin.Tests.Clients
 			var tags = _users.GetCategoryTags(visible.Id).Data;
 
 			Assert.True(categories.IsSuccessful);
-			Assert.Equal(ResponceStatus.Success, tags.Status);
+			Assert.Equal(ResponceStatus.Ok, tags.Status);
 			Assert.Contains(tags.Data, t => t.Name == "VIP" && !t.IsCategory);
 			Assert.Equal(ResponceStatus.Error, _users.GetCategoryTags("no-such").Data.Status);
 		}

@@ -204,7 +204,7 @@ namespace Plugin.Tests.Jobs
 			using var run = Run(_server);
 			var phone = UserClientTests.NewPhone();
 			var card = "vtb" + phone;
-			run.Container.Resolve<IUserClient>().CreateUser(new Dictionary<UserIdParam, object> { { UserIdParam.Phone, phone }, { UserIdParam.Card, card } }, null);
+			run.Container.Resolve<IUserClient>().CreateUser(new Dictionary<UserIdParam, object> { { UserIdParam.Phone, phone }, { UserIdParam.Magnetic, card } }, null);
 			// у гостя iiko с этой картой старый телефон: расчёт SailPlay по нему гостя не находит
 			var guest = run.Host.AddClient("Гость", "79990009999", card);
 			var order = Order(run);

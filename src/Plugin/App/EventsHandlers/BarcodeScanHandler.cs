@@ -105,7 +105,7 @@ namespace Plugin.App.EventsHandlers
                     return false;
                 }
 
-                if (userData != null && userData.StatusCode == ResponceStatusCode.Error_PhoneNotFound)
+                if (userData != null && userData.StatusCode == ResponceStatusCode.NotFound)
                 {
                     if (_config.AutoRegistrationEnabled)
                     {

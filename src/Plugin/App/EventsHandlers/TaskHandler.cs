@@ -81,7 +81,7 @@ namespace Plugin.App.EventsHandlers
                     return;
                 }
 
-                if (sailPlayClient?.Status != Clients.SailPlay.Enums.ResponceStatus.Success)
+                if (sailPlayClient?.Status != Clients.SailPlay.Enums.ResponceStatus.Ok)
                 {
                     SendTaskFailedWithLog(task.Id, task.Method, $"Не удалось получить информацию о госте, чекин не будет выполнен");
                     return;

@@ -143,7 +143,7 @@ namespace Plugin.App.Processors
                 var calc = ExecuteMethodWithStopwatch(orderInfo,
                     "Get CalcData", () => _loyaltyService.GetCalc(order));
 
-                if (calc == null || calc.Status != ResponceStatus.Success)  
+                if (calc == null || calc.Status != ResponceStatus.Ok)  
                     return null;
 
                 var points = ExecuteMethodWithStopwatch(orderInfo, "Get points",
@@ -273,7 +273,7 @@ namespace Plugin.App.Processors
                 {
                     var user = ExecuteMethodWithStopwatch(orderInfo,"Get UserData",() => _orderUserService.GetUserData(order));
 
-                    if (user != null && user.Status == ResponceStatus.Success)
+                    if (user != null && user.Status == ResponceStatus.Ok)
                     {
                         var parentId = order.GetParentId(_externalDataService);
 

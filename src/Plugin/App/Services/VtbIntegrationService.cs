@@ -306,7 +306,7 @@ namespace Plugin.App.Services {
                 throw new Exception($"Неизвестный тип Number {request.Type}.");
             }
 
-            if( userData?.Status != Clients.SailPlay.Enums.ResponceStatus.Success )
+            if( userData?.Status != Clients.SailPlay.Enums.ResponceStatus.Ok )
             {
                 throw new Exception($"Не удалось получить данные от SailPlay по пользователю {request.Number}.");
             }

@@ -72,7 +72,7 @@ namespace Plugin.App.Services.IikoWaiter
                 checkInType = CheckInType.Card;
             }
 
-            if (userData?.Status != Clients.SailPlay.Enums.ResponceStatus.Success)
+            if (userData?.Status != Clients.SailPlay.Enums.ResponceStatus.Ok)
             {
                 throw new UserFacingException("Не удалось получить информацию о госте в системе SailPlay");
             }

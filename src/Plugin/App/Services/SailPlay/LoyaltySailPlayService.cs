@@ -329,7 +329,7 @@ namespace Plugin.App.Services.SailPlay
             if ((responce?.StatusCode.Equals(HttpStatusCode.OK) == true) &&
                 (responce != null))
             {
-                if (responce.Data.Status.Equals(ResponceStatus.SUCCESS))
+                if (responce.Data.Status.Equals(ResponceStatus.Ok))
                 {
                     var marketingActionList = responce.Data.Promocodes
                         .Where(q => q.PossibleMarketingAction.Any())
@@ -458,7 +458,7 @@ namespace Plugin.App.Services.SailPlay
                 order.UpdateTimeoutAttribute(calcResponce, _externalDataService);
                 UpdateAvailablePoints(order, calc);
 
-                if (calc != null && (calc.Status == ResponceStatus.SUCCESS))
+                if (calc != null && (calc.Status == ResponceStatus.Ok))
                 {
                     _appCache.Add(key, calc, TimeSpan.FromMinutes(2));
                     LogCalcData(order, calc, key);
@@ -492,7 +492,7 @@ namespace Plugin.App.Services.SailPlay
                 order.UpdateTimeoutAttribute(calcResponce, _externalDataService);
                 UpdateAvailablePoints(order, calc);
 
-                if (calc != null && (calc.Status == ResponceStatus.SUCCESS))
+                if (calc != null && (calc.Status == ResponceStatus.Ok))
                 {
                     entry.AbsoluteExpiration = DateTimeOffset.Now.AddMinutes(2);
                     LogCalcData(order, calc, key);
@@ -570,7 +570,7 @@ namespace Plugin.App.Services.SailPlay
 
             if (checkinType == CheckInType.Card)
             {
-                userIdParam = new KeyValuePair<UserIdParam, object>(UserIdParam.Card, card);
+                userIdParam = new KeyValuePair<UserIdParam, object>(UserIdParam.Magnetic, card);
             }
             else if (checkinType == CheckInType.Phone)
             {

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Clients.SailPlay.Enums;
 using Clients.SailPlay.Interfaces;
 using Clients.SailPlay.Models;
 using Clients.SailPlay.Params;
@@ -192,7 +193,7 @@ namespace Plugin.App.Services.SailPlay
             if (result != null && result.StatusCode != 0)
             {
                 var data = result.Data;
-                if (data is null || data.Status != SailPlayApiStatus.Ok)
+                if (data is null || data.Status != ResponceStatus.Ok)
                 {
                     _logger.Information("Промокод {Promo} не был найден", promocode);
                     return PromocodeStatus.NotFound;

@@ -193,7 +193,7 @@ namespace Plugin.App.Services.SailPlay
 				type = CheckInType.Card;
 			}
 
-			if (userInfo != null && userInfo.Status == ResponceStatus.Success)
+			if (userInfo != null && userInfo.Status == ResponceStatus.Ok)
 			{
 				_orderUserService.AddUser(order, userInfo, type, operationService);
 				return true;

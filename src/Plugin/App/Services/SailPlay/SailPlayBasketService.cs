@@ -61,7 +61,7 @@ public sealed class SailPlayBasketService : ISailPlayBasketService
         var departments = _basketClient.GetDepartments();
         if (departments is
             {
-                Data.Status: ResponceStatus.Success
+                Data.Status: ResponceStatus.Ok
             })
         {
             string? brandName = departments.Data.Departments?.FirstOrDefault(x => x.Id == _configurationService.Get().FirstSailPlayAccount.StoreDepartmentId)?.Attributes?.FirstOrDefault(x => x.AttributeName == "brand")?.AttributeValue;

@@ -272,7 +272,7 @@ namespace Plugin.App.Services.SailPlay
             if (resp?.IsSuccessful == true)
             {
                 var data = resp.Data;
-                if (data != null && data.Status == ResponceStatus.Success)
+                if (data != null && data.Status == ResponceStatus.Ok)
                 {
                     var categoryId = data.Data
                         .FirstOrDefault(x => x.Name == Enum.GetName(typeof(TagCategoryName), categoryName))?
@@ -285,7 +285,7 @@ namespace Plugin.App.Services.SailPlay
                     }
 
                     var tagsResult = _userClient.GetCategoryTags(categoryId).Data;
-                    if (tagsResult != null && tagsResult.Status == ResponceStatus.Success)
+                    if (tagsResult != null && tagsResult.Status == ResponceStatus.Ok)
                     {
                         tags = tagsResult.Data
                             .Where(x => !x.IsCategory)
@@ -600,7 +600,7 @@ namespace Plugin.App.Services.SailPlay
             }
 
             var addTagResult = _userClient.AddUserTags(userId, null, tags);
-            if (addTagResult?.Data?.Status != ResponceStatus.Success)
+            if (addTagResult?.Data?.Status != ResponceStatus.Ok)
             {
                 _logger
                     .WithoutSentry()
@@ -614,7 +614,7 @@ namespace Plugin.App.Services.SailPlay
             phone = phone.NormalizePhoneNumber();
 
             var userInfo = GetUserDataByPhone(phone);
-            var isUserPhoneValid = userInfo?.Status == ResponceStatus.Success;
+            var isUserPhoneValid = userInfo?.Status == ResponceStatus.Ok;
             var isCardInvalid = !_validateService.Card(card);
             if (!isUserPhoneValid && isCardInvalid)
             {
@@ -623,7 +623,7 @@ namespace Plugin.App.Services.SailPlay
                     { UserIdParam.Phone, phone }
                 }, null).Data;
 
-                if (userInfo?.Status != ResponceStatus.Success)
+                if (userInfo?.Status != ResponceStatus.Ok)
                 {
                     _operationService.AddErrorMessage("Не удалось создать аккаунт гостя");
                     return null;
@@ -643,7 +643,7 @@ namespace Plugin.App.Services.SailPlay
                     { UserIdParam.Magnetic, card }
                 }, null).Data;
 
-                if (userInfo?.Status == ResponceStatus.Success)
+                if (userInfo?.Status == ResponceStatus.Ok)
                 {
                     AddRegistrationTypeTag(new KeyValuePair<UserIdParam, object>(UserIdParam.Phone, phone), registrationType);
 
@@ -664,7 +664,7 @@ namespace Plugin.App.Services.SailPlay
                     { UserIdParam.Magnetic, card }
                 }, null).Data;
 
-                if (createUserResponse == null || createUserResponse.Status != ResponceStatus.Success)
+                if (createUserResponse == null || createUserResponse.Status != ResponceStatus.Ok)
                 {
                     _operationService.AddErrorMessage("Аккаунт не был создан.");
                     return null;
@@ -674,7 +674,7 @@ namespace Plugin.App.Services.SailPlay
                     new KeyValuePair<FromUserParam, object>(FromUserParam.Magnetic, card),
                     new KeyValuePair<ToUserParam, object>(ToUserParam.Phone, phone)).Data;
 
-                if (mergeUserResponse?.Status != ResponceStatus.Success)
+                if (mergeUserResponse?.Status != ResponceStatus.Ok)
                 {
                     _operationService.AddErrorMessage("Не удалось зарегистрировать новую карту гостя");
                     return null;
@@ -698,7 +698,7 @@ namespace Plugin.App.Services.SailPlay
             phone = phone.NormalizePhoneNumber();
 
             var userData = GetUserDataByPhone(phone);
-            if (userData?.Status != ResponceStatus.Success)
+            if (userData?.Status != ResponceStatus.Ok)
             {
                 _operationService.AddErrorMessage(
                     $"Не найден аккаунт для номера {phone}. Необходимо зарегистрировать гостя.");
@@ -711,7 +711,7 @@ namespace Plugin.App.Services.SailPlay
                     }, null)
                 .Data;
 
-            if (cardCheckUser?.Status != ResponceStatus.Success)
+            if (cardCheckUser?.Status != ResponceStatus.Ok)
             {
                 _operationService.AddErrorMessage($"Номер карты {newCard} уже занят.");
                 return null;
@@ -721,7 +721,7 @@ namespace Plugin.App.Services.SailPlay
                     new KeyValuePair<ToUserParam, object>(ToUserParam.Phone, phone))
                 .Data;
 
-            if (mergeUserResponse?.Status != ResponceStatus.Success)
+            if (mergeUserResponse?.Status != ResponceStatus.Ok)
             {
                 _operationService.AddErrorMessage("Не удалось зарегистрировать новую карту гостя");
                 return null;
@@ -840,7 +840,7 @@ namespace Plugin.App.Services.SailPlay
             {
                 var result = resp.Data;
 
-                if (result != null && result.Status == ResponceStatus.Success)
+                if (result != null && result.Status == ResponceStatus.Ok)
                 {
                     entry.AbsoluteExpiration = DateTimeOffset.Now.AddSeconds(15);
                     return result;
@@ -857,7 +857,7 @@ namespace Plugin.App.Services.SailPlay
             {
                 var result = resp.Data;
 
-                if (result != null && result.Status == ResponceStatus.Success)
+                if (result != null && result.Status == ResponceStatus.Ok)
                 {
                     entry.AbsoluteExpiration = DateTimeOffset.Now.AddSeconds(0);
 
@@ -886,7 +886,7 @@ namespace Plugin.App.Services.SailPlay
 
                 if (result != null)
                 {
-                    if (result.Status == ResponceStatus.Success)
+                    if (result.Status == ResponceStatus.Ok)
                     {
                         entry.AbsoluteExpiration = DateTimeOffset.Now.AddSeconds(15);
                         return result;
@@ -934,7 +934,7 @@ namespace Plugin.App.Services.SailPlay
                     .UpdateUser(new KeyValuePair<UserIdParam, object>(UserIdParam.Phone, user.Phone), updateParams)
                     ?.Data;
 
-            if (result?.Status != ResponceStatus.Success)
+            if (result?.Status != ResponceStatus.Ok)
             {
                 _operationService.AddErrorMessage("Не удалось сохранить данные пользователя. Вы можете пропустить этот этап.");
                 return null;
@@ -1020,7 +1020,7 @@ namespace Plugin.App.Services.SailPlay
 
                         var result = resp?.Data;
 
-                        if (result.Status != ResponceStatus.Success)
+                        if (result.Status != ResponceStatus.Ok)
                         {
                             entry.AbsoluteExpiration = DateTimeOffset.Now.AddMilliseconds(0);
                             return new string[] { };
@@ -1097,7 +1097,7 @@ namespace Plugin.App.Services.SailPlay
 
                         var result = resp?.Data;
 
-                        if (result.Status != ResponceStatus.Success)
+                        if (result.Status != ResponceStatus.Ok)
                         {
                             entry.AbsoluteExpiration = DateTimeOffset.Now.AddMilliseconds(0);
                             return new MarketingAction[] { };
@@ -1165,7 +1165,7 @@ namespace Plugin.App.Services.SailPlay
                 userIdParam = new KeyValuePair<UserIdParam, object>(UserIdParam.Magnetic, card);
             }
 
-            if (userData?.Status != ResponceStatus.Success)
+            if (userData?.Status != ResponceStatus.Ok)
             {
                 if (userData?.StatusCode == ResponceStatusCode.NotFound)
                 {
@@ -1183,7 +1183,7 @@ namespace Plugin.App.Services.SailPlay
                                 })
                                 .Data;
 
-                    if (userData?.Status != ResponceStatus.Success)
+                    if (userData?.Status != ResponceStatus.Ok)
                     {
                         return false;
                     }

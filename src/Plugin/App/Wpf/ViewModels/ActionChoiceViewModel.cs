@@ -175,7 +175,7 @@ namespace Plugin.App.Wpf.ViewModels
                             checkinType = CheckInType.Card;
                         }
 
-                        if ((userData == null || userData.Status.Equals(ResponceStatus.Failed)) &&
+                        if ((userData == null || userData.Status.Equals(ResponceStatus.Error)) &&
                             _validateService.Phone(scanValue))
                         {
                             _viewManager.ChangeProgressBarMessage("Получение информации о пользователе через номер телефона.");

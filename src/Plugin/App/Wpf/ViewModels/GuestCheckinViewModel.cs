@@ -231,9 +231,9 @@ namespace Plugin.App.Wpf.ViewModels {
                     _operationService.AddErrorMessage("Для продолжения необходимо ввести номер телефона или карты.");
                 }
 
-                if (user == null || user.Status != Clients.SailPlay.Base.BaseSailPlayResponceContent.Statuses.Success) {
+                if (user == null || user.Status != ResponceStatus.Ok) {
                     _operationService.AddErrorMessage("Не удалось получить информацию о госте.");
-                    if(user != null && (user.StatusCode == ResponceStatusCode.UnableFindByCard || user.StatusCode == ResponceStatusCode.UnableFindByPhone))
+                    if(user != null && user.StatusCode == ResponceStatusCode.NotFound)
                         Dispatcher.Invoke(() => { SetStatusPanel("Не удалось найли гостя, проверьте корректность введенных данных", StatusPanelState.Warning); });
                 }
                 else {

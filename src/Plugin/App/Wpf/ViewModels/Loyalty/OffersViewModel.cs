@@ -202,7 +202,7 @@ namespace Plugin.App.Wpf.ViewModels.Loyalty
                 return _appCache.GetOrAdd(cacheKey, entry =>
                 {
                     List<PreferenceItem> result = clientData.IsUseCard
-                        ? _loyaltySailPlayService.GetPreference(new KeyValuePair<Clients.SailPlay.Params.UserIdParam, object>(Clients.SailPlay.Params.UserIdParam.Id, clientData.Card))
+                        ? _loyaltySailPlayService.GetPreference(new KeyValuePair<Clients.SailPlay.Params.UserIdParam, object>(Clients.SailPlay.Params.UserIdParam.Magnetic, clientData.Card))
                         : _loyaltySailPlayService.GetPreference(new KeyValuePair<Clients.SailPlay.Params.UserIdParam, object>(Clients.SailPlay.Params.UserIdParam.Phone, clientData.Phone));
                     if (result == null)
                     {
