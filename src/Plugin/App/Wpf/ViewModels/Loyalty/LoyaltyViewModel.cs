@@ -514,7 +514,7 @@ public class LoyaltyViewModel : ReactiveObject, IRoutableViewModel, IScreen, IDi
         {
             _logger.Information("Была нажата кнопка списания на {Points} бонусов", EnteredPoints);
             bool overLimit = EnteredPoints > MaxPoints;
-            decimal pointsToApply = ((EnteredPoints > MaxPoints) ? MaxPoints : EnteredPoints);
+            decimal pointsToApply = overLimit ? MaxPoints : EnteredPoints;
             _loyaltySailPlayService.AddProvisionalPoints(pointsToApply, _order);
             decimal appliedPoints = ProvisionalPoints();
             Dispatcher.Invoke(() =>
